@@ -1,0 +1,6 @@
+namespace SyncClient
+{
+    public partial class SyncClient
+    {
+    }
+}
