@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Data;
 using System.Data.Common;
-using System.Drawing.Printing;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Http;
@@ -30,7 +29,7 @@ namespace SyncClient
         /// their detail lines and advances the timestamp only after every write succeeds, so a
         /// failed run is retried from the same point.
         /// </summary>
-        public async Task SyncInProductContainers()
+        public async Task SyncInProductContainersMultimarca()
         {
             try
             {
@@ -184,6 +183,18 @@ namespace SyncClient
 
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The primary-key values of the entity that TDto maps to (the DTO's name less "Dto"),
+        /// read from the DTO's properties of the same names, in key order.
+        /// </summary>
+        private object[] GetPkValues<TDto>(TDto dto)
+        {
+            var entityType = _context.Model.GetEntityTypes().First(x => x.ClrType.Name + "Dto" == typeof(TDto).Name);
+            return entityType.FindPrimaryKey()!.Properties
+                .Select(property => typeof(TDto).GetProperty(property.Name)!.GetValue(dto)!)
+                .ToArray();
         }
     }
 }

@@ -125,12 +125,12 @@ namespace SyncClient
                 await SyncInPriceLists();
                 await SyncIn<B2bpriceListDto, B2bpriceList>(
                     tableName: "B2BPriceLists",
-                    getId: dto => [dto.B2bpriceListId],
+                    keySelector: dto => [dto.B2bpriceListId],
                     true);
 
                 await SyncIn<B2cpriceListDto, B2cpriceList>(
                     tableName: "B2CPriceLists",
-                    getId: dto => [dto.B2cpriceListId],
+                    keySelector: dto => [dto.B2cpriceListId],
                     true);
                 await SyncInB2BPriceListsDto();
                 _logger.LogInformation("Finished executing procedure PosSyncInPriceLists");
@@ -159,8 +159,8 @@ namespace SyncClient
 
             await UpsertDtos<B2bpriceListDetailDto, B2bpriceListDetail>(
                 tableName: "B2BPriceListDetails",
-                getId: dto => [dto.B2bpriceListDetailId],
-                logToApplication: true,
+                keySelector: dto => [dto.B2bpriceListDetailId],
+                useIdentityInsert: false,
                 dtos);
         }
 
@@ -202,14 +202,14 @@ namespace SyncClient
                     var pl = new List<PriceListDto>() { priceList };
                     await UpsertDtos<PriceListDto, PriceList>(
                         tableName: "PriceLists",
-                        getId: dto => [dto.PriceListId],
-                        logToApplication: true,
+                        keySelector: dto => [dto.PriceListId],
+                        useIdentityInsert: false,
                         pl);
 
                     await UpsertDtos<PriceListsDetailDto, PriceListsDetail>(
                         tableName: "PriceListsDetails",
-                        getId: dto => [dto.PriceListDetailId],
-                        logToApplication: true,
+                        keySelector: dto => [dto.PriceListDetailId],
+                        useIdentityInsert: false,
                         dtoDetail);
                 }
 
@@ -245,12 +245,12 @@ namespace SyncClient
                 await SyncInPriceListsMultimarca();
                 await SyncIn<B2bpriceListDto, B2bpriceList>(
                     tableName: "B2BPriceLists",
-                    getId: dto => [dto.B2bpriceListId],
+                    keySelector: dto => [dto.B2bpriceListId],
                     true);
 
                 await SyncIn<B2cpriceListDto, B2cpriceList>(
                     tableName: "B2CPriceLists",
-                    getId: dto => [dto.B2cpriceListId],
+                    keySelector: dto => [dto.B2cpriceListId],
                     true);
                 await SyncInB2BPriceListsDto();
                 _logger.LogInformation("Finished executing procedure PosSyncInPriceLists");
@@ -298,8 +298,8 @@ namespace SyncClient
 
                     await UpsertDtos<PriceListDto, PriceList>(
                         tableName: "PriceLists",
-                        getId: dto => [dto.PriceListId],
-                        logToApplication: true,
+                        keySelector: dto => [dto.PriceListId],
+                        useIdentityInsert: false,
                         [priceList]);
 
                     processingTimer.Stop();
@@ -334,8 +334,8 @@ namespace SyncClient
 
                         var saveTimer = System.Diagnostics.Stopwatch.StartNew();
                         await UpsertDtosByExternalCode<PriceListsDetailDto, PriceListsDetail>(
-                            tableName: "PriceListsDetails",
-                            getId: dto => [dto.PriceListDetailId],
+                            exportType: "PriceListsDetails",
+                            keySelector: dto => [dto.PriceListDetailId],
                             preparedBatch);
                         saveTimer.Stop();
 

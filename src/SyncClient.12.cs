@@ -69,10 +69,10 @@ namespace SyncClient
                 CheckDtos(products, tableName);
                 // Products keep their dealer ID (stripDealerId false). Features, suppliers and
                 // styles have it stripped.
-                await UpsertDtos(tableName, delegate (ProductDto dto)
+                await UpsertDtos<ProductDto, Product>(tableName, delegate (ProductDto dto)
                 {
                     return new object[] { dto.ProductId };
-                }, stripDealerId: false, products);
+                }, false, products);
 
                 tableName = "ProductFeatures";
                 uri = $"{tableName}?lastUpdateTime={lastUpdateTimeUri}";
@@ -89,10 +89,10 @@ namespace SyncClient
                 _logger.LogInformation("Getting " + tableName);
                 List<ProductFeatureDto> productFeatures = await GetBigDtos<ProductFeatureDto, ProductFeature>(uri);
                 CheckDtos(productFeatures, tableName);
-                await UpsertDtos(tableName, delegate (ProductFeatureDto dto)
+                await UpsertDtos<ProductFeatureDto, ProductFeature>(tableName, delegate (ProductFeatureDto dto)
                 {
                     return new object[] { dto.ProductFeatureId };
-                }, stripDealerId: true, productFeatures);
+                }, false, productFeatures);
 
                 tableName = "ProductSuppliers";
                 uri = $"{tableName}?lastUpdateTime={lastUpdateTimeUri}";
@@ -109,10 +109,10 @@ namespace SyncClient
                 _logger.LogInformation("Getting " + tableName);
                 List<ProductSupplierDto> productSuppliers = await GetBigDtos<ProductSupplierDto, ProductSupplier>(uri);
                 CheckDtos(productSuppliers, tableName);
-                await UpsertDtos(tableName, delegate (ProductSupplierDto dto)
+                await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, delegate (ProductSupplierDto dto)
                 {
                     return new object[] { dto.ProductSupplierId };
-                }, stripDealerId: true, productSuppliers);
+                }, false, productSuppliers);
 
                 tableName = "Styles";
                 // Styles and StyleBarcodes each read their own watermark, so they do not depend on
@@ -135,10 +135,10 @@ namespace SyncClient
                 _logger.LogInformation("Getting " + tableName);
                 List<StyleDto> styles = await GetBigDtos<StyleDto, Style>(uri);
                 CheckDtos(styles, tableName);
-                await UpsertDtos(tableName, delegate (StyleDto dto)
+                await UpsertDtos<StyleDto, Style>(tableName, delegate (StyleDto dto)
                 {
                     return new object[] { dto.StyleId };
-                }, stripDealerId: true, styles);
+                }, false, styles);
 
                 tableName = "StyleBarcodes";
                 maxModifyTime = _context.StyleBarcodes.Max((StyleBarcode x) => (DateTime?)x.ModifyTime);
@@ -165,11 +165,11 @@ namespace SyncClient
                 _logger.LogInformation("Getting " + tableName);
                 List<StyleBarcodeDto> styleBarcodes = await GetBigDtos<StyleBarcodeDto, StyleBarcode>(uri);
                 CheckDtos(styleBarcodes, tableName);
-                await UpsertDtos(tableName, delegate (StyleBarcodeDto dto)
+                await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, delegate (StyleBarcodeDto dto)
                 {
                     // Barcodes are matched by the barcode text itself, not by a numeric ID.
                     return new object[] { dto.Barcode };
-                }, stripDealerId: false, styleBarcodes);
+                }, false, styleBarcodes);
             }
             catch (Exception ex)
             {
@@ -202,7 +202,7 @@ namespace SyncClient
 
                 // Only products carry a branch code when external keys are mapped to local ones.
                 // This mapping must run before the upsert so the rows are written with local keys.
-                await ReplaceDtoExternalKeysWithInternalKeys<ProductDto, Product>(productDtos, containsBranchCode: true, idIsExternal: true);
+                await ReplaceDtoExternalKeysWithInternalKeys<ProductDto, Product>(productDtos, prependHashToCode: true, ignorePrimaryKey: false);
                 await UpsertMultimarcaProducts(productDtos);
 
                 // The timestamp is saved after each table. If a later table fails, the tables
@@ -215,12 +215,12 @@ namespace SyncClient
                 List<ProductFeatureDto> productFeatureDtos = await GetBigDtos<ProductFeatureDto, ProductFeature>(uri);
                 CheckDtos(productFeatureDtos, tableName);
 
-                await ReplaceDtoExternalKeysWithInternalKeys<ProductFeatureDto, ProductFeature>(productFeatureDtos, containsBranchCode: false, idIsExternal: true);
+                await ReplaceDtoExternalKeysWithInternalKeys<ProductFeatureDto, ProductFeature>(productFeatureDtos, prependHashToCode: false, ignorePrimaryKey: false);
 
-                await UpsertDtos(tableName, delegate (ProductFeatureDto dto)
+                await UpsertDtos<ProductFeatureDto, ProductFeature>(tableName, delegate (ProductFeatureDto dto)
                 {
                     return new object[] { dto.ProductFeatureId };
-                }, stripDealerId: true, productFeatureDtos);
+                }, false, productFeatureDtos);
 
                 integrationTimestamp.Timestamp = importStartTime;
                 await _context.SaveChangesAsync();
@@ -230,12 +230,12 @@ namespace SyncClient
                 List<ProductSupplierDto> productSupplierDtos = await GetBigDtos<ProductSupplierDto, ProductSupplier>(uri);
                 CheckDtos(productSupplierDtos, tableName);
 
-                await ReplaceDtoExternalKeysWithInternalKeys<ProductSupplierDto, ProductSupplier>(productSupplierDtos, containsBranchCode: false, idIsExternal: true);
+                await ReplaceDtoExternalKeysWithInternalKeys<ProductSupplierDto, ProductSupplier>(productSupplierDtos, prependHashToCode: false, ignorePrimaryKey: false);
 
-                await UpsertDtos(tableName, delegate (ProductSupplierDto dto)
+                await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, delegate (ProductSupplierDto dto)
                 {
                     return new object[] { dto.ProductSupplierId };
-                }, stripDealerId: true, productSupplierDtos);
+                }, false, productSupplierDtos);
 
                 integrationTimestamp.Timestamp = importStartTime;
                 await _context.SaveChangesAsync();
@@ -244,11 +244,11 @@ namespace SyncClient
                 (integrationTimestamp, uri) = await CreateMultimarcaSyncUrlAsync(tableName, distributionStoreClusterId, companyId);
                 List<StyleDto> styleDtos = await GetBigDtos<StyleDto, Style>(uri);
                 CheckDtos(styleDtos, tableName);
-                await ReplaceDtoExternalKeysWithInternalKeys<StyleDto, Style>(styleDtos, containsBranchCode: false, idIsExternal: true);
+                await ReplaceDtoExternalKeysWithInternalKeys<StyleDto, Style>(styleDtos, prependHashToCode: false, ignorePrimaryKey: false);
 
                 // Styles are matched on their external code rather than the local key, because IDs
                 // differ between brands' sources.
-                await UpsertDtosByExternalCode(tableName, delegate (StyleDto dto)
+                await UpsertDtosByExternalCode<StyleDto, Style>(tableName, delegate (StyleDto dto)
                 {
                     return new object[] { dto.StyleId };
                 }, styleDtos);
@@ -260,12 +260,12 @@ namespace SyncClient
                 (integrationTimestamp, uri) = await CreateMultimarcaSyncUrlAsync(tableName, distributionStoreClusterId, companyId);
                 List<StyleBarcodeDto> styleBarcodeDtos = await GetBigDtos<StyleBarcodeDto, StyleBarcode>(uri);
                 CheckDtos(styleBarcodeDtos, tableName);
-                await ReplaceDtoExternalKeysWithInternalKeys<StyleBarcodeDto, StyleBarcode>(styleBarcodeDtos, containsBranchCode: false, idIsExternal: true);
+                await ReplaceDtoExternalKeysWithInternalKeys<StyleBarcodeDto, StyleBarcode>(styleBarcodeDtos, prependHashToCode: false, ignorePrimaryKey: false);
 
-                await UpsertDtos(tableName, delegate (StyleBarcodeDto dto)
+                await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, delegate (StyleBarcodeDto dto)
                 {
                     return new object[] { dto.Barcode };
-                }, stripDealerId: false, styleBarcodeDtos);
+                }, false, styleBarcodeDtos);
 
                 integrationTimestamp.Timestamp = importStartTime;
                 await _context.SaveChangesAsync();
@@ -398,6 +398,16 @@ namespace SyncClient
                 // updated.
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The bulk steps run on their own SqlConnection, opened with the context's connection
+        /// string.
+        /// </summary>
+        private string BuildBulkSqlConnectionString()
+        {
+            return _context.Database.GetConnectionString()
+                ?? throw new InvalidOperationException("Local database connection string is not configured.");
         }
 
         private async Task BulkUpsertCities(List<CityDto> dtos)

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Drawing.Printing;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Http.Headers;
@@ -34,51 +33,51 @@ namespace SyncClient
             // Unlike every other call here, this one is not awaited. The zones sync can still be
             // running while the next tables sync, and any exception it throws is never seen by
             // this method.
-            this.SyncUpdatedTable<ZoneDto, Zone>("Zones", dto => new object[] { dto.ZoneId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<UnitsOfMeasureDto, UnitsOfMeasure>("UnitsOfMeasure", dto => new object[] { dto.UnitOfMeasureId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<CustomResourceDto, CustomResource>("CustomResources", dto => new object[] { dto.Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<AttachmentTypeDto, AttachmentType>("AttachmentTypes", dto => new object[] { dto.AttachmentTypeId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ClinicalParameterDto, ClinicalParameter>("ClinicalParameters", dto => new object[] { dto.ClinicalParameterId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<CountryVatRuleDto, CountryVatRule>("CountryVatRules", dto => new object[] { dto.CountryVatRuleId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<PurchaseOrderTypeDto, PurchaseOrderType>("PurchaseOrderTypes", dto => new object[] { dto.PurchaseOrderTypeId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<OrderTypeDto, OrderType>("OrderTypes", dto => new object[] { dto.OrderTypeId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<FidelityRedemptionTypeDto, FidelityRedemptionType>("FidelityRedemptionTypes", dto => new object[] { dto.FidelityRedemptionTypeId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<FidelityRedemptionRuleDto, FidelityRedemptionRule>("FidelityRedemptionRules", dto => new object[] { dto.FidelityRedemptionRuleId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<FidelityCardTypeDto, FidelityCardType>("FidelityCardTypes", dto => new object[] { dto.FidelityCardTypeId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<PurchaseOrderStateDto, PurchaseOrderState>("PurchaseOrderStates", dto => new object[] { dto.PurchaseOrderStateId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<PaymentTypeDto, PaymentType>("PaymentTypes", dto => new object[] { dto.PaymentTypeId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<InvoiceNumberRuleDto, InvoiceNumberRule>("InvoiceNumberRules", dto => new object[] { dto.InvoiceNumberRuleId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<FeatureDto, Feature>("Features", dto => new object[] { dto.FeatureId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<FeatureValueDto, FeatureValue>("FeatureValues", dto => new object[] { dto.FeatureValueId }, update: true, hasLongId: false, null);
+            this.SyncUpdatedTable<ZoneDto, Zone>("Zones", dto => new object[] { dto.ZoneId });
+            await this.SyncUpdatedTable<UnitsOfMeasureDto, UnitsOfMeasure>("UnitsOfMeasure", dto => new object[] { dto.UnitOfMeasureId });
+            await this.SyncUpdatedTable<CustomResourceDto, CustomResource>("CustomResources", dto => new object[] { dto.Id });
+            await this.SyncUpdatedTable<AttachmentTypeDto, AttachmentType>("AttachmentTypes", dto => new object[] { dto.AttachmentTypeId });
+            await this.SyncUpdatedTable<ClinicalParameterDto, ClinicalParameter>("ClinicalParameters", dto => new object[] { dto.ClinicalParameterId });
+            await this.SyncUpdatedTable<CountryVatRuleDto, CountryVatRule>("CountryVatRules", dto => new object[] { dto.CountryVatRuleId });
+            await this.SyncUpdatedTable<PurchaseOrderTypeDto, PurchaseOrderType>("PurchaseOrderTypes", dto => new object[] { dto.PurchaseOrderTypeId });
+            await this.SyncUpdatedTable<OrderTypeDto, OrderType>("OrderTypes", dto => new object[] { dto.OrderTypeId });
+            await this.SyncUpdatedTable<FidelityRedemptionTypeDto, FidelityRedemptionType>("FidelityRedemptionTypes", dto => new object[] { dto.FidelityRedemptionTypeId });
+            await this.SyncUpdatedTable<FidelityRedemptionRuleDto, FidelityRedemptionRule>("FidelityRedemptionRules", dto => new object[] { dto.FidelityRedemptionRuleId });
+            await this.SyncUpdatedTable<FidelityCardTypeDto, FidelityCardType>("FidelityCardTypes", dto => new object[] { dto.FidelityCardTypeId });
+            await this.SyncUpdatedTable<PurchaseOrderStateDto, PurchaseOrderState>("PurchaseOrderStates", dto => new object[] { dto.PurchaseOrderStateId });
+            await this.SyncUpdatedTable<PaymentTypeDto, PaymentType>("PaymentTypes", dto => new object[] { dto.PaymentTypeId });
+            await this.SyncUpdatedTable<InvoiceNumberRuleDto, InvoiceNumberRule>("InvoiceNumberRules", dto => new object[] { dto.InvoiceNumberRuleId });
+            await this.SyncUpdatedTable<FeatureDto, Feature>("Features", dto => new object[] { dto.FeatureId });
+            await this.SyncUpdatedTable<FeatureValueDto, FeatureValue>("FeatureValues", dto => new object[] { dto.FeatureValueId });
             // DefaultCauses and StoreClusterDetails are the only tables in this group synced with
             // hasLongId set.
-            await this.SyncUpdatedTable<DefaultCauseDto, DefaultCause>("DefaultCauses", dto => new object[] { dto.DefaultCauseId }, update: true, hasLongId: true, foreignKeyReplacements: null);
+            await this.SyncUpdatedTable<DefaultCauseDto, DefaultCause>("DefaultCauses", dto => new object[] { dto.DefaultCauseId });
             // LabelTypes is the only table in this group synced with update false.
-            await this.SyncUpdatedTable<LabelTypeDto, LabelType>("LabelTypes", dto => new object[] { dto.IdLabelType }, update: false, hasLongId: false, null);
-            await this.SyncUpdatedTable<GoodsAppearanceDto, GoodsAppearance>("GoodsAppearances", dto => new object[] { dto.GoodAppearanceId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ClusterCategoryDto, ClusterCategory>("ClusterCategories", dto => new object[] { dto.ClusterCategoryId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<StoreClusterDto, StoreCluster>("StoreClusters", dto => new object[] { dto.StoreClusterId }, update: true, hasLongId: false, null);
+            await this.SyncUpdatedTable<LabelTypeDto, LabelType>("LabelTypes", dto => new object[] { dto.IdLabelType });
+            await this.SyncUpdatedTable<GoodsAppearanceDto, GoodsAppearance>("GoodsAppearances", dto => new object[] { dto.GoodAppearanceId });
+            await this.SyncUpdatedTable<ClusterCategoryDto, ClusterCategory>("ClusterCategories", dto => new object[] { dto.ClusterCategoryId });
+            await this.SyncUpdatedTable<StoreClusterDto, StoreCluster>("StoreClusters", dto => new object[] { dto.StoreClusterId });
             // The first argument is the name that is sent to the service and checked against the
             // update list, and the rows are written to StoreClusterDetails. Details are therefore
             // pulled whenever store clusters change, after the clusters have been written.
-            await this.SyncUpdatedTable<StoreClusterDetailDto, StoreClusterDetail>("StoreClusters", dto => new object[] { dto.StoreClusterDetailId }, update: true, hasLongId: true, tableName: "StoreClusterDetails");
-            await this.SyncUpdatedTable<ContactClusterDto, ContactCluster>("ContactClusters", dto => new object[] { dto.ContactClusterId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<CarrierDto, Carrier>("Carriers", dto => new object[] { dto.CarrierId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ReportDto, Report>("Reports", dto => new object[] { dto.ReportId }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ReportParameterDto, ReportParameter>("ReportParameters", dto => new object[] { dto.ReportParameterId }, update: true, hasLongId: false, null);
+            await this.SyncUpdatedTable<StoreClusterDetailDto, StoreClusterDetail>("StoreClusters", dto => new object[] { dto.StoreClusterDetailId });
+            await this.SyncUpdatedTable<ContactClusterDto, ContactCluster>("ContactClusters", dto => new object[] { dto.ContactClusterId });
+            await this.SyncUpdatedTable<CarrierDto, Carrier>("Carriers", dto => new object[] { dto.CarrierId });
+            await this.SyncUpdatedTable<ReportDto, Report>("Reports", dto => new object[] { dto.ReportId });
+            await this.SyncUpdatedTable<ReportParameterDto, ReportParameter>("ReportParameters", dto => new object[] { dto.ReportParameterId });
             // The time table is synced between the report tables and the product attribute tables.
             // Its errors are logged and do not stop the rest of the group.
             await SyncUpdatedTimeTable();
-            await this.SyncUpdatedTable<ProductAttributes0Dto, ProductAttributes0>("ProductAttributes0", dto => new object[] { dto.ProductAttribute0Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes1Dto, ProductAttributes1>("ProductAttributes1", dto => new object[] { dto.ProductAttribute1Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes2Dto, ProductAttributes2>("ProductAttributes2", dto => new object[] { dto.ProductAttribute2Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes3Dto, ProductAttributes3>("ProductAttributes3", dto => new object[] { dto.ProductAttribute3Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes4Dto, ProductAttributes4>("ProductAttributes4", dto => new object[] { dto.ProductAttribute4Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes5Dto, ProductAttributes5>("ProductAttributes5", dto => new object[] { dto.ProductAttribute5Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes6Dto, ProductAttributes6>("ProductAttributes6", dto => new object[] { dto.ProductAttribute6Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes7Dto, ProductAttributes7>("ProductAttributes7", dto => new object[] { dto.ProductAttribute7Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes8Dto, ProductAttributes8>("ProductAttributes8", dto => new object[] { dto.ProductAttribute8Id }, update: true, hasLongId: false, null);
-            await this.SyncUpdatedTable<ProductAttributes9Dto, ProductAttributes9>("ProductAttributes9", dto => new object[] { dto.ProductAttribute9Id }, update: true, hasLongId: false, null);
+            await this.SyncUpdatedTable<ProductAttributes0Dto, ProductAttributes0>("ProductAttributes0", dto => new object[] { dto.ProductAttribute0Id });
+            await this.SyncUpdatedTable<ProductAttributes1Dto, ProductAttributes1>("ProductAttributes1", dto => new object[] { dto.ProductAttribute1Id });
+            await this.SyncUpdatedTable<ProductAttributes2Dto, ProductAttributes2>("ProductAttributes2", dto => new object[] { dto.ProductAttribute2Id });
+            await this.SyncUpdatedTable<ProductAttributes3Dto, ProductAttributes3>("ProductAttributes3", dto => new object[] { dto.ProductAttribute3Id });
+            await this.SyncUpdatedTable<ProductAttributes4Dto, ProductAttributes4>("ProductAttributes4", dto => new object[] { dto.ProductAttribute4Id });
+            await this.SyncUpdatedTable<ProductAttributes5Dto, ProductAttributes5>("ProductAttributes5", dto => new object[] { dto.ProductAttribute5Id });
+            await this.SyncUpdatedTable<ProductAttributes6Dto, ProductAttributes6>("ProductAttributes6", dto => new object[] { dto.ProductAttribute6Id });
+            await this.SyncUpdatedTable<ProductAttributes7Dto, ProductAttributes7>("ProductAttributes7", dto => new object[] { dto.ProductAttribute7Id });
+            await this.SyncUpdatedTable<ProductAttributes8Dto, ProductAttributes8>("ProductAttributes8", dto => new object[] { dto.ProductAttribute8Id });
+            await this.SyncUpdatedTable<ProductAttributes9Dto, ProductAttributes9>("ProductAttributes9", dto => new object[] { dto.ProductAttribute9Id });
         }
 
         private async Task SyncPostLayoutSmallTables()
@@ -88,7 +87,7 @@ namespace SyncClient
             if (updatedTableNames.Count == 0)
                 await GetTableUpdates(); // Fallback: getUpdates non ancora chiamata
 
-            await this.SyncUpdatedTable<PrescriberDto, Prescriber>("Prescribers", dto => new object[] { dto.PrescriberId }, update: false, hasLongId: false, null);
+            await this.SyncUpdatedTable<PrescriberDto, Prescriber>("Prescribers", dto => new object[] { dto.PrescriberId });
             await this.SyncInBigModifyTime<ClinicalStatusDto, ClinicalStatus>("ClinicalStatus", dto => new object[] { dto.ClinicalStatusId }, c => c.ModifyTime, false);
         }
         /// <summary>
@@ -136,7 +135,7 @@ namespace SyncClient
                 if (dtos.Count == 0)
                     return;
 
-                await BulkUpsertTime(dtos);
+                await BulkSaveTimeAsync(dtos);
             }
             catch (Exception ex)
             {
@@ -211,7 +210,7 @@ namespace SyncClient
         }
         private async Task SyncTileMenuCategory()
         {
-            await this.SyncUpdatedTable<TileMenuCategoryDto, TileMenuCategory>("TileMenuCategories", dto => new object[] { dto.TileMenuCategoryId }, update: true, hasLongId: false, null);
+            await this.SyncUpdatedTable<TileMenuCategoryDto, TileMenuCategory>("TileMenuCategories", dto => new object[] { dto.TileMenuCategoryId });
         }
 
 
@@ -220,7 +219,7 @@ namespace SyncClient
             // Every TileMenuStyles row is deleted before the pull, so a failed download leaves the
             // table empty rather than holding the previous styles.
             await _context.TileMenuStyles.ExecuteDeleteAsync();
-            await this.SyncUpdatedTable<TileMenuStyleDto, TileMenuStyle>("TileMenuStyles", dto => new object[] { dto.TileMenuStyleId }, update: true, hasLongId: false, null);
+            await this.SyncUpdatedTable<TileMenuStyleDto, TileMenuStyle>("TileMenuStyles", dto => new object[] { dto.TileMenuStyleId });
         }
 
 
@@ -394,7 +393,7 @@ namespace SyncClient
         /// Returns the external id mapped to a local style id. An id that is not in the map throws,
         /// and the message names the source.
         /// </summary>
-        internal static int getStyleExternalId(Dictionary<int, int> map, int localStyleId, string source)
+        internal static int GetMappedId(Dictionary<int, int> map, int localStyleId, string source)
         {
             if (!map.TryGetValue(localStyleId, out int result))
                 throw new Exception(
@@ -406,7 +405,7 @@ namespace SyncClient
         /// <summary>
         /// The same lookup as the one above. Its message also names the style id.
         /// </summary>
-        internal static int GetBandExternalId(Dictionary<int, int> map, int localStyleId, string source)
+        internal static int RemapLocalStyleToHqStyle(Dictionary<int, int> map, int localStyleId, string source)
         {
             if (!map.TryGetValue(localStyleId, out int result))
                 throw new Exception(

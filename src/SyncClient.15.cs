@@ -2,11 +2,9 @@ using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json;
 using AutoMapper;
-using Entities.Tables.Personnel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using PersonnelSystem.Context;
 
 namespace SyncClient;
 
@@ -15,8 +13,11 @@ public partial class SyncClient
     private readonly partial record struct BulkUpsertResult;
 
     /// <summary>
-    /// Maps one DTO property to its entity property and table column; IsPrimaryKey marks columns
-    /// used to match existing rows for update.
+    /// Maps one DTO property to its entity property and table column; ExcludeFromChangeDetection
+    /// keeps a column out of the update comparison, and TempSqlType types its temp-table column.
     /// </summary>
-    private sealed record BulkSyncColumn(PropertyInfo DtoProperty, string EntityPropertyName, string ColumnName, bool IsPrimaryKey);
+    private sealed record BulkSyncColumn(string EntityPropertyName, string ColumnName, PropertyInfo DtoProperty, bool IsGeneratedOnUpdate, bool ExcludeFromChangeDetection)
+    {
+        public string TempSqlType { get; init; } = string.Empty;
+    }
 }

@@ -32,7 +32,7 @@ public partial class SyncClient
         {
             // #CitiesSync is a session-scoped temp table. It exists only on this connection, so
             // every later step must use the same connection and transaction.
-            await using (var createTempCommand = new SqlCommand(CreateCitiesTempTableSql, connection, transaction))
+            await using (var createTempCommand = new SqlCommand(CreateCitiesTempTableSql, connection, (SqlTransaction)transaction))
             {
                 createTempCommand.CommandTimeout = 300;
                 await createTempCommand.ExecuteNonQueryAsync();
@@ -142,7 +142,7 @@ public partial class SyncClient
         try
         {
             // #TimesSync lives only on this connection, so all later commands must share it.
-            await using (var createTempCommand = new SqlCommand(CreateTimesTempTableSql, connection, (SqlTransaction)transaction))
+            await using (var createTempCommand = new SqlCommand(CreateTimeTempTableSql, connection, (SqlTransaction)transaction))
             {
                 createTempCommand.CommandTimeout = 300;
                 await createTempCommand.ExecuteNonQueryAsync();
@@ -164,7 +164,7 @@ public partial class SyncClient
                 await bulkCopy.WriteToServerAsync(CreateTimeDataTable(dtos));
             }
 
-            await using (var updateCommand = new SqlCommand(UpdateTimesSql, connection, (SqlTransaction)transaction))
+            await using (var updateCommand = new SqlCommand(UpdateTimeSql, connection, (SqlTransaction)transaction))
             {
                 updateCommand.CommandTimeout = 300;
                 var updatedCount = await updateCommand.ExecuteNonQueryAsync();
@@ -174,7 +174,7 @@ public partial class SyncClient
                 identityOnCommand.CommandTimeout = 300;
                 await identityOnCommand.ExecuteNonQueryAsync();
                 
-                await using var insertCommand = new SqlCommand(InsertTimesSql, connection, (SqlTransaction)transaction);
+                await using var insertCommand = new SqlCommand(InsertTimeSql, connection, (SqlTransaction)transaction);
                 insertCommand.CommandTimeout = 300;
                 var insertedCount = await insertCommand.ExecuteNonQueryAsync();
 

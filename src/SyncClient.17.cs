@@ -5,10 +5,8 @@ using System.Data.Common;
 using System.Linq.Expressions;
 using System.Net.Http;
 using System.Runtime.ExceptionServices;
-using SharedConstants;
 using Dtos;
 using Entities;
-using Entities.Base;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.SqlClient;
 using Microsoft.Data.SqlTypes;
@@ -18,7 +16,6 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using SystemClient.Dtos;
 using System.Text.Json;
 
 namespace SyncClient

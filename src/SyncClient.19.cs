@@ -10,7 +10,7 @@ public partial class SyncClient
 {
     #region Aggregated SyncIn for EntranceGoods
 
-    private async Task SyncInAggregatedEntranceGoods()
+    private async Task SyncInEntranceGoodsMultimarca()
     {
         // Captured before the download so that changes made on the partner side while this run is
         // in progress fall after the stored timestamp and are fetched again next run.

@@ -26,7 +26,7 @@ namespace SyncClient
         /// </summary>
         /// <returns></returns>
 
-        private async Task PostMovements()
+        private async Task SyncOutDeliveryDocumentsMultimarca()
         {
 
             // Uploads this store's delivery documents that are certified and received but not yet

@@ -1,9 +1,6 @@
 using AutoMapper;
 using Dtos;
 using Entities.Entities;
-using InControl.Sync.Extensions;
-using InControl.Sync.Mapping;
-using InControl.Sync.Mapping.Profiles;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -15,7 +12,7 @@ namespace SyncClient
 {
     public partial class SyncClient
     {
-        public async Task SyncOutMovementsHQR()
+        public async Task SyncOutMovementsHQRMultimarca()
         {
             _logger.LogInformation("Starting SyncOutMovementsHQR");
 
@@ -56,7 +53,7 @@ namespace SyncClient
 
             // Style ids are resolved in one batch for all movements instead of one lookup per
             // movement.
-            Dictionary<int, int> localStyleIdToRemoteStyleId = await GetLocalToRemoteStyleMapAsync(localStyleIds);
+            Dictionary<int, int> localStyleIdToRemoteStyleId = await GetLocalStyleExternalCodeMapAsync(localStyleIds);
 
             foreach (var movement in movements)
             {

@@ -254,7 +254,7 @@ namespace SyncClient
                 }
             }
         }
-        private async Task WriteApplicationLogAsync(string operationId, string applicationLogType, string text, bool isOk)
+        private async Task WriteApplicationLogAsync(string operationId, string applicationLogType, string text, bool isOk = true)
         {
             // Ensure Text is within a reasonable length   
             if (text.Length > 1000)

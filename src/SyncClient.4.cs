@@ -458,9 +458,9 @@ namespace SyncClient
                 // The upsert path is taken only with identity insert. Otherwise rows go through
                 // the export-data insert.
                 if (useIdentityInsert)
-                    await UpsertDtos(tableName, keySelector, useIdentityInsert, dtos);
+                    await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
                 else
-                    await InsertDtosWithExportData(tableName, keySelector, dtos);
+                    await InsertDtosWithExportData<TDto, TEntity>(tableName, keySelector, dtos);
 
             }
             catch (Exception ex)
@@ -555,7 +555,7 @@ where TEntity : class
 
                 CheckDtos(dtos, tableName);
 
-                await UpsertDtos(tableName, keySelector, useIdentityInsert, dtos);
+                await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
             }
             catch (Exception ex)
             {

@@ -461,7 +461,8 @@ namespace SyncClient
                     property.GetColumnName(storeObject!)!,
                     dtoProperties[property.Name],
                     property.ValueGenerated.HasFlag(ValueGenerated.OnUpdate),
-                    excludedEntityProperties.Contains(property.Name)))
+                    excludedEntityProperties.Contains(property.Name))
+                { TempSqlType = property.GetColumnType() })
                 .ToList();
             var keyColumn = columns.SingleOrDefault(column => column.EntityPropertyName == primaryKeyPropertyName)
                 ?? throw new InvalidOperationException($"DTO {typeof(TDto).Name} does not expose key {primaryKeyPropertyName}.");
@@ -519,9 +520,26 @@ namespace SyncClient
             var updatedCount = await ExecuteBulkUpdate(connection, transaction, targetTableName, delimitedTempTableName, keyColumn, changedColumns);
             // The insert gets every column, excluded ones too, so new rows receive the full DTO
             // values.
-            var addedCount = await ExecuteBulkInsert(connection, transaction, entityType, storeObject, targetTableName, delimitedTempTableName, keyColumn, columns, insertSqlValues);
+            var addedCount = await BulkInsertMissingRowsAsync(columns, insertSqlValues, entityType, storeObject, keyColumn, targetTableName, delimitedTempTableName, connection, transaction);
 
             return new BulkUpsertResult(addedCount, updatedCount);
+        }
+
+        /// <summary>
+        /// A rowversion column: the database writes it, so it is never loaded or compared.
+        /// </summary>
+        private static bool IsTimeStamp(IProperty property)
+        {
+            return property.IsConcurrencyToken && property.ValueGenerated == ValueGenerated.OnAddOrUpdate;
+        }
+
+        /// <summary>
+        /// A column with a configured default value or default SQL, which new rows take from the
+        /// database.
+        /// </summary>
+        private static bool CanUseColumnDefault(IProperty property)
+        {
+            return property.GetDefaultValueSql() != null || property.GetDefaultValue() != null;
         }
 
         private static DataTable CreateBulkSyncDataTable<TDto>(List<TDto> dtos, List<BulkSyncColumn> columns)

@@ -56,7 +56,25 @@ namespace SyncClient
             }
         }
 
-        private async Task SyncInPurchaseOrders(bool isMultimarca)
+        /// <summary>
+        /// The till's promotions are the PromotionStores rows of this store, each naming its
+        /// promotion by PromotionId.
+        /// </summary>
+        public async Task SyncInPromotionsPOS()
+        {
+            await SyncInPromotionStores();
+        }
+
+        /// <summary>
+        /// Promotion rows carry no product or style ids, so a multimarca store takes them as a
+        /// standard store does.
+        /// </summary>
+        public async Task SyncInPromotionsPOSMultimarca()
+        {
+            await SyncInPromotionStores();
+        }
+
+        private async Task SyncInPurchaseOrders(bool isMultimarca = false)
         {
             try
             {

@@ -13,7 +13,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 
 namespace SyncClient;
 
@@ -216,7 +215,7 @@ public partial class SyncClient
                 "Movements/OrderMovements",
                 dto => new object[] { dto.MovementId }, 
                 x => x.ModifyTime,
-                updateTimeBefore32: false);
+                useIdentityInsert: false);
         }
         catch (Exception ex)
         {

@@ -215,7 +215,8 @@ namespace SyncClient
                 var isNewEntity = entity == null;
                 entity ??= new TEntity();
 
-                ApplyDto(dto, entity, isNewVersion: false, setInternalIDNull: false, overwriteValues: true);
+                _mapper.Map(dto, entity);
+                NormalizeEmptyByteArrays(entity);
 
                 if (isNewEntity)
                 {
@@ -226,6 +227,26 @@ namespace SyncClient
                     _context.Set<TEntity>().Update(entity!);
                 }
             }
+        }
+
+        /// <summary>
+        /// The rows whose primary key is one of the keys, keyed by that value; keys with no row are
+        /// left out.
+        /// </summary>
+        async Task<Dictionary<object, TEntity>> LoadExistingSyncEntitiesAsync<TEntity>(System.Collections.IEnumerable keys)
+            where TEntity : class
+        {
+            var existingEntities = new Dictionary<object, TEntity>();
+            foreach (var key in keys)
+            {
+                var entity = await _context.Set<TEntity>().FindAsync(key);
+                if (entity != null)
+                {
+                    existingEntities[key] = entity;
+                }
+            }
+
+            return existingEntities;
         }
 
         async Task SyncInExternalMovements()
@@ -470,54 +491,6 @@ namespace SyncClient
             await _context.SaveChangesAsync();
         }
 
-        async Task SyncInProductContainersMultimarca()
-        {
-            try
-            {
-                string url = "ProductContainers";
-
-                var allowedProductContainerStoreIds = await GetAllowedStoreIdsForProductContainerSyncAsync();
-
-                // With no allowed store ids the watermark is the 1900 default, so a full pull is
-                // done.
-                DateTime maxModifyTime = allowedProductContainerStoreIds.Count == 0
-                    ? new DateTime(1900, 01, 01)
-                    : _context.ProductContainers
-                        .Where(x => allowedProductContainerStoreIds.Contains(x.CreateStoreId))
-                        .Max(x => x.ModifyTime) ?? new DateTime(1900, 01, 01);
-
-                url += $"?lastUpdateTime={Uri.EscapeDataString(maxModifyTime.ToString("o"))}";
-
-                var dtos = await GetBigDtos<ProductContainerDto, EF.ProductContainer>(url);
-
-                CheckDtos(dtos, "ProductContainers");
-
-                var pcToInsert = await RemoveProductContainerDetailWithoutStyleId(dtos);
-
-                await UpsertDtos<ProductContainerDto, EF.ProductContainer>(
-                   "ProductContainers",
-                    dto => new object[] { dto.ProductContainerId },
-                    false,
-                    pcToInsert);
-            }
-            catch (Exception ex)
-            {
-                var t = ex.Message;
-
-                try
-                {
-                    await WriteApplicationLogAsync(
-                        "SyncInByExternalId",
-                        "SyncInProductContainers",
-                        $"Error during SyncIn for ProductContainer  : {GetExceptionMessage(ex)}",
-                        false);
-                }
-                catch (Exception logEx)
-                {
-                    _logger.LogError(logEx, "Error writing ApplicationLog for SyncInProductContainers");
-                }
-            }
-        }
         public async Task SyncInProductImagesPOS()
         {
             try
@@ -534,6 +507,49 @@ namespace SyncClient
                 await DeleteProductImagesNotFoundInHQ();
             }
             catch(Exception ex)
+            {
+                _logger.LogError($"Error with exception: {ex}");
+            }
+        }
+
+        /// <summary>
+        /// The multimarca form of SyncInProductImagesPOS: head office sends its own product ids,
+        /// so each image is pointed at the local product first (GetProductIdMapAsync) and images
+        /// of products the store lacks are skipped. Saved in batches, then the icons of the
+        /// products concerned are refreshed and images head office no longer has are deleted.
+        /// </summary>
+        public async Task SyncInProductImagesPOSMultimarca()
+        {
+            try
+            {
+                DateTime maxModifyTime = await _context.ProductImages.MaxAsync(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
+                var dtos = await GetBigDtos<ProductImageDto, EF.ProductImage>($"ProductImages?lastUpdateTime={Uri.EscapeDataString(maxModifyTime.ToString("o"))}");
+                CheckDtos(dtos, "ProductImages");
+
+                var productIdMap = await GetProductIdMapAsync(dtos.Select(x => x.ProductId).OfType<string>());
+                var mappedDtos = new List<ProductImageDto>();
+                foreach (var dto in dtos)
+                {
+                    if (dto.ProductId != null && productIdMap.TryGetValue(dto.ProductId.Trim(), out var localProductId))
+                    {
+                        dto.ProductId = localProductId;
+                        mappedDtos.Add(dto);
+                    }
+                    else
+                    {
+                        _logger.LogWarning("Product {ProductId} of ProductImage {ProductImageId} not found locally", dto.ProductId, dto.ProductImageId);
+                    }
+                }
+
+                foreach (var batch in mappedDtos.Chunk(productImagesBatchSize))
+                {
+                    await UpsertDtos<ProductImageDto, EF.ProductImage>("ProductImages", dto => new object[] { dto.ProductImageId }, true, batch.ToList());
+                }
+
+                await UpdateProductImageIcons(mappedDtos.Select(x => x.ProductId!));
+                await DeleteProductImagesNotFoundInHQ();
+            }
+            catch (Exception ex)
             {
                 _logger.LogError($"Error with exception: {ex}");
             }

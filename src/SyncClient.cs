@@ -16,14 +16,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using NLog.Extensions.Logging;
 using AutoMapper;
-using Sync;
 using System.Net.Http;
 using System.Text.Json;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Configuration.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Exceptions;
 using System.Linq.Expressions;
 using Microsoft.Extensions.Logging;
 using System.Runtime.Versioning;
@@ -359,9 +357,7 @@ WHERE NOT EXISTS (
                 await SyncTileMenuStyle();
                 await SyncUpdatedTable<VoucherGeneratorDto, VoucherGenerator>(
                     "VoucherGenerators",
-                    dto => new object[] { dto.VoucherGeneratorId },
-                    createOrUpdate: true,
-                    allowStoreFilter: false);
+                    dto => new object[] { dto.VoucherGeneratorId });
                 await SyncInPromotionsPOS();
                 await SyncInProductImagesPOS();
                 await SyncInTranslations();
@@ -373,7 +369,7 @@ WHERE NOT EXISTS (
                 await SyncInWorkOrders();
                 await SyncInEntranceGoods();
                 await SyncInStoreOrders();
-                await SyncInPurchaseOrders(isCommitment: false);
+                await SyncInPurchaseOrders(isMultimarca: false);
                 await SyncInTranslations();
                 await SyncInStoreOrders();
                 await SyncInBigLastUpdateTime<ContactClusterDetailDto, ContactClusterDetail>(
