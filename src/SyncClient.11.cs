@@ -77,7 +77,7 @@ namespace SyncClient
                 // and their creating contact has already been synced out. That keeps an order from
                 // reaching HQ before its contact does.
                 var orders = await _context.Orders
-                    .Where(x => x.TransferTime is null && (x.ReceivedState is null || x.ReceivedState == (int)ReceivedStates.InProcess))
+                    .Where(x => x.TransferTime == null && (x.ReceivedState == null || x.ReceivedState == (int)ReceivedStates.InProcess))
                     .Where(x => x.CreateStoreId == storeId || x.DeliveryStoreId == storeId)
                     .Where(x => x.CreateContact == null || x.CreateContact.TransferTime == null)
                     .Include(y => y.OrderActions)
@@ -175,8 +175,8 @@ namespace SyncClient
                 // This is a deferred query, so the Contains check below runs as a database query
                 // for each price list.
                 var productIds = _context.Products
-                    .Where(p => (p.DistributionStoreClusterId == distributionStoreClusterId || p.DistributionStoreClusterId is null)
-                                && (p.CreateCompanyId is null || p.CreateCompanyId == companyId))
+                    .Where(p => (p.DistributionStoreClusterId == distributionStoreClusterId || p.DistributionStoreClusterId == null)
+                                && (p.CreateCompanyId == null || p.CreateCompanyId == companyId))
                     .Select(x => x.ProductId);
 
                 // Fetch only new or updated PriceListDetails

@@ -21,11 +21,13 @@ namespace SyncClient
         /// </summary>
         private async Task<Dictionary<int, int>> GetLocalStyleExternalCodeMapAsync(List<int> localStyleIds)
         {
-            var localStyleExternalCodeMap = await ((DbContext)_context).Set<Style>().Where(s => localStyleIds.Contains(s.StyleId)).Select(s => new
+            // ExternalCode is text: a style whose code is not a number has no head-office id and is
+            // left out of the map.
+            var localStyleExternalCodeMap = (await ((DbContext)_context).Set<Style>().Where(s => localStyleIds.Contains(s.StyleId)).Select(s => new
             {
                 StyleId = s.StyleId,
                 ExternalCode = s.ExternalCode
-            }).ToDictionaryAsync(s => s.StyleId, s => s.ExternalCode);
+            }).ToListAsync()).Where(s => int.TryParse(s.ExternalCode, out _)).ToDictionary(s => s.StyleId, s => int.Parse(s.ExternalCode!));
             return localStyleExternalCodeMap;
         }
 
@@ -459,7 +461,7 @@ namespace SyncClient
 
             var mergeSqlBuilder = new System.Text.StringBuilder();
             mergeSqlBuilder.Append($"""
-                MERGE [{nameof(City)}] AS target
+                MERGE dbo.[Cities] AS target
                 USING (
                     SELECT
                         [CityId],

@@ -77,13 +77,13 @@ namespace SyncClient
                     // Movement keys are replaced before discounts are collected. The discount DTOs
                     // are the same instances that hang off these movements, so their keys are
                     // replaced in place.
-                    await ReplaceDtoInternalKeysWithExternalKeys(dto.Movements);
+                    await ReplaceDtoInternalKeysWithExternalKeys<MovementDto, Movement>(dto.Movements);
 
                     var movementDiscounts = dto.Movements
                      .SelectMany(x => x.MovementDiscounts ?? new List<MovementDiscountDto>())
                      .ToList();
 
-                    await ReplaceDtoInternalKeysWithExternalKeys(movementDiscounts);
+                    await ReplaceDtoInternalKeysWithExternalKeys<MovementDiscountDto, MovementDiscount>(movementDiscounts);
 
                     // Totals are recomputed from the sent movements only, with null counted as 0.
                     // For example, two HQ movements of 10 and 5.5 with a third non-HQ movement of

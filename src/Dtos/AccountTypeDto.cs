@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class AccountTypeDto
+    {
+        public int AccountTypeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class AccountantKeyDto
+    {
+        public int AccountantKeyId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class AccountantKeysCategoryDto
+    {
+        public int AccountantKeyCategoryId { get; set; }
+    }
+}

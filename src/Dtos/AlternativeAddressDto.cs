@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class AlternativeAddressDto
+    {
+        public int AlternativeAddressId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class AttachmentTypeDto
+    {
+        public int AttachmentTypeId { get; set; }
+    }
+}

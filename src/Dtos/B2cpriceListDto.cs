@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class B2cpriceListDto
+    {
+        public int B2cpriceListId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class BankDto
+    {
+        public int BankId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class BarcodeTypeDto
+    {
+        public int BarcodeTypeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CarrierDto
+    {
+        public int CarrierId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class CauseDto
+    {
+        public int CauseId { get; set; }
+        public string? Name { get; set; }
+    }
+}

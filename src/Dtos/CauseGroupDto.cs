@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class CauseGroupDto
+    {
+        public int CauseGroupId { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ClinicalParameterDto
+    {
+        public int ClinicalParameterId { get; set; }
+    }
+}

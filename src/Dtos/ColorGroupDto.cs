@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ColorGroupDto
+    {
+        public int ColorGroupId { get; set; }
+    }
+}

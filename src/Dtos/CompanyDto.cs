@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class CompanyDto
+    {
+        public int CompanyId { get; set; }
+        public string? ExternalCode { get; set; }
+    }
+}

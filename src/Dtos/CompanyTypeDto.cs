@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CompanyTypeDto
+    {
+        public string Code { get; set; } = null!;
+    }
+}

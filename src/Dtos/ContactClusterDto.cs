@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ContactClusterDto
+    {
+        public int ContactClusterId { get; set; }
+    }
+}

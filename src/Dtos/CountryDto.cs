@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CountryDto
+    {
+        public int CountryId { get; set; }
+    }
+}

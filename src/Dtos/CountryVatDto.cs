@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CountryVatDto
+    {
+        public int CountryVatId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CountryVatRuleDto
+    {
+        public int CountryVatRuleId { get; set; }
+    }
+}

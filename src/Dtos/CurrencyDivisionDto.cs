@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CurrencyDivisionDto
+    {
+        public int CurrencyDivisionId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CurrencyDto
+    {
+        public int CurrencyId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class CustomResourceDto
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class EventDto
+    {
+        public int EventId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class FidelityCardDto
+    {
+        public Guid ContactId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class FidelityRedemptionTypeDto
+    {
+        public int FidelityRedemptionTypeId { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class FidelityTransactionDto
+    {
+        public int TransactionId { get; set; }
+        public DateTime? TransferTime { get; set; }
+    }
+}

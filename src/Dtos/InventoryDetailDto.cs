@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class InventoryDetailDto
+    {
+        public int InventoryDetailId { get; set; }
+        public int InventoryId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class InvoiceNumberRuleDto
+    {
+        public int InvoiceNumberRuleId { get; set; }
+    }
+}

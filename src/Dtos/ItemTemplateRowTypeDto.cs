@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ItemTemplateRowTypeDto
+    {
+        public string? RowType { get; set; }
+    }
+}

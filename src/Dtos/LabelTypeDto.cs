@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class LabelTypeDto
+    {
+        public int IdLabelType { get; set; }
+    }
+}

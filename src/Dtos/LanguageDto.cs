@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class LanguageDto
+    {
+        public string? LanguageId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class LicenseDto
+    {
+        public int StoreId { get; set; }
+        public int CashRegister { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class MaterialDto
+    {
+        public int MaterialId { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class MovementDiscountDto
+    {
+        public Guid MovementDiscountId { get; set; }
+        public Guid MovementId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class MovementSnDto
+    {
+        public Guid MovementSnid { get; set; }
+        public Guid MovementId { get; set; }
+    }
+}

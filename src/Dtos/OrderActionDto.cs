@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class OrderActionDto
+    {
+        public int OrderActionId { get; set; }
+        public int OrderId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class OrderTypeDto
+    {
+        public int OrderTypeId { get; set; }
+    }
+}

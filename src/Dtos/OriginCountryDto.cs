@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class OriginCountryDto
+    {
+        public int OriginCountryId { get; set; }
+    }
+}

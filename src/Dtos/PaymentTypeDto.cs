@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class PaymentTypeDto
+    {
+        public int PaymentTypeId { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class PosPaymentTypeDto
+    {
+        public int PosPaymentTypeId { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class ProducerDto
+    {
+        public int ProducerId { get; set; }
+        public string? ExternalCode { get; set; }
+    }
+}

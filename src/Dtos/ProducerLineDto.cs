@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class ProducerLineDto
+    {
+        public int ProducerLineId { get; set; }
+        public string? ExternalCode { get; set; }
+    }
+}

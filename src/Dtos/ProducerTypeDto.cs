@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ProducerTypeDto
+    {
+        public int ProducerTypeId { get; set; }
+    }
+}

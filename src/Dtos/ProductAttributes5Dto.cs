@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class ProductAttributes5Dto
+    {
+        public int ProductAttribute5Id { get; set; }
+        public string? Name { get; set; }
+    }
+}

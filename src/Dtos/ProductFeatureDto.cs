@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ProductFeatureDto
+    {
+        public int ProductFeatureId { get; set; }
+    }
+}

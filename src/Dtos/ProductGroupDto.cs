@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ProductGroupDto
+    {
+        public int ProductGroupId { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Dtos
+{
+    public class ProductImageDto
+    {
+        public int ProductImageId { get; set; }
+        public string? ProductId { get; set; }
+        public byte[]? ProductImageIcon { get; set; }
+        public DateTime? ModifyTime { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ProductSupplierDto
+    {
+        public int ProductSupplierId { get; set; }
+    }
+}

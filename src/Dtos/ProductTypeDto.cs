@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ProductTypeDto
+    {
+        public int ProductTypeId { get; set; }
+    }
+}

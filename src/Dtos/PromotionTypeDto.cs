@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class PromotionTypeDto
+    {
+        public int PromotionTypeId { get; set; }
+        public string? Name { get; set; }
+    }
+}

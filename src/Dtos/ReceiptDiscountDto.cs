@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class ReceiptDiscountDto
+    {
+        public int ReceiptDiscountId { get; set; }
+        public int ReceiptId { get; set; }
+    }
+}

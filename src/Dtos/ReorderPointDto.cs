@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class ReorderPointDto
+    {
+        public int ReorderPointId { get; set; }
+        public DateTime? ModifyTime { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ReportDto
+    {
+        public int ReportId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class ReportParameterDto
+    {
+        public int ReportParameterId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class ReturnProductReasonDto
+    {
+        public int ReturnProductReasonId { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SecuritySystemPermissionDto
+    {
+        public Guid Oid { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SecuritySystemPermissionsCategoryDto
+    {
+        public int CategoryId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SecuritySystemRoleDto
+    {
+        public Guid Oid { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SecuritySystemRolePermissionDto
+    {
+        public Guid Oid { get; set; }
+    }
+}

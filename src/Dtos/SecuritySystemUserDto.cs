@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SecuritySystemUserDto
+    {
+        public Guid Oid { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SecuritySystemUserUsersSecuritySystemRoleRoleDto
+    {
+        public Guid Oid { get; set; }
+    }
+}

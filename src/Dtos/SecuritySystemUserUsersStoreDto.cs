@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SecuritySystemUserUsersStoreDto
+    {
+        public Guid Oid { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class SizeClassDto
+    {
+        public int SizeClassId { get; set; }
+    }
+}

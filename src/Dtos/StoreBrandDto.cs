@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class StoreBrandDto
+    {
+        public int StoreBrandId { get; set; }
+    }
+}

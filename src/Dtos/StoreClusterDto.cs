@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class StoreClusterDto
+    {
+        public int StoreClusterId { get; set; }
+        public int ClusterCategoryId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class StoreDto
+    {
+        public int StoreId { get; set; }
+        public int CompanyId { get; set; }
+    }
+}

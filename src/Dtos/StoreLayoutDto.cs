@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class StoreLayoutDto
+    {
+        public int StoreLayoutId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class StoreProducerLineDto
+    {
+        public int StoreProducerLineId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class StoreWarehouseDto
+    {
+        public int StoreWarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class StyleAttributeDto
+    {
+        public int AttributeId { get; set; }
+    }
+}

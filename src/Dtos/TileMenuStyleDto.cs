@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class TileMenuStyleDto
+    {
+        public int TileMenuStyleId { get; set; }
+    }
+}

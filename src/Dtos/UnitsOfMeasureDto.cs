@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class UnitsOfMeasureDto
+    {
+        public int UnitOfMeasureId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class VatDto
+    {
+        public int VatId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dtos
+{
+    public class VoucherGeneratorDto
+    {
+        public int VoucherGeneratorId { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dtos
+{
+    public class WarehouseTypeDto
+    {
+        public int WarehouseTypeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class AccountType
+    {
+        public int AccountTypeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class AccountantKey
+    {
+        public int AccountantKeyId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class AccountantKeysCategory
+    {
+        public int AccountantKeyCategoryId { get; set; }
+    }
+}

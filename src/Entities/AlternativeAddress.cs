@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class AlternativeAddress
+    {
+        public int AlternativeAddressId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class Attachment
+    {
+        public int AttachmentId { get; set; }
+        public DateTime? TransferTime { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class AttachmentType
+    {
+        public int AttachmentTypeId { get; set; }
+    }
+}

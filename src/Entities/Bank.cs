@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Bank
+    {
+        public int BankId { get; set; }
+    }
+}

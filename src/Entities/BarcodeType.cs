@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class BarcodeType
+    {
+        public int BarcodeTypeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class BuyerPlan
+    {
+        public int BuyerPlanId { get; set; }
+    }
+}

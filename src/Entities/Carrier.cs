@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Carrier
+    {
+        public int CarrierId { get; set; }
+    }
+}

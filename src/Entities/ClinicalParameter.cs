@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ClinicalParameter
+    {
+        public int ClinicalParameterId { get; set; }
+    }
+}

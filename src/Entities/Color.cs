@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Color
+    {
+        public int ColorId { get; set; }
+    }
+}

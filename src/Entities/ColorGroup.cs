@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ColorGroup
+    {
+        public int ColorGroupId { get; set; }
+    }
+}

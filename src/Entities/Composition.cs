@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Composition
+    {
+        public int CompositionId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ContactCluster
+    {
+        public int ContactClusterId { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Entities.Entities
+{
+    public partial class ContactClusterDetail
+    {
+        public int ContactClusterDetailId { get; set; }
+        public int ContactClusterId { get; set; }
+        public DateTime? LastUpdateTime { get; set; }
+        public DateTime? TransferTime { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Country
+    {
+        public int CountryId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class CountryVat
+    {
+        public int CountryVatId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class CountryVatRule
+    {
+        public int CountryVatRuleId { get; set; }
+    }
+}

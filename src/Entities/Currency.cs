@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Currency
+    {
+        public int CurrencyId { get; set; }
+    }
+}

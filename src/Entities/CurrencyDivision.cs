@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class CurrencyDivision
+    {
+        public int CurrencyDivisionId { get; set; }
+    }
+}

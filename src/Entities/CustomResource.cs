@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class CustomResource
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class CustomsCode
+    {
+        public int CustomsCodeId { get; set; }
+    }
+}

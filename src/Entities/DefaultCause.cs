@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class DefaultCause
+    {
+        public long DefaultCauseId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class DeliveryDocumentSn
+    {
+        public int DeliveryDocumentSnid { get; set; }
+        public Guid? DeliveryDocumentDetailsId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Event
+    {
+        public int EventId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class FidelityCard
+    {
+        public Guid ContactId { get; set; }
+    }
+}

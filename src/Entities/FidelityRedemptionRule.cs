@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class FidelityRedemptionRule
+    {
+        public int FidelityRedemptionRuleId { get; set; }
+    }
+}

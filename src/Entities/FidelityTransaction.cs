@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class FidelityTransaction
+    {
+        public int TransactionId { get; set; }
+        public DateTime? TransferTime { get; set; }
+    }
+}

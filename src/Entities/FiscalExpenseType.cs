@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class FiscalExpenseType
+    {
+        public int FiscalExpenseTypeId { get; set; }
+    }
+}

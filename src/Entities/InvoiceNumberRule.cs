@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class InvoiceNumberRule
+    {
+        public int InvoiceNumberRuleId { get; set; }
+    }
+}

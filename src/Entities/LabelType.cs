@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class LabelType
+    {
+        public int IdLabelType { get; set; }
+    }
+}

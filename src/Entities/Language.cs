@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Language
+    {
+        public string LanguageId { get; set; } = null!;
+    }
+}

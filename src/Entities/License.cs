@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class License
+    {
+        public int StoreId { get; set; }
+        public int CashRegister { get; set; }
+    }
+}

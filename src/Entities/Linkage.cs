@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Linkage
+    {
+        public int LinkageId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class MoneyMovementType
+    {
+        public int MoneyMovementTypeId { get; set; }
+    }
+}

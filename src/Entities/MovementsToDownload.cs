@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class MovementsToDownload
+    {
+        public Guid MovementId { get; set; }
+        public DateTime? TransferTime { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class OrderAction
+    {
+        public int OrderActionId { get; set; }
+        public int OrderId { get; set; }
+    }
+}

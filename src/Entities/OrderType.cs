@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class OrderType
+    {
+        public int OrderTypeId { get; set; }
+    }
+}

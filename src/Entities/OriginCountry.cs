@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class OriginCountry
+    {
+        public int OriginCountryId { get; set; }
+    }
+}

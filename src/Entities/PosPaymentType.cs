@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class PosPaymentType
+    {
+        public int PosPaymentTypeId { get; set; }
+        public string? Name { get; set; }
+    }
+}

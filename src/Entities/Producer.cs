@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class Producer
+    {
+        public int ProducerId { get; set; }
+        public string? ExternalCode { get; set; }
+    }
+}

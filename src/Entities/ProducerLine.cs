@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class ProducerLine
+    {
+        public int ProducerLineId { get; set; }
+        public string? ExternalCode { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ProducerType
+    {
+        public int ProducerTypeId { get; set; }
+    }
+}

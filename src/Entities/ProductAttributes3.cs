@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class ProductAttributes3
+    {
+        public int ProductAttribute3Id { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class ProductAttributes9
+    {
+        public int ProductAttribute9Id { get; set; }
+        public string? Name { get; set; }
+    }
+}

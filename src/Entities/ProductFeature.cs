@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ProductFeature
+    {
+        public int ProductFeatureId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ProductGroup
+    {
+        public int ProductGroupId { get; set; }
+    }
+}

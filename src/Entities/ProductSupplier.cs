@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ProductSupplier
+    {
+        public int ProductSupplierId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ProductType
+    {
+        public int ProductTypeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class PurchaseOrderType
+    {
+        public int PurchaseOrderTypeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Report
+    {
+        public int ReportId { get; set; }
+    }
+}

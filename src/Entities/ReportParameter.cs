@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class ReportParameter
+    {
+        public int ReportParameterId { get; set; }
+    }
+}

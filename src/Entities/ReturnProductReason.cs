@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class ReturnProductReason
+    {
+        public int ReturnProductReasonId { get; set; }
+        public string? Name { get; set; }
+    }
+}

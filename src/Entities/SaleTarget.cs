@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class SaleTarget
+    {
+        public int SaleTargetsId { get; set; }
+    }
+}

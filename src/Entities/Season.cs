@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class Season
+    {
+        public int SeasonId { get; set; }
+        public string? Name { get; set; }
+    }
+}

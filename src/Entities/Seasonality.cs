@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Seasonality
+    {
+        public int SeasonalityId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class SecuritySystemPermissionsCategory
+    {
+        public int CategoryId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class SecuritySystemRole
+    {
+        public Guid Oid { get; set; }
+    }
+}

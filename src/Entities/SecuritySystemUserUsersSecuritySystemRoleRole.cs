@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class SecuritySystemUserUsersSecuritySystemRoleRole
+    {
+        public Guid Oid { get; set; }
+    }
+}

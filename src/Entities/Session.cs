@@ -1,0 +1,8 @@
+namespace Entities.Entities
+{
+    public partial class Session
+    {
+        public int SessionId { get; set; }
+        public DateTime? TransferTime { get; set; }
+    }
+}

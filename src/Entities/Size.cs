@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Size
+    {
+        public int SizeId { get; set; }
+    }
+}

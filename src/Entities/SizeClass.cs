@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class SizeClass
+    {
+        public int SizeClassId { get; set; }
+    }
+}

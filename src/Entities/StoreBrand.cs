@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class StoreBrand
+    {
+        public int StoreBrandId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class StoreLayout
+    {
+        public int StoreLayoutId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class StoreProducerLine
+    {
+        public int StoreProducerLineId { get; set; }
+    }
+}

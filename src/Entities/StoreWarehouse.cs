@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class StoreWarehouse
+    {
+        public int StoreWarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class StyleAttribute
+    {
+        public int AttributeId { get; set; }
+    }
+}

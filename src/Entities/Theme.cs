@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Theme
+    {
+        public int ThemeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class TileMenuCategory
+    {
+        public int TileMenuCategoryId { get; set; }
+    }
+}

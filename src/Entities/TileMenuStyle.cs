@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class TileMenuStyle
+    {
+        public int TileMenuStyleId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class UnitsOfMeasure
+    {
+        public int UnitOfMeasureId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Vat
+    {
+        public int VatId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class WarehouseType
+    {
+        public int WarehouseTypeId { get; set; }
+    }
+}

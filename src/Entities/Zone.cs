@@ -1,0 +1,7 @@
+namespace Entities.Entities
+{
+    public partial class Zone
+    {
+        public int ZoneId { get; set; }
+    }
+}
