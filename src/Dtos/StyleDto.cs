@@ -5,6 +5,6 @@ namespace Dtos
         public int StyleId { get; set; }
         public string? ExternalCode { get; set; }
         public DateTime? ModifyTime { get; set; }
-        public int ProductId { get; set; }
+        public string? ProductId { get; set; }
     }
 }

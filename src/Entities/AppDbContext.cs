@@ -99,5 +99,124 @@ namespace Entities
         public DbSet<TransactionsSignature> TransactionsSignatures { get; set; } = null!;
 
         public DbSet<Translation> Translations { get; set; } = null!;
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            // Every entity is in the model, so the generic sync methods reach the tables that have
+            // no DbSet through Set<TEntity>.
+            foreach (var entityClass in typeof(AppDbContext).Assembly.GetTypes()
+                         .Where(type => type.Namespace == typeof(Store).Namespace && type.IsClass && !type.IsAbstract))
+            {
+                modelBuilder.Entity(entityClass);
+            }
+
+            // Keys the sync code matches rows by, where they are not <ClassName>Id.
+            modelBuilder.Entity<AccountantKeysCategory>().HasKey(x => x.AccountantKeyCategoryId);
+            modelBuilder.Entity<CompanyType>().HasKey(x => x.Code);
+            modelBuilder.Entity<CurrenciesRate>().HasKey(x => new { x.CurrencyId, x.RefCurrencyId });
+            modelBuilder.Entity<DeliveryDocumentDetail>().HasKey(x => x.DeliveryDocumentDetailsId);
+            modelBuilder.Entity<DeliveryDocumentSn>().HasKey(x => x.DeliveryDocumentSnid);
+            modelBuilder.Entity<EntranceGood>().HasKey(x => x.EntranceGoodsId);
+            modelBuilder.Entity<EntranceGoodsOrderSn>().HasKey(x => x.EntranceGoodsOrderSnid);
+            modelBuilder.Entity<ExportDatum>().HasKey(x => new { x.ExportType, x.ExportKey });
+            modelBuilder.Entity<FidelityCard>().HasKey(x => x.ContactId);
+            modelBuilder.Entity<FidelityTransaction>().HasKey(x => x.TransactionId);
+            modelBuilder.Entity<GoodsAppearance>().HasKey(x => x.GoodAppearanceId);
+            modelBuilder.Entity<IntegrationTimestamp>().HasKey(x => new { x.Partner, x.EntityName });
+            modelBuilder.Entity<ItemTemplateRowType>().HasKey(x => x.RowType);
+            modelBuilder.Entity<LabelType>().HasKey(x => x.IdLabelType);
+            modelBuilder.Entity<License>().HasKey(x => new { x.StoreId, x.CashRegister });
+            modelBuilder.Entity<MovementsToDownload>().HasKey(x => x.MovementId);
+            modelBuilder.Entity<PriceListsDetail>().HasKey(x => x.PriceListDetailId);
+            modelBuilder.Entity<ProductAttributes0>().HasKey(x => x.ProductAttribute0Id);
+            modelBuilder.Entity<ProductAttributes1>().HasKey(x => x.ProductAttribute1Id);
+            modelBuilder.Entity<ProductAttributes2>().HasKey(x => x.ProductAttribute2Id);
+            modelBuilder.Entity<ProductAttributes3>().HasKey(x => x.ProductAttribute3Id);
+            modelBuilder.Entity<ProductAttributes4>().HasKey(x => x.ProductAttribute4Id);
+            modelBuilder.Entity<ProductAttributes5>().HasKey(x => x.ProductAttribute5Id);
+            modelBuilder.Entity<ProductAttributes6>().HasKey(x => x.ProductAttribute6Id);
+            modelBuilder.Entity<ProductAttributes7>().HasKey(x => x.ProductAttribute7Id);
+            modelBuilder.Entity<ProductAttributes8>().HasKey(x => x.ProductAttribute8Id);
+            modelBuilder.Entity<ProductAttributes9>().HasKey(x => x.ProductAttribute9Id);
+            modelBuilder.Entity<ProductContainerDetail>().HasKey(x => x.ProductContainerRowId);
+            modelBuilder.Entity<PromotionStore>().HasKey(x => new { x.PromotionId, x.StoreId });
+            modelBuilder.Entity<Prospect>().HasKey(x => x.ProspectsId);
+            modelBuilder.Entity<PurchaseOrder>().HasKey(x => x.PurchaseOrderGuid);
+            modelBuilder.Entity<PurchaseOrderProduct>().HasKey(x => x.PurchaseOrderProductGuid);
+            modelBuilder.Entity<PurchaseOrderStyle>().HasKey(x => x.PurchaseOrderStyleGuid);
+            modelBuilder.Entity<SaleTarget>().HasKey(x => x.SaleTargetsId);
+            modelBuilder.Entity<SecuritySystemPermission>().HasKey(x => x.Oid);
+            modelBuilder.Entity<SecuritySystemPermissionsCategory>().HasKey(x => x.CategoryId);
+            modelBuilder.Entity<SecuritySystemRole>().HasKey(x => x.Oid);
+            modelBuilder.Entity<SecuritySystemRolePermission>().HasKey(x => x.Oid);
+            modelBuilder.Entity<SecuritySystemUser>().HasKey(x => x.Oid);
+            modelBuilder.Entity<SecuritySystemUserUsersSecuritySystemRoleRole>().HasKey(x => x.Oid);
+            modelBuilder.Entity<SecuritySystemUserUsersStore>().HasKey(x => x.Oid);
+            modelBuilder.Entity<StoreSetup>().HasKey(x => x.ParameterId);
+            modelBuilder.Entity<StyleAttribute>().HasKey(x => x.AttributeId);
+            modelBuilder.Entity<StyleBarcode>().HasKey(x => x.Barcode);
+            modelBuilder.Entity<TableUpdate>().HasKey(x => x.TableName);
+            modelBuilder.Entity<TransactionsSignature>().HasKey(x => x.TransactionSignatureId);
+            modelBuilder.Entity<UnitsOfMeasure>().HasKey(x => x.UnitOfMeasureId);
+
+            // Table names as the sync code's T-SQL and IDENTITY_INSERT statements give them.
+            modelBuilder.Entity<AccountType>().ToTable("AccountTypes");
+            modelBuilder.Entity<AlternativeAddress>().ToTable("AlternativeAddresses");
+            modelBuilder.Entity<B2bpriceListDetail>().ToTable("B2BPriceListDetails");
+            modelBuilder.Entity<B2cpriceList>().ToTable("B2CPriceLists");
+            modelBuilder.Entity<BarcodeType>().ToTable("BarcodeTypes");
+            modelBuilder.Entity<BuyerPlan>().ToTable("BuyerPlans");
+            modelBuilder.Entity<CauseGroup>().ToTable("CauseGroups");
+            modelBuilder.Entity<City>().ToTable("Cities");
+            modelBuilder.Entity<DeliveryDocumentSn>().ToTable("DeliveryDocumentSN");
+            modelBuilder.Entity<EntranceGoodsOrderSn>().ToTable("EntranceGoodsOrderSN");
+            modelBuilder.Entity<ItemTemplateDetail>().ToTable("ItemTemplateDetails");
+            modelBuilder.Entity<PriceListsDetail>().ToTable("PriceListsDetails");
+            modelBuilder.Entity<ProducerType>().ToTable("ProducerTypes");
+            modelBuilder.Entity<SecuritySystemRolePermission>().ToTable("SecuritySystemRole_Permissions");
+            modelBuilder.Entity<SecuritySystemUserUsersSecuritySystemRoleRole>().ToTable("SecuritySystemUserUsers_SecuritySystemRoleRoles");
+            modelBuilder.Entity<SecuritySystemUserUsersStore>().ToTable("SecuritySystemUserUsers_Stores");
+            modelBuilder.Entity<Store>().ToTable("Stores");
+            modelBuilder.Entity<WarehouseType>().ToTable("WarehouseTypes");
+
+            modelBuilder.Entity<Time>(time =>
+            {
+                time.ToTable("Time");
+                time.HasKey(x => x.PkDate);
+                time.Property(x => x.PkDate).HasColumnName("PK_Date").ValueGeneratedNever();
+                time.Property(x => x.DateName).HasColumnName("Date_Name");
+                time.Property(x => x.YearName).HasColumnName("Year_Name");
+                time.Property(x => x.MonthName).HasColumnName("Month_Name");
+                time.Property(x => x.WeekName).HasColumnName("Week_Name");
+                time.Property(x => x.DayOfYear).HasColumnName("Day_Of_Year");
+                time.Property(x => x.DayOfYearName).HasColumnName("Day_Of_Year_Name");
+                time.Property(x => x.DayOfMonth).HasColumnName("Day_Of_Month");
+                time.Property(x => x.DayOfMonthName).HasColumnName("Day_Of_Month_Name");
+                time.Property(x => x.DayOfWeek).HasColumnName("Day_Of_Week");
+                time.Property(x => x.DayOfWeekName).HasColumnName("Day_Of_Week_Name");
+                time.Property(x => x.WeekOfYear).HasColumnName("Week_Of_Year");
+                time.Property(x => x.WeekOfYearName).HasColumnName("Week_Of_Year_Name");
+                time.Property(x => x.MonthOfYear).HasColumnName("Month_Of_Year");
+                time.Property(x => x.MonthOfYearName).HasColumnName("Month_Of_Year_Name");
+            });
+
+            // Relationships whose foreign keys do not follow the names of their navigations.
+            modelBuilder.Entity<DeliveryDocumentDetail>()
+                .HasMany(x => x.MovementDeliveryDocumentDetails).WithOne().HasForeignKey(x => x.DeliveryDocumentDetailsId);
+            modelBuilder.Entity<DeliveryDocumentDetail>()
+                .HasMany(x => x.MovementEntranceGoodsDeliveryDetails).WithOne().HasForeignKey(x => x.EntranceGoodsDeliveryDetailId);
+            modelBuilder.Entity<DeliveryDocumentDetail>()
+                .HasMany(x => x.DeliveryDocumentSns).WithOne().HasForeignKey(x => x.DeliveryDocumentDetailsId);
+            modelBuilder.Entity<EntranceGood>()
+                .HasMany(x => x.EntranceGoodsOrderDetails).WithOne().HasForeignKey(x => x.EntranceGoodsId);
+            modelBuilder.Entity<Order>().HasOne(x => x.CreateContact).WithMany().HasForeignKey(x => x.CreateContactId);
+            modelBuilder.Entity<Contact>().HasOne(x => x.FidelityCard).WithOne().HasForeignKey<FidelityCard>(x => x.ContactId);
+            modelBuilder.Entity<PurchaseOrderProduct>()
+                .HasOne(x => x.PurchaseOrder).WithMany(x => x.PurchaseOrderProducts)
+                .HasForeignKey(x => x.PurchaseOrderId).HasPrincipalKey(x => x.PurchaseOrderId);
+            modelBuilder.Entity<PurchaseOrderStyle>()
+                .HasOne(x => x.PurchaseOrderProduct).WithMany(x => x.PurchaseOrderStyles)
+                .HasForeignKey(x => x.PurchaseOrderProductId).HasPrincipalKey(x => x.PurchaseOrderProductId);
+        }
     }
 }

@@ -5,7 +5,7 @@ namespace Entities.Entities
         public int StyleId { get; set; }
         public string? ExternalCode { get; set; }
         public DateTime? ModifyTime { get; set; }
-        public int ProductId { get; set; }
+        public string? ProductId { get; set; }
         public virtual Product? Product { get; set; }
     }
 }
