@@ -204,7 +204,7 @@ namespace SyncClient
 
                 // Only products carry a branch code when external keys are mapped to local ones.
                 // This mapping must run before the upsert so the rows are written with local keys.
-                await ReplaceDtoExternalKeysWithInternalKeys<ProductDto, Product>(productDtos, prependHashToCode: true, ignorePrimaryKey: false);
+                await ReplaceDtoExternalKeysWithInternalKeys<ProductDto, Product>(productDtos, prependHashToCode: true);
                 await UpsertMultimarcaProducts(productDtos);
 
                 // The timestamp is saved after each table. If a later table fails, the tables
@@ -217,7 +217,7 @@ namespace SyncClient
                 List<ProductFeatureDto> productFeatureDtos = await GetBigDtos<ProductFeatureDto, ProductFeature>(uri);
                 CheckDtos(productFeatureDtos, tableName);
 
-                await ReplaceDtoExternalKeysWithInternalKeys<ProductFeatureDto, ProductFeature>(productFeatureDtos, prependHashToCode: false, ignorePrimaryKey: false);
+                await ReplaceDtoExternalKeysWithInternalKeys<ProductFeatureDto, ProductFeature>(productFeatureDtos, prependHashToCode: false);
 
                 await UpsertDtos<ProductFeatureDto, ProductFeature>(tableName, delegate (ProductFeatureDto dto)
                 {
@@ -232,7 +232,7 @@ namespace SyncClient
                 List<ProductSupplierDto> productSupplierDtos = await GetBigDtos<ProductSupplierDto, ProductSupplier>(uri);
                 CheckDtos(productSupplierDtos, tableName);
 
-                await ReplaceDtoExternalKeysWithInternalKeys<ProductSupplierDto, ProductSupplier>(productSupplierDtos, prependHashToCode: false, ignorePrimaryKey: false);
+                await ReplaceDtoExternalKeysWithInternalKeys<ProductSupplierDto, ProductSupplier>(productSupplierDtos, prependHashToCode: false);
 
                 await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, delegate (ProductSupplierDto dto)
                 {
@@ -246,7 +246,7 @@ namespace SyncClient
                 (integrationTimestamp, uri) = await CreateMultimarcaSyncUrlAsync(tableName, distributionStoreClusterId, companyId);
                 List<StyleDto> styleDtos = await GetBigDtos<StyleDto, Style>(uri);
                 CheckDtos(styleDtos, tableName);
-                await ReplaceDtoExternalKeysWithInternalKeys<StyleDto, Style>(styleDtos, prependHashToCode: false, ignorePrimaryKey: false);
+                await ReplaceDtoExternalKeysWithInternalKeys<StyleDto, Style>(styleDtos, prependHashToCode: false);
 
                 // Styles are matched on their external code rather than the local key, because IDs
                 // differ between brands' sources.
@@ -262,7 +262,7 @@ namespace SyncClient
                 (integrationTimestamp, uri) = await CreateMultimarcaSyncUrlAsync(tableName, distributionStoreClusterId, companyId);
                 List<StyleBarcodeDto> styleBarcodeDtos = await GetBigDtos<StyleBarcodeDto, StyleBarcode>(uri);
                 CheckDtos(styleBarcodeDtos, tableName);
-                await ReplaceDtoExternalKeysWithInternalKeys<StyleBarcodeDto, StyleBarcode>(styleBarcodeDtos, prependHashToCode: false, ignorePrimaryKey: false);
+                await ReplaceDtoExternalKeysWithInternalKeys<StyleBarcodeDto, StyleBarcode>(styleBarcodeDtos, prependHashToCode: false);
 
                 await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, delegate (StyleBarcodeDto dto)
                 {

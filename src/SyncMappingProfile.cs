@@ -80,7 +80,6 @@ namespace SyncClient
             CreateMap<ClusterCategoryDto, ClusterCategory>();
             CreateMap<ColorDto, Color>();
             CreateMap<ColorGroupDto, ColorGroup>();
-            CreateMap<CompanyDto, Company>();
             CreateMap<CompanyTypeDto, CompanyType>();
             CreateMap<CompositionDto, Composition>();
             CreateMap<ContactClusterDto, ContactCluster>();
@@ -120,9 +119,6 @@ namespace SyncClient
             CreateMap<PaymentTypeDto, PaymentType>();
             CreateMap<PosPaymentTypeDto, PosPaymentType>();
             CreateMap<PriceListDto, PriceList>();
-            CreateMap<PriceListsDetailDto, PriceListsDetail>();
-            CreateMap<ProducerDto, Producer>();
-            CreateMap<ProducerLineDto, ProducerLine>();
             CreateMap<ProducerTypeDto, ProducerType>();
             CreateMap<ProductAttributes0Dto, ProductAttributes0>();
             CreateMap<ProductAttributes1Dto, ProductAttributes1>();
@@ -136,11 +132,9 @@ namespace SyncClient
             CreateMap<ProductAttributes9Dto, ProductAttributes9>();
             CreateMap<ProductContainerTypeDto, ProductContainerType>();
             CreateMap<ProductDto, Product>();
-            CreateMap<ProductFamilyDto, ProductFamily>();
             CreateMap<ProductFeatureDto, ProductFeature>();
             CreateMap<ProductGroupDto, ProductGroup>();
             CreateMap<ProductImageDto, ProductImage>();
-            CreateMap<ProductSubfamilyDto, ProductSubfamily>();
             CreateMap<ProductSupplierDto, ProductSupplier>();
             CreateMap<ProductTypeDto, ProductType>();
             CreateMap<PromotionStoreDto, PromotionStore>();
@@ -174,7 +168,6 @@ namespace SyncClient
             CreateMap<StoreWarehouseDto, StoreWarehouse>();
             CreateMap<StyleAttributeDto, StyleAttribute>();
             CreateMap<StyleBarcodeDto, StyleBarcode>();
-            CreateMap<StyleDto, Style>();
             CreateMap<ThemeDto, Theme>();
             CreateMap<TileMenuCategoryDto, TileMenuCategory>();
             CreateMap<TileMenuStyleDto, TileMenuStyle>();
@@ -185,6 +178,16 @@ namespace SyncClient
             CreateMap<VoucherGeneratorDto, VoucherGenerator>();
             CreateMap<WarehouseTypeDto, WarehouseType>();
             CreateMap<ZoneDto, Zone>();
+
+            // Synced in by external id: the head-office key is kept in ExternalCode, which the
+            // upserts match rows by (ReplaceDtoExternalKeysWithInternalKeys clears the DTO's own).
+            CreateMap<CompanyDto, Company>().ForMember(x => x.ExternalCode, o => o.MapFrom(x => x.CompanyId.ToString()));
+            CreateMap<ProducerDto, Producer>().ForMember(x => x.ExternalCode, o => o.MapFrom(x => x.ProducerId.ToString()));
+            CreateMap<ProducerLineDto, ProducerLine>().ForMember(x => x.ExternalCode, o => o.MapFrom(x => x.ProducerLineId.ToString()));
+            CreateMap<ProductFamilyDto, ProductFamily>().ForMember(x => x.ExternalCode, o => o.MapFrom(x => x.ProductFamilyId.ToString()));
+            CreateMap<ProductSubfamilyDto, ProductSubfamily>().ForMember(x => x.ExternalCode, o => o.MapFrom(x => x.ProductSubfamilyId.ToString()));
+            CreateMap<StyleDto, Style>().ForMember(x => x.ExternalCode, o => o.MapFrom(x => x.StyleId.ToString()));
+            CreateMap<PriceListsDetailDto, PriceListsDetail>().ForMember(x => x.ExternalCode, o => o.MapFrom(x => x.PriceListDetailId.ToString()));
         }
     }
 }

@@ -44,12 +44,13 @@ public static class HqApi
 
         app.MapGet("/api/Server/Time", () => Results.Json(DateTime.Now));
 
-        app.MapGet("/api/Contacts/SyncIn", (DateTime? lastSyncTime, int? lastContactId, int? pageSize) =>
+        app.MapGet("/api/Contacts/SyncIn", (DateTime? lastSyncTime, Guid? lastContactId, int? pageSize) =>
         {
             var after = lastSyncTime ?? DateTime.MinValue;
+            var afterId = lastContactId ?? Guid.Empty;
             var rows = store.Rows("Contacts")
-                .Select(row => (Row: row, Time: TableStore.UpdateTime(row) ?? DateTime.MinValue, Id: (int?)row["ContactId"] ?? 0))
-                .Where(x => x.Time > after || (x.Time == after && x.Id > (lastContactId ?? 0)))
+                .Select(row => (Row: row, Time: TableStore.UpdateTime(row) ?? DateTime.MinValue, Id: row["ContactId"]?.GetValue<Guid>() ?? Guid.Empty))
+                .Where(x => x.Time > after || (x.Time == after && x.Id.CompareTo(afterId) > 0))
                 .OrderBy(x => x.Time).ThenBy(x => x.Id)
                 .Take(pageSize ?? 10000)
                 .Select(x => x.Row);

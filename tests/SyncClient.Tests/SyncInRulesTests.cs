@@ -1,0 +1,95 @@
+using Dtos;
+using Entities.Entities;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+public class SyncInRulesTests
+{
+    [Fact]
+    public async Task GetBigDtos_pages_until_a_short_page()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        harness.Seed("Currencies", Enumerable.Range(1, 2000).Select(i => (object)new { CurrencyId = i }).ToArray());
+        await using var context = harness.NewContext();
+
+        var dtos = await harness.NewClient(context).GetBigDtos<CurrencyDto, Currency>("Currencies");
+
+        Assert.Equal(Enumerable.Range(1, 2000), dtos.Select(x => x.CurrencyId));
+    }
+
+    [Fact]
+    public async Task GetBigDtos_stops_on_an_oversize_page_or_404_and_rethrows_other_errors()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var requests = 0;
+        var server = WebApplication.CreateBuilder().Build();
+        server.Urls.Add("http://127.0.0.1:0");
+        server.Use((context, next) => { requests++; return next(context); });
+        server.MapGet("/api/Oversize", () => Enumerable.Range(1, 1001).Select(i => new { CurrencyId = i }));
+        server.MapGet("/api/Ended", (int skip) => skip == 0
+            ? Results.Json(Enumerable.Range(1, 1000).Select(i => new { CurrencyId = i }))
+            : Results.NotFound());
+        server.MapGet("/api/Broken", () => Results.StatusCode(500));
+        await server.StartAsync();
+        await using var context = harness.NewContext();
+        var client = harness.NewClient(context, server.Urls.First() + "/api/");
+
+        Assert.Equal(1001, (await client.GetBigDtos<CurrencyDto, Currency>("Oversize")).Count);
+        Assert.Equal(1, requests);
+        Assert.Equal(1000, (await client.GetBigDtos<CurrencyDto, Currency>("Ended")).Count);
+        Assert.Equal(3, requests);
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.GetBigDtos<CurrencyDto, Currency>("Broken"));
+        await server.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task GetTableUpdates_queues_new_and_stale_tables_only()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var time = new DateTime(2026, 3, 1);
+        harness.Seed("TableUpdates",
+            new { TableName = "Stale", LastUpdateTime = time },
+            new { TableName = "Equal", LastUpdateTime = time },
+            new { TableName = "Fresh", LastUpdateTime = time, DownloadOrder = 5 },
+            new { TableName = "FRESH", LastUpdateTime = time.AddDays(1), DownloadOrder = 6 },
+            new { TableName = " ", LastUpdateTime = time });
+        await using var context = harness.NewContext();
+        context.TableUpdates.AddRange(
+            new TableUpdate { TableName = "Stale", LastUpdateTime = time.AddDays(-1) },
+            new TableUpdate { TableName = "Equal", LastUpdateTime = time });
+        await context.SaveChangesAsync();
+        var client = harness.NewClient(context);
+
+        await client.GetTableUpdates();
+
+        Assert.True(client.IsTableUpdated("stale"));
+        Assert.False(client.IsTableUpdated("equal"));
+        Assert.True(client.IsTableUpdated("fresh"));
+        var fresh = await context.TableUpdates.AsNoTracking().SingleAsync(x => x.TableName == "Fresh");
+        Assert.Equal((new DateTime(1900, 1, 1), 5), (fresh.LastUpdateTime, fresh.DownloadOrder));
+        Assert.Equal(3, await context.TableUpdates.CountAsync());
+
+        // Marking a queued table done stores the server's time, the one the first row gave.
+        await client.MarkTableAsUpdated("fresh");
+        Assert.Equal(time, (await context.TableUpdates.AsNoTracking().SingleAsync(x => x.TableName == "Fresh")).LastUpdateTime);
+    }
+
+    [Fact]
+    public async Task A_head_office_product_without_id_is_skipped_and_the_others_are_saved()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var modifyTime = new DateTime(2026, 3, 1);
+        harness.Seed("Products", new { ProductId = " ", Name = "No id", ModifyTime = modifyTime }, new { ProductId = "900", Name = "Shirt", ModifyTime = modifyTime });
+        await using var context = harness.NewContext();
+        context.Set<Store>().Add(new Store { StoreId = SyncHarness.StoreId, CompanyId = 3 });
+        context.Products.Add(new Product { ProductId = "A1", ExternalCode = "900", Name = "Old name" });
+        await context.SaveChangesAsync();
+
+        await harness.NewClient(context).SyncProductsForMultimarcaStore();
+
+        Assert.Equal("Shirt", (await context.Products.AsNoTracking().SingleAsync()).Name);
+        Assert.Contains("Warning: Skipping remote product with empty ProductId during multimarca sync.", harness.Log);
+    }
+}
