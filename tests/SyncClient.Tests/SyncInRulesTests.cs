@@ -3,6 +3,7 @@ using Entities.Entities;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using SyncClient;
 using Xunit;
 
 public class SyncInRulesTests
@@ -91,5 +92,35 @@ public class SyncInRulesTests
 
         Assert.Equal("Shirt", (await context.Products.AsNoTracking().SingleAsync()).Name);
         Assert.Contains("Warning: Skipping remote product with empty ProductId during multimarca sync.", harness.Log);
+    }
+
+    [Fact]
+    public async Task A_containers_details_are_replaced_and_their_styles_mapped_to_local_ones()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        harness.Seed("ProductContainers", new
+        {
+            ProductContainerId = 1, StoreId = SyncHarness.StoreId, ProductContainerTypeId = 1, ModifyTime = new DateTime(2026, 3, 1),
+            ProductContainerDetails = new[]
+            {
+                new { ProductContainerRowId = 3, ProductContainerId = 1, StyleId = 5120 },
+                new { ProductContainerRowId = 4, ProductContainerId = 1, StyleId = 7777 }
+            }
+        });
+        await using var context = harness.NewContext();
+        context.Styles.Add(new Style { StyleId = 1, ExternalCode = "5120" });
+        context.Set<ProductContainerType>().Add(new ProductContainerType { ProductContainerTypeId = 1 });
+        context.ProductContainers.Add(new ProductContainer
+        {
+            ProductContainerId = 1, StoreId = SyncHarness.StoreId, ProductContainerTypeId = 1,
+            ProductContainerDetails = { new ProductContainerDetail { ProductContainerRowId = 2, StyleId = 1 } }
+        });
+        await context.SaveChangesAsync();
+
+        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncInProductContainersMultimarca");
+        await operation.ExecuteAsync(harness.NewClient(context));
+
+        var details = await context.ProductContainerDetails.AsNoTracking().OrderBy(x => x.ProductContainerRowId).ToListAsync();
+        Assert.Equal([(3, 1), (4, 0)], details.Select(x => (x.ProductContainerRowId, x.StyleId)));
     }
 }
