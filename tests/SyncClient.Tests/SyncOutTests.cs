@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Entities;
 using Entities.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -36,8 +35,6 @@ public class SyncOutTests
         await SyncOperationCatalog.Get(operation).ExecuteAsync(harness.NewClient(context));
     }
 
-    private static List<JsonObject> Sent(SyncHarness harness, string table) => harness.Hq.Rows(table).ToList();
-
     [Fact]
     public async Task SyncOutPos_posts_and_stamps_the_shops_movements_receipts_and_sessions()
     {
@@ -65,12 +62,12 @@ public class SyncOutTests
 
         await Run(harness, SyncOperation.SyncOutPos);
 
-        var movement = Assert.Single(Sent(harness, "MovementsHQR"));
+        var movement = Assert.Single(harness.Hq.Rows("MovementsHQR"));
         Assert.Equal((sent.MovementId, 5120), (movement["MovementId"]!.GetValue<Guid>(), movement["StyleId"]!.GetValue<int>()));
-        var receipt = Sent(harness, "Receipts").Single(x => (int?)x["ReceiptId"] == 10);
+        var receipt = harness.Hq.Rows("Receipts").Single(x => (int?)x["ReceiptId"] == 10);
         Assert.Equal(12.5m, receipt["TotalAmount"]!.GetValue<decimal>());
         Assert.Equal(receiptMovement.MovementId, receipt["Movements"]![0]!["MovementId"]!.GetValue<Guid>());
-        Assert.Equal(3, Assert.Single(Sent(harness, "SessionsHQR"))["SessionId"]!.GetValue<int>());
+        Assert.Equal(3, Assert.Single(harness.Hq.Rows("SessionsHQR"))["SessionId"]!.GetValue<int>());
 
         await using (var context = harness.NewContext())
         {
@@ -109,11 +106,11 @@ public class SyncOutTests
 
         await Run(harness, SyncOperation.SyncOutSS);
 
-        Assert.Equal("Ada", Assert.Single(Sent(harness, "Contacts"))["FullName1"]!.GetValue<string>());
-        var sentDetail = Assert.Single(Sent(harness, "DeliveryDocuments"))["DeliveryDocumentDetails"]![0]!;
+        Assert.Equal("Ada", Assert.Single(harness.Hq.Rows("Contacts"))["FullName1"]!.GetValue<string>());
+        var sentDetail = Assert.Single(harness.Hq.Rows("DeliveryDocuments"))["DeliveryDocumentDetails"]![0]!;
         Assert.Equal(5120, sentDetail["StyleId"]!.GetValue<int>());
         Assert.Equal(5120, sentDetail["MovementDeliveryDocumentDetails"]![0]!["StyleId"]!.GetValue<int>());
-        Assert.Equal("till opened", Assert.Single(Sent(harness, "ApplicationLog"))["Text"]!.GetValue<string>());
+        Assert.Equal("till opened", Assert.Single(harness.Hq.Rows("ApplicationLog"))["Text"]!.GetValue<string>());
         await using (var context = harness.NewContext())
         {
             Assert.NotNull((await context.Contacts.SingleAsync()).TransferTime);
@@ -140,7 +137,7 @@ public class SyncOutTests
             .Select(step => harness.Log.IndexOf(step)).ToList();
         Assert.DoesNotContain(-1, steps);
         Assert.Equal(steps.Order(), steps);
-        Assert.Single(Sent(harness, "SessionsHQR"));
-        Assert.Single(Sent(harness, "Contacts"));
+        Assert.Single(harness.Hq.Rows("SessionsHQR"));
+        Assert.Single(harness.Hq.Rows("Contacts"));
     }
 }
