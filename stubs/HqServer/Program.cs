@@ -1,6 +1,6 @@
 // A small working replacement of the head-office web API that Sync Client talks to, for trying
 // the client and for its tests on a machine without head office. It keeps rows per table in
-// memory, loaded from <Table>.json files of a data folder, and answers the calls the client
+// memory, loaded from <Table>.json files of a data folder and its subfolders, and answers the calls the client
 // makes: GET a table (filtered by lastUpdateTime, paged by top/skip), Server/Time, Contacts/SyncIn,
 // PriceListDetails/{id}, {Table}/Ids, and POST of one row. Basic credentials are checked
 // against HqServer:Username/Password (default sync/sync).
@@ -131,11 +131,14 @@ public sealed class TableStore
             return;
         }
 
-        foreach (var file in Directory.GetFiles(dataFolder, "*.json"))
+        // A subfolder's file serves a nested route: Movements/ExternalMovements.json is the table
+        // "Movements/ExternalMovements".
+        foreach (var file in Directory.GetFiles(dataFolder, "*.json", SearchOption.AllDirectories))
         {
             var rows = JsonNode.Parse(File.ReadAllText(file)) as JsonArray
                 ?? throw new InvalidDataException($"{file} must hold a JSON array of rows.");
-            Set(Path.GetFileNameWithoutExtension(file), rows.OfType<JsonObject>());
+            var table = Path.ChangeExtension(Path.GetRelativePath(dataFolder, file), null).Replace('\\', '/');
+            Set(table, rows.OfType<JsonObject>());
         }
     }
 
@@ -170,7 +173,8 @@ public sealed class TableStore
     }
 
     /// <summary>
-    /// The key of a table's rows: its last path segment, singular, with "Id" (Receipts: ReceiptId).
+    /// The key of a table's rows: its last path segment, singular, with "Id" (Receipts: ReceiptId,
+    /// Currencies: CurrencyId).
     /// </summary>
     public static string KeyName(string table)
     {
@@ -178,6 +182,11 @@ public sealed class TableStore
         if (name.EndsWith("HQR", StringComparison.Ordinal))
         {
             name = name[..^3];
+        }
+
+        if (name.EndsWith("ies", StringComparison.Ordinal))
+        {
+            return name[..^3] + "yId";
         }
 
         return (name.EndsWith('s') ? name[..^1] : name) + "Id";
