@@ -117,7 +117,7 @@ namespace SyncClient
                     dto.ProductContainerDetails = null;
 
                 var incomingContainerIds = containerDtos
-                      .Select(p => p.ProductContainerRowId)
+                      .Select(p => p.ProductContainerId)
                       .Distinct()
                       .ToList();
 
@@ -156,6 +156,9 @@ namespace SyncClient
                     );
                 }
 
+                // Fetched again because the detail upsert cleared the tracker; changing the
+                // earlier instance would not be saved.
+                integrationTimestamp = await GetOrCreateIntegrationTimestamp("ProductContainers", "IPOS");
                 integrationTimestamp.Timestamp = DateTime.UtcNow;
                 await _context.SaveChangesAsync();
 

@@ -30,10 +30,7 @@ namespace SyncClient
         private async Task SyncSmallTables3()
         {
             LogSmallTableGroupStart(nameof(SyncSmallTables3));
-            // Unlike every other call here, this one is not awaited. The zones sync can still be
-            // running while the next tables sync, and any exception it throws is never seen by
-            // this method.
-            this.SyncUpdatedTable<ZoneDto, Zone>("Zones", dto => new object[] { dto.ZoneId });
+            await this.SyncUpdatedTable<ZoneDto, Zone>("Zones", dto => new object[] { dto.ZoneId });
             await this.SyncUpdatedTable<UnitsOfMeasureDto, UnitsOfMeasure>("UnitsOfMeasure", dto => new object[] { dto.UnitOfMeasureId });
             await this.SyncUpdatedTable<CustomResourceDto, CustomResource>("CustomResources", dto => new object[] { dto.Id });
             await this.SyncUpdatedTable<AttachmentTypeDto, AttachmentType>("AttachmentTypes", dto => new object[] { dto.AttachmentTypeId });
@@ -57,10 +54,10 @@ namespace SyncClient
             await this.SyncUpdatedTable<GoodsAppearanceDto, GoodsAppearance>("GoodsAppearances", dto => new object[] { dto.GoodAppearanceId });
             await this.SyncUpdatedTable<ClusterCategoryDto, ClusterCategory>("ClusterCategories", dto => new object[] { dto.ClusterCategoryId });
             await this.SyncUpdatedTable<StoreClusterDto, StoreCluster>("StoreClusters", dto => new object[] { dto.StoreClusterId });
-            // The first argument is the name that is sent to the service and checked against the
-            // update list, and the rows are written to StoreClusterDetails. Details are therefore
+            // The first argument is the name checked against the update list; the rows are
+            // downloaded from StoreClusterDetails and written there. Details are therefore
             // pulled whenever store clusters change, after the clusters have been written.
-            await this.SyncUpdatedTable<StoreClusterDetailDto, StoreClusterDetail>("StoreClusters", dto => new object[] { dto.StoreClusterDetailId });
+            await this.SyncUpdatedTable<StoreClusterDetailDto, StoreClusterDetail>("StoreClusters", dto => new object[] { dto.StoreClusterDetailId }, controllerName: "StoreClusterDetails");
             await this.SyncUpdatedTable<ContactClusterDto, ContactCluster>("ContactClusters", dto => new object[] { dto.ContactClusterId });
             await this.SyncUpdatedTable<CarrierDto, Carrier>("Carriers", dto => new object[] { dto.CarrierId });
             await this.SyncUpdatedTable<ReportDto, Report>("Reports", dto => new object[] { dto.ReportId });

@@ -95,6 +95,35 @@ public class SyncInRulesTests
     }
 
     [Fact]
+    public async Task SyncSmallTables3_takes_cluster_details_from_their_own_endpoint_and_lands_every_table()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var time = new DateTime(2026, 3, 1);
+        harness.Seed("TableUpdates",
+            new[] { "Zones", "UnitsOfMeasure", "StoreClusters", "ContactClusters", "ProductAttributes9" }
+                .Select(name => (object)new { TableName = name, LastUpdateTime = time }).ToArray());
+        harness.Seed("Zones", new { ZoneId = 1 }, new { ZoneId = 2 });
+        harness.Seed("UnitsOfMeasure", new { UnitOfMeasureId = 3 });
+        harness.Seed("StoreClusters", new { StoreClusterId = 20, ClusterCategoryId = 1 }, new { StoreClusterId = 21, ClusterCategoryId = 1 });
+        harness.Seed("StoreClusterDetails",
+            new { StoreClusterDetailId = 200, StoreClusterId = 20, StoreId = SyncHarness.StoreId },
+            new { StoreClusterDetailId = 201, StoreClusterId = 21, StoreId = 8 });
+        harness.Seed("ContactClusters", new { ContactClusterId = 4 });
+        harness.Seed("ProductAttributes9", new { ProductAttribute9Id = 5, Name = "Fit" });
+        await using var context = harness.NewContext();
+
+        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncSmallTables3");
+        await operation.ExecuteAsync(harness.NewClient(context));
+
+        var details = await context.StoreClusterDetails.AsNoTracking().OrderBy(x => x.StoreClusterDetailId).ToListAsync();
+        Assert.Equal([(200L, 20, SyncHarness.StoreId), (201L, 21, 8)], details.Select(x => (x.StoreClusterDetailId, x.StoreClusterId, x.StoreId)));
+        Assert.Equal(2, await context.Set<Zone>().CountAsync());
+        Assert.Equal(1, await context.Set<UnitsOfMeasure>().CountAsync());
+        Assert.Equal(1, await context.Set<ContactCluster>().CountAsync());
+        Assert.Equal(1, await context.Set<ProductAttributes9>().CountAsync());
+    }
+
+    [Fact]
     public async Task A_containers_details_are_replaced_and_their_styles_mapped_to_local_ones()
     {
         await using var harness = await SyncHarness.StartAsync();
@@ -107,20 +136,26 @@ public class SyncInRulesTests
                 new { ProductContainerRowId = 4, ProductContainerId = 1, StyleId = 7777 }
             }
         });
-        await using var context = harness.NewContext();
-        context.Styles.Add(new Style { StyleId = 1, ExternalCode = "5120" });
-        context.Set<ProductContainerType>().Add(new ProductContainerType { ProductContainerTypeId = 1 });
-        context.ProductContainers.Add(new ProductContainer
+        var seededTime = new DateTime(2026, 1, 1);
+        await using (var seed = harness.NewContext())
         {
-            ProductContainerId = 1, StoreId = SyncHarness.StoreId, ProductContainerTypeId = 1,
-            ProductContainerDetails = { new ProductContainerDetail { ProductContainerRowId = 2, StyleId = 1 } }
-        });
-        await context.SaveChangesAsync();
+            seed.Styles.Add(new Style { StyleId = 1, ExternalCode = "5120" });
+            seed.Set<ProductContainerType>().Add(new ProductContainerType { ProductContainerTypeId = 1 });
+            seed.ProductContainers.Add(new ProductContainer
+            {
+                ProductContainerId = 1, StoreId = SyncHarness.StoreId, ProductContainerTypeId = 1,
+                ProductContainerDetails = { new ProductContainerDetail { ProductContainerRowId = 2, StyleId = 1 } }
+            });
+            seed.IntegrationTimestamps.Add(new IntegrationTimestamp { EntityName = "ProductContainers", Partner = "IPOS", Timestamp = seededTime, LastExecutionTime = seededTime });
+            await seed.SaveChangesAsync();
+        }
 
+        await using var context = harness.NewContext();
         var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncInProductContainersMultimarca");
         await operation.ExecuteAsync(harness.NewClient(context));
 
         var details = await context.ProductContainerDetails.AsNoTracking().OrderBy(x => x.ProductContainerRowId).ToListAsync();
         Assert.Equal([(3, 1), (4, 0)], details.Select(x => (x.ProductContainerRowId, x.StyleId)));
+        Assert.True((await context.IntegrationTimestamps.AsNoTracking().SingleAsync(x => x.EntityName == "ProductContainers")).Timestamp > seededTime);
     }
 }
