@@ -33,9 +33,10 @@ namespace SyncClient
             CreateMap<Prescriber, PrescriberDto>().ReverseMap();
             CreateMap<ProductContainerDetail, ProductContainerDetailDto>().ReverseMap();
             CreateMap<ProductContainer, ProductContainerDto>().ReverseMap();
-            CreateMap<PurchaseOrder, PurchaseOrderDto>().ReverseMap();
-            CreateMap<PurchaseOrderProduct, PurchaseOrderProductDto>().ReverseMap();
-            CreateMap<PurchaseOrderStyle, PurchaseOrderStyleDto>().ReverseMap();
+            // A purchase order row's own id is the local database's, never head office's.
+            CreateMap<PurchaseOrder, PurchaseOrderDto>().ReverseMap().ForMember(x => x.PurchaseOrderId, o => o.Ignore());
+            CreateMap<PurchaseOrderProduct, PurchaseOrderProductDto>().ReverseMap().ForMember(x => x.PurchaseOrderProductId, o => o.Ignore());
+            CreateMap<PurchaseOrderStyle, PurchaseOrderStyleDto>().ReverseMap().ForMember(x => x.PurchaseOrderStyleId, o => o.Ignore());
             CreateMap<StoreOrder, StoreOrderDto>().ReverseMap();
 
             // Sent out only.

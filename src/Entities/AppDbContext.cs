@@ -125,7 +125,6 @@ namespace Entities
             modelBuilder.Entity<IntegrationTimestamp>().HasKey(x => new { x.Partner, x.EntityName });
             modelBuilder.Entity<ItemTemplateRowType>().HasKey(x => x.RowType);
             modelBuilder.Entity<LabelType>().HasKey(x => x.IdLabelType);
-            modelBuilder.Entity<License>().HasKey(x => new { x.StoreId, x.CashRegister });
             modelBuilder.Entity<MovementsToDownload>().HasKey(x => x.MovementId);
             modelBuilder.Entity<PriceListsDetail>().HasKey(x => x.PriceListDetailId);
             modelBuilder.Entity<ProductAttributes0>().HasKey(x => x.ProductAttribute0Id);
@@ -217,6 +216,11 @@ namespace Entities
             modelBuilder.Entity<PurchaseOrderStyle>()
                 .HasOne(x => x.PurchaseOrderProduct).WithMany(x => x.PurchaseOrderStyles)
                 .HasForeignKey(x => x.PurchaseOrderProductId).HasPrincipalKey(x => x.PurchaseOrderProductId);
+            // The local surrogate ids of purchase orders, assigned by the database on insert (an
+            // identity column on SQL Server); rows are matched by their Guid keys.
+            modelBuilder.Entity<PurchaseOrder>().Property(x => x.PurchaseOrderId).ValueGeneratedOnAdd();
+            modelBuilder.Entity<PurchaseOrderProduct>().Property(x => x.PurchaseOrderProductId).ValueGeneratedOnAdd();
+            modelBuilder.Entity<PurchaseOrderStyle>().Property(x => x.PurchaseOrderStyleId).ValueGeneratedOnAdd();
         }
     }
 }

@@ -9,6 +9,8 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -52,7 +54,7 @@ public sealed class SyncHarness : IAsyncDisposable
 
     public AppDbContext NewContext() => new(new DbContextOptionsBuilder<AppDbContext>()
         .UseSqlite(_connection)
-        .AddInterceptors(new IdentityInsertInterceptor())
+        .AddInterceptors(new IdentityInsertInterceptor(), new IdentityColumnInterceptor())
         .Options);
 
     /// <summary>
@@ -97,6 +99,41 @@ public sealed class SyncHarness : IAsyncDisposable
 
         private static bool IsIdentityInsert(DbCommand command) =>
             command.CommandText.TrimStart().StartsWith("SET IDENTITY_INSERT", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// SQLite assigns values only to an INTEGER PRIMARY KEY. An identity column outside the key
+    /// (PurchaseOrders.PurchaseOrderId), which SQL Server assigns, is given the next value of its
+    /// column here.
+    /// </summary>
+    private sealed class IdentityColumnInterceptor : SaveChangesInterceptor
+    {
+        public override InterceptionResult<int> SavingChanges(DbContextEventData eventData, InterceptionResult<int> result)
+        {
+            var context = eventData.Context!;
+            var assigned = new Dictionary<string, int>();
+            foreach (var property in context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added).SelectMany(e => e.Properties)
+                         .Where(p => p.Metadata.ValueGenerated == ValueGenerated.OnAdd && !p.Metadata.IsPrimaryKey() && (p.IsTemporary || Equals(p.CurrentValue, 0))))
+            {
+                var maxQuery = $"SELECT COALESCE(MAX(\"{property.Metadata.GetColumnName()}\"), 0) FROM \"{property.Metadata.DeclaringType.GetTableName()}\"";
+                if (!assigned.TryGetValue(maxQuery, out var last))
+                {
+                    using var command = context.Database.GetDbConnection().CreateCommand();
+                    command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
+                    command.CommandText = maxQuery;
+                    last = Convert.ToInt32(command.ExecuteScalar());
+                }
+
+                assigned[maxQuery] = ++last;
+                property.CurrentValue = last;
+                property.IsTemporary = false;
+            }
+
+            return result;
+        }
+
+        public override ValueTask<InterceptionResult<int>> SavingChangesAsync(DbContextEventData eventData, InterceptionResult<int> result, CancellationToken cancellationToken = default) =>
+            ValueTask.FromResult(SavingChanges(eventData, result));
     }
 
     private sealed class ListLoggerProvider(List<string> log) : ILoggerProvider, ILogger

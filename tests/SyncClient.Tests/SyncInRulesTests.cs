@@ -124,6 +124,73 @@ public class SyncInRulesTests
     }
 
     [Fact]
+    public async Task SyncSmallTables1_lands_licences_by_store_and_till_and_the_table_after_them()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        harness.Seed("TableUpdates",
+            new { TableName = "Licenses", LastUpdateTime = new DateTime(2026, 3, 1) },
+            new { TableName = "AlternativeAddresses", LastUpdateTime = new DateTime(2026, 3, 1) });
+        harness.Seed("Licenses", new { StoreId = SyncHarness.StoreId, CashRegister = 1 }, new { StoreId = SyncHarness.StoreId, CashRegister = 2 });
+        harness.Seed("AlternativeAddresses", new { AlternativeAddressId = 9 });
+        await using var context = harness.NewContext();
+
+        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncSmallTables1");
+        await operation.ExecuteAsync(harness.NewClient(context));
+
+        var licences = await context.Set<License>().AsNoTracking().OrderBy(x => x.CashRegister).ToListAsync();
+        Assert.Equal([(SyncHarness.StoreId, 1), (SyncHarness.StoreId, 2)], licences.Select(x => (x.StoreId, x.CashRegister)));
+        Assert.Equal(9, (await context.Set<AlternativeAddress>().SingleAsync()).AlternativeAddressId);
+    }
+
+    [Fact]
+    public async Task Multimarca_purchase_orders_land_with_their_plan_products_and_styles_and_are_updated_by_guid()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var firstTime = new DateTime(2026, 3, 1);
+        object Order(int number, DateTime modifyTime) => new
+        {
+            PurchaseOrderId = 500 + number, PurchaseOrderGuid = new Guid(number, 0, 0, new byte[8]), StoreId = SyncHarness.StoreId,
+            BuyerPlanId = 1, ModifyTime = modifyTime, BuyerPlan = new { BuyerPlanId = 1 },
+            PurchaseOrderProducts = new[]
+            {
+                new
+                {
+                    PurchaseOrderProductId = 600 + number, PurchaseOrderProductGuid = new Guid(number, 1, 0, new byte[8]), PurchaseOrderId = 500 + number, ProductId = "900",
+                    PurchaseOrderStyles = new[] { new { PurchaseOrderStyleId = 700 + number, PurchaseOrderStyleGuid = new Guid(number, 2, 0, new byte[8]), PurchaseOrderProductId = 600 + number, StyleId = 5120 } }
+                }
+            }
+        };
+        harness.Seed("PurchaseOrders", Order(1, firstTime), Order(2, firstTime));
+        await using (var seed = harness.NewContext())
+        {
+            seed.Products.Add(new Product { ProductId = "A1", ExternalCode = "900" });
+            seed.Styles.Add(new Style { StyleId = 1, ExternalCode = "5120", ProductId = "A1" });
+            await seed.SaveChangesAsync();
+        }
+
+        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncInPurchaseOrdersMultimarca");
+        await using (var context = harness.NewContext())
+        {
+            await operation.ExecuteAsync(harness.NewClient(context));
+        }
+
+        harness.Seed("PurchaseOrders", Order(1, firstTime.AddDays(1)), Order(2, firstTime));
+        await using (var context = harness.NewContext())
+        {
+            await operation.ExecuteAsync(harness.NewClient(context));
+        }
+
+        await using (var context = harness.NewContext())
+        {
+            var orders = await context.PurchaseOrders.OrderBy(x => x.ModifyTime).ToListAsync();
+            Assert.Equal([firstTime, firstTime.AddDays(1)], orders.Select(x => x.ModifyTime));
+            Assert.Equal(1, await context.Set<BuyerPlan>().CountAsync());
+            Assert.Equal(["A1", "A1"], await context.Set<PurchaseOrderProduct>().Select(x => x.ProductId).ToListAsync());
+            Assert.Equal([1, 1], await context.Set<PurchaseOrderStyle>().Select(x => x.StyleId).ToListAsync());
+        }
+    }
+
+    [Fact]
     public async Task A_containers_details_are_replaced_and_their_styles_mapped_to_local_ones()
     {
         await using var harness = await SyncHarness.StartAsync();
