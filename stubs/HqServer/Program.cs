@@ -1,9 +1,9 @@
 // A small working replacement of the head-office web API that Sync Client talks to, for trying
 // the client and for its tests on a machine without head office. It keeps rows per table in
-// memory, loaded from <Table>.json files of a data folder and its subfolders, and answers the calls the client
-// makes: GET a table (filtered by lastUpdateTime, paged by top/skip), Server/Time, Contacts/SyncIn,
-// PriceListDetails/{id}, {Table}/Ids, and POST of one row. Basic credentials are checked
-// against HqServer:Username/Password (default sync/sync).
+// memory, loaded from <Table>.json files of a data folder and its subfolders, and answers the
+// calls the client makes: GET a table (filtered by lastUpdateTime, paged by top/skip),
+// Server/Time, Contacts/SyncIn, PriceListDetails/{id}, {Table}/Ids, and POST of one row. Basic
+// credentials are checked against HqServer:Username/Password (default sync/sync).
 //
 //   dotnet run --project stubs/HqServer -- --urls http://127.0.0.1:5080 stubs/HqServer/data
 using System.Collections.Concurrent;

@@ -77,6 +77,12 @@ public sealed class SyncHarness : IAsyncDisposable
         return client;
     }
 
+    /// <summary>
+    /// Runs the catalogue's explicit operation of that name, as the window runs it.
+    /// </summary>
+    public Task RunExplicitOperation(AppDbContext context, string name) =>
+        SyncClient.SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == name).ExecuteAsync(NewClient(context));
+
     public void Seed(string table, params object[] rows) =>
         Hq.Set(table, rows.Select(r => (JsonObject)System.Text.Json.JsonSerializer.SerializeToNode(r)!));
 

@@ -3,7 +3,6 @@ using Entities.Entities;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SyncClient;
 using Xunit;
 
 public class SyncInRulesTests
@@ -112,8 +111,7 @@ public class SyncInRulesTests
         harness.Seed("ProductAttributes9", new { ProductAttribute9Id = 5, Name = "Fit" });
         await using var context = harness.NewContext();
 
-        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncSmallTables3");
-        await operation.ExecuteAsync(harness.NewClient(context));
+        await harness.RunExplicitOperation(context, "SyncSmallTables3");
 
         var details = await context.StoreClusterDetails.AsNoTracking().OrderBy(x => x.StoreClusterDetailId).ToListAsync();
         Assert.Equal([(200L, 20, SyncHarness.StoreId), (201L, 21, 8)], details.Select(x => (x.StoreClusterDetailId, x.StoreClusterId, x.StoreId)));
@@ -134,8 +132,7 @@ public class SyncInRulesTests
         harness.Seed("AlternativeAddresses", new { AlternativeAddressId = 9 });
         await using var context = harness.NewContext();
 
-        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncSmallTables1");
-        await operation.ExecuteAsync(harness.NewClient(context));
+        await harness.RunExplicitOperation(context, "SyncSmallTables1");
 
         var licences = await context.Set<License>().AsNoTracking().OrderBy(x => x.CashRegister).ToListAsync();
         Assert.Equal([(SyncHarness.StoreId, 1), (SyncHarness.StoreId, 2)], licences.Select(x => (x.StoreId, x.CashRegister)));
@@ -168,16 +165,15 @@ public class SyncInRulesTests
             await seed.SaveChangesAsync();
         }
 
-        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncInPurchaseOrdersMultimarca");
         await using (var context = harness.NewContext())
         {
-            await operation.ExecuteAsync(harness.NewClient(context));
+            await harness.RunExplicitOperation(context, "SyncInPurchaseOrdersMultimarca");
         }
 
         harness.Seed("PurchaseOrders", Order(1, firstTime.AddDays(1)), Order(2, firstTime));
         await using (var context = harness.NewContext())
         {
-            await operation.ExecuteAsync(harness.NewClient(context));
+            await harness.RunExplicitOperation(context, "SyncInPurchaseOrdersMultimarca");
         }
 
         await using (var context = harness.NewContext())
@@ -218,8 +214,7 @@ public class SyncInRulesTests
         }
 
         await using var context = harness.NewContext();
-        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncInProductContainersMultimarca");
-        await operation.ExecuteAsync(harness.NewClient(context));
+        await harness.RunExplicitOperation(context, "SyncInProductContainersMultimarca");
 
         var details = await context.ProductContainerDetails.AsNoTracking().OrderBy(x => x.ProductContainerRowId).ToListAsync();
         Assert.Equal([(3, 1), (4, 0)], details.Select(x => (x.ProductContainerRowId, x.StyleId)));

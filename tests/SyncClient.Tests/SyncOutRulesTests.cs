@@ -1,6 +1,5 @@
 using Entities.Entities;
 using Microsoft.EntityFrameworkCore;
-using SyncClient;
 using Xunit;
 using static SyncOutTests;
 
@@ -82,8 +81,7 @@ public class SyncOutRulesTests
         context.DeliveryDocuments.AddRange(eligible, notReceived, deleted, unmapped, NewDocument(MatchedStyle, storeId: 8));
         await context.SaveChangesAsync();
 
-        var operation = SyncOperationCatalog.ExplicitOperations.Single(x => x.Name == "SyncOutDeliveryDocumentsMultimarca");
-        await operation.ExecuteAsync(harness.NewClient(context));
+        await harness.RunExplicitOperation(context, "SyncOutDeliveryDocumentsMultimarca");
 
         Assert.Equal(eligible.DeliveryDocumentId, Assert.Single(harness.Hq.Rows("DeliveryDocuments"))["DeliveryDocumentId"]!.GetValue<Guid>());
         var stamped = await context.DeliveryDocuments.AsNoTracking().Where(x => x.TransferTime != null).Select(x => x.DeliveryDocumentId).ToListAsync();
