@@ -35,6 +35,9 @@ namespace SyncClient
             {
                 var integrationTimestamp = await GetOrCreateIntegrationTimestamp("ProductContainers", "IPOS");
                 var lastUpdateTime = integrationTimestamp.Timestamp;
+                // Taken before the fetch, so a container changed while this run fetches and saves
+                // is asked for again next time.
+                var syncStartTime = DateTime.UtcNow;
                 // Round-trip "o" format is escaped because it contains ':' and, for offset kinds,
                 // '+', which would otherwise be read as a space in the query string.
                 var encodedLastUpdateTime = Uri.EscapeDataString(lastUpdateTime.ToString("o"));
@@ -66,7 +69,7 @@ namespace SyncClient
                 // for the same window again.
                 if (containerDtos == null || containerDtos.Count == 0)
                 {
-                    integrationTimestamp.Timestamp = DateTime.UtcNow;
+                    integrationTimestamp.Timestamp = syncStartTime;
                     await _context.SaveChangesAsync();
                     _logger.LogInformation("No ProductContainers to sync.");
                     return;
@@ -159,7 +162,7 @@ namespace SyncClient
                 // Fetched again because the detail upsert cleared the tracker; changing the
                 // earlier instance would not be saved.
                 integrationTimestamp = await GetOrCreateIntegrationTimestamp("ProductContainers", "IPOS");
-                integrationTimestamp.Timestamp = DateTime.UtcNow;
+                integrationTimestamp.Timestamp = syncStartTime;
                 await _context.SaveChangesAsync();
 
                 _logger.LogInformation("Finished syncing ProductContainers. Containers: {ContainerCount}, Details: {DetailCount}",

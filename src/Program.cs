@@ -485,10 +485,12 @@ namespace SyncClient
                 {
                     // Preflight duplicate check: never create a second row for the same external code.
                     bool duplicateExists = await _context.Set<TEntity>()
-                        .AnyAsync(x => EF.Property<string>(x, "ExternalCode") == externalCode);
+                        .AnyAsync(x => EF.Property<string>(x, "ExternalCode") == externalCode)
+                        || _context.ChangeTracker.Entries<TEntity>().Any(e => e.State == EntityState.Added && Equals(e.Property("ExternalCode").CurrentValue, externalCode));
 
-                    // A row with this code found by the query is not inserted again. The DTO is
-                    // skipped, but the entity already mapped stays untracked.
+                    // A row with this code in the database, or added earlier in this batch, is not
+                    // inserted again. The DTO is skipped, but the entity already mapped stays
+                    // untracked.
                     if (duplicateExists)
                     {
                         _logger.LogWarning("Skipping {ExportType} because SQL record with ExternalCode {ExternalCode} already exists", exportType, externalCode);

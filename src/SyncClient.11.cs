@@ -79,7 +79,7 @@ namespace SyncClient
                 var orders = await _context.Orders
                     .Where(x => x.TransferTime == null && (x.ReceivedState == null || x.ReceivedState == (int)ReceivedStates.InProcess))
                     .Where(x => x.CreateStoreId == storeId || x.DeliveryStoreId == storeId)
-                    .Where(x => x.CreateContact == null || x.CreateContact.TransferTime == null)
+                    .Where(x => x.CreateContact == null || x.CreateContact.TransferTime != null)
                     .Include(y => y.OrderActions)
                     .Include(z => z.OrderDetails)
                     .ToListAsync();
@@ -191,9 +191,9 @@ namespace SyncClient
 
                     if (dtoDetail.Count() > 0)
                     {
-                        // This throws only when none of the details has a known product. If at
-                        // least one is known, details with unknown products still get upserted.
-                        if (!dtoDetail.Any(x => productIds.Contains(x.ProductId)))
+                        // Any detail with a product not known here stops the sync before anything
+                        // of this price list is upserted.
+                        if (dtoDetail.Any(x => !productIds.Contains(x.ProductId)))
                         {
                             throw new Exception("Unknown product found, exiting");
                         }
@@ -278,6 +278,9 @@ namespace SyncClient
                 // This one shared watermark decides which details are pulled for every price list
                 // in this run.
                 var timestampEntity = await GetOrCreateIntegrationTimestamp("PriceListDetails", "IPOS");
+                // Taken before the first fetch, so details changed while this run fetches and
+                // saves are asked for again next time.
+                var syncStartTime = DateTime.Now;
                 var lastUpdateTimeUri = Uri.EscapeDataString(timestampEntity.Timestamp.ToString("o"));
                 // This cache lives for the whole run, so a product resolved for one price list is
                 // not looked up again for the next ones. Its comparer ignores case, while the
@@ -355,9 +358,9 @@ namespace SyncClient
                 // Fetched again because the tracker was cleared inside the loop; changing the
                 // earlier instance would not be saved.
                 timestampEntity = await GetOrCreateIntegrationTimestamp("PriceListDetails", "IPOS");
-                // The new timestamp is set only after every price list has finished. It uses local
-                // time, while work orders stamp UtcNow.
-                timestampEntity.Timestamp = DateTime.Now;
+                // The new timestamp is set only after every price list has finished, to the run's
+                // start. It uses local time, while work orders stamp UtcNow.
+                timestampEntity.Timestamp = syncStartTime;
                 await _context.SaveChangesAsync();
             }
             catch (Exception ex)
@@ -487,12 +490,11 @@ namespace SyncClient
                 var catalogProductsByProductId = allProducts
                     .GroupBy(p => p.ProductId, StringComparer.Ordinal)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
-                // The ExternalCode filter uses the trimmed value, but the key is the raw
-                // ExternalCode, so a stored code with surrounding spaces can never match a trimmed
-                // remote ID.
+                // Keyed by the trimmed ExternalCode, so a stored code with surrounding spaces
+                // matches the trimmed remote ID.
                 var catalogProductsByExternalCode = allProducts
                     .Where(p => NormalizeMatchValue(p.ExternalCode) != null)
-                    .GroupBy(p => p.ExternalCode!, StringComparer.Ordinal)
+                    .GroupBy(p => NormalizeMatchValue(p.ExternalCode)!, StringComparer.Ordinal)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
 
                 foreach (var remoteProductId in unknownRemoteProductIds)
@@ -531,8 +533,9 @@ namespace SyncClient
             }
 
             // Rewrites each detail's ProductId in place to the local ID, so the caller's list now
-            // holds local IDs. A detail whose ProductId is blank normalizes to null, and
-            // TryGetValue throws ArgumentNullException on a null key.
+            // holds local IDs. A detail whose ProductId is blank names no product and is dropped,
+            // as its blank code was left out of the lookup above.
+            details.RemoveAll(x => NormalizeMatchValue(x.ProductId) == null);
             foreach (var detail in details)
             {
                 var remoteProductId = NormalizeMatchValue(detail.ProductId);

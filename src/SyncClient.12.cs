@@ -342,6 +342,7 @@ namespace SyncClient
                 _logger.LogInformation("Getting {TableName}", tableName);
                 int skipCount = 0;
                 int totalCount = 0;
+                var allDtos = new List<CityDto>();
 
                 while (true)
                 {
@@ -362,12 +363,12 @@ namespace SyncClient
                         break;
                     }
 
-                    // Each page is merged as soon as it arrives, so earlier pages stay saved if a
-                    // later request fails.
-                    await BulkUpsertCities(dtos);
+                    // Pages are gathered and merged once after the last one, since the merge
+                    // deletes the cities it is not given (without KeepExisting).
+                    allDtos.AddRange(dtos);
 
                     totalCount += dtos.Count;
-                    _logger.LogInformation("Downloaded and saved {BatchCount} Cities, total so far: {TotalCount}", dtos.Count, totalCount);
+                    _logger.LogInformation("Downloaded {BatchCount} Cities, total so far: {TotalCount}", dtos.Count, totalCount);
 
                     // More rows than requested means the server ignored paging. Asking for the
                     // next page would return the same rows again.
@@ -389,6 +390,11 @@ namespace SyncClient
                     }
 
                     skipCount += cityBatchSize;
+                }
+
+                if (allDtos.Count > 0)
+                {
+                    await BulkUpsertCities(allDtos);
                 }
 
                 _logger.LogInformation("Cities synced successfully: {TotalCount} rows", totalCount);
@@ -495,8 +501,8 @@ namespace SyncClient
                     )
                 """);
 
-            // Without KeepExisting, City rows whose CityId is not in this batch's staging table
-            // are deleted.
+            // Without KeepExisting, City rows whose CityId is not in the staging table, which holds
+            // every downloaded page, are deleted.
             if (!keepExisting)
             {
                 mergeSqlBuilder.Append($"""

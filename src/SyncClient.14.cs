@@ -137,6 +137,8 @@ namespace SyncClient
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error downloading Time");
+                // Rethrown so SyncUpdatedTimeTable does not mark the table as updated.
+                throw;
             }
         }
         /// <summary>
@@ -213,18 +215,17 @@ namespace SyncClient
 
         private async Task SyncTileMenuStyle()
         {
-            // Every TileMenuStyles row is deleted before the pull, so a failed download leaves the
-            // table empty rather than holding the previous styles.
-            await _context.TileMenuStyles.ExecuteDeleteAsync();
+            // When the service reports TileMenuStyles as updated, every row is deleted before the
+            // pull, so a failed download leaves the table empty rather than holding the previous
+            // styles; it stays unmarked and is pulled again on the next run.
+            if (IsTableUpdated("tilemenustyles"))
+                await _context.TileMenuStyles.ExecuteDeleteAsync();
             await this.SyncUpdatedTable<TileMenuStyleDto, TileMenuStyle>("TileMenuStyles", dto => new object[] { dto.TileMenuStyleId });
         }
 
 
         private async Task SyncTileMenuStyleMultimarca()
         {
-            // The delete runs outside the try block. If it throws, the exception leaves this
-            // method, while a failed download after it is only logged and leaves the table empty.
-            await _context.TileMenuStyles.ExecuteDeleteAsync();
             string tableName = "TileMenuStyles";
             try
             {
@@ -237,6 +238,9 @@ namespace SyncClient
                 // so it runs on every sync.
                 dtos = await client.GetFromJsonAsync<List<TileMenuStyleDto>>(tableName + $"?storeId={storeId}&cashregisterId={cashRegister}");
                 CheckDtos(dtos, tableName);
+                // The old rows are deleted only once the download has succeeded, so a failed
+                // download leaves the previous styles in place.
+                await _context.TileMenuStyles.ExecuteDeleteAsync();
                 // External keys in the DTOs are replaced with local keys before the upsert, so
                 // foreign key columns point at local rows.
                 await ReplaceDtoExternalKeysWithInternalKeys<TileMenuStyleDto, TileMenuStyle>(dtos, false, true);
@@ -273,7 +277,7 @@ namespace SyncClient
                     _logger.LogError(ex, "Error downloading " + tableName);
 
                     // Writing the application log can also fail, so that failure is caught on its
-                    // own and it does not stop the table from being marked.
+                    // own. The table is left unmarked, so the next run retries it.
                     try
                     {
                         await WriteApplicationLogAsync(
@@ -286,9 +290,10 @@ namespace SyncClient
                     {
                         _logger.LogError(innerEx, "Error writing ApplicationLog for " + tableName);
                     }
+
+                    return;
                 }
-                // The table is marked as updated even when the download or upsert failed and was
-                // only logged, so it is not retried until the service reports another change.
+                // Reached only when the download and upsert succeeded.
                 await MarkTableAsUpdated(tableName.ToLower());
             }
         }

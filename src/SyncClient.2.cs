@@ -102,8 +102,7 @@ namespace SyncClient
                 ExplicitOperation("SyncOutMovementsHQRMultimarca", "Run outbound multimarca HQR movement synchronization.", syncClient => syncClient.SyncOutMovementsHQRMultimarca(), SyncStoreModeCompatibility.MultimarcaStoreOnly),
                 ExplicitOperation("SyncOutSessionsHQR", "Run outbound HQR session synchronization.", syncClient => syncClient.SyncOutSessionsHQR()),
                 ExplicitOperation("SyncOutTransactionSignatures", "Run outbound transaction signature synchronization.", syncClient => syncClient.SyncOutTransactionSignatures(), SyncStoreModeCompatibility.StandardStoreOnly),
-                ExplicitOperation("SyncOutApplicationLogHQR", "Run outbound HQR application log synchronization.", syncClient => syncClient.SyncOutApplicationLogHQR(), SyncStoreModeCompatibility.StandardStoreOnly),
-                ExplicitOperation("SyncOutStoreDayClose", "Run outbound POS storedaycloses synchronization.", syncClient => syncClient.SyncOutStoreDayClose())
+                ExplicitOperation("SyncOutApplicationLogHQR", "Run outbound HQR application log synchronization.", syncClient => syncClient.SyncOutApplicationLogHQR(), SyncStoreModeCompatibility.StandardStoreOnly)
             };
         }
 
@@ -269,11 +268,12 @@ namespace SyncClient
                     // controllerName replaces tableName only in the SyncIn call. Tracking still
                     // uses the table name.
                     tableName = controllerName ?? tableName;
-                    await this.SyncIn<TDto, TEntity>(tableName!, keySelector, useIdentityInsert);
-                    // The table is marked done only after SyncIn returns without throwing. A
-                    // failed download keeps the table marked stale, so the next refresh retries
-                    // it.
-                    await MarkTableAsUpdated(normalizedTableName);
+                    // The table is marked done only after SyncIn reports success. A failed
+                    // download keeps the table marked stale, so the next refresh retries it.
+                    if (await this.SyncIn<TDto, TEntity>(tableName!, keySelector, useIdentityInsert))
+                    {
+                        await MarkTableAsUpdated(normalizedTableName);
+                    }
                 }
             }
             catch (Exception exception)

@@ -18,14 +18,13 @@ namespace SyncClient
         {
             _logger.LogInformation("Starting SyncOutEntranceGoodsMultimarca");
 
-            // Only certified receipts whose delivery document already has a TransferTime are
-            // picked up; the filter never checks ReceiveTime, so receipts already accepted still
-            // match and are posted again on every run.
+            // Only certified receipts not yet accepted (no ReceiveTime) whose delivery document
+            // already has a TransferTime are picked up.
             var entranceGoodsToSync = await _context.EntranceGoods
                 .Include(x => x.DeliveryDocument)
                     .ThenInclude(ddt => ddt.DeliveryDocumentDetails)
                         .ThenInclude(m => m.MovementEntranceGoodsDeliveryDetails)
-                               .Where(x => x.CertifyTime != null)
+                               .Where(x => x.CertifyTime != null && x.ReceiveTime == null)
                 .Where(x => x.DeliveryDocument != null && x.DeliveryDocument.TransferTime != null)
                        .Where(x => x.StoreId == 1)
                                .ToListAsync();

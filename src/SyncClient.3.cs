@@ -31,11 +31,12 @@ namespace SyncClient
                         await DeleteTable<TEntity>();
                     }
 
-                    await SyncInByCompositeKey<TDto, TEntity>(tableName, keySelector, entityKeyPropertyNames, useIdentityInsert);
-
-                    // The table is marked even when SyncInByCompositeKey swallowed a download or
-                    // upsert error, because that method catches its own exceptions.
-                    await MarkTableAsUpdated(normalizedTableName);
+                    // SyncInByCompositeKey catches its own errors and returns false on one; the
+                    // table is then left unmarked, so the next run retries it.
+                    if (await SyncInByCompositeKey<TDto, TEntity>(tableName, keySelector, entityKeyPropertyNames, useIdentityInsert))
+                    {
+                        await MarkTableAsUpdated(normalizedTableName);
+                    }
                 }
             }
             catch (Exception ex)
@@ -51,11 +52,12 @@ namespace SyncClient
 
                 if (IsTableUpdated(normalizedTableName))
                 {
-                    await SyncInByExternalId<TDto, TEntity>(tableName, keySelector, prependHashToCode);
-
-                    // SyncInByExternalId also catches its own errors, so a failed sync still
-                    // advances the timestamp here.
-                    await MarkTableAsUpdated(normalizedTableName);
+                    // SyncInByExternalId also catches its own errors and returns false on one, so a
+                    // failed sync leaves the timestamp where it was.
+                    if (await SyncInByExternalId<TDto, TEntity>(tableName, keySelector, prependHashToCode))
+                    {
+                        await MarkTableAsUpdated(normalizedTableName);
+                    }
                 }
             }
             catch (Exception ex)
@@ -88,11 +90,11 @@ namespace SyncClient
                     await DeleteTable<TParentEntity>();
                 }
 
-                await SyncIn<TParentDto, TParentEntity>(parentTableName, parentKeySelector, parentUseIdentityInsert);
-                await SyncIn<TChildDto, TChildEntity>(childTableName, childKeySelector, childUseIdentityInsert);
+                var parentSynced = await SyncIn<TParentDto, TParentEntity>(parentTableName, parentKeySelector, parentUseIdentityInsert);
+                var childSynced = await SyncIn<TChildDto, TChildEntity>(childTableName, childKeySelector, childUseIdentityInsert);
 
-                // Mark only after both parent and child sync.
-                if (!isTellatroEndpoint)
+                // Mark only after both parent and child synced without error.
+                if (!isTellatroEndpoint && parentSynced && childSynced)
                 {
                     if (IsTableUpdated(normalizedParentTableName))
                     {
@@ -135,8 +137,10 @@ namespace SyncClient
                         await DeleteTable<TEntity>();
                     }
 
-                    await SyncInBatched<TDto, TEntity>(tableName, keySelector, useIdentityInsert);
-                    await MarkTableAsUpdated(normalizedTableName);
+                    if (await SyncInBatched<TDto, TEntity>(tableName, keySelector, useIdentityInsert))
+                    {
+                        await MarkTableAsUpdated(normalizedTableName);
+                    }
                 }
             }
             catch (Exception ex)
@@ -209,7 +213,10 @@ namespace SyncClient
             tableUpdate.LastUpdateTime = lastUpdateTime;
             await _context.SaveChangesAsync();
         }
-        public async Task SyncIn<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false) where TEntity : class
+        /// <summary>
+        /// Errors are logged and caught; the result tells whether the table was synced.
+        /// </summary>
+        public async Task<bool> SyncIn<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false) where TEntity : class
         {
             try
             {
@@ -236,6 +243,7 @@ namespace SyncClient
                 await ReplaceDtoExternalKeysWithInternalKeys<TDto, TEntity>(dtos);
 
                 await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
+                return true;
             }
             catch (Exception e)
             {
@@ -252,6 +260,8 @@ namespace SyncClient
                 {
                     _logger.LogError(ex2, "Error writing ApplicationLog for " + tableName);
                 }
+
+                return false;
             }
         }
         private async Task WriteApplicationLogAsync(string operationId, string applicationLogType, string text, bool isOk = true)
@@ -279,7 +289,7 @@ namespace SyncClient
             // the same time.
             await _context.SaveChangesAsync();
         }
-        public async Task SyncInByExternalId<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool prependHashToCode = false) where TEntity : class
+        public async Task<bool> SyncInByExternalId<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool prependHashToCode = false) where TEntity : class
         {
             try
             {
@@ -307,6 +317,7 @@ namespace SyncClient
 
                 // Write application log for successful sync  
                 await WriteApplicationLogAsync("SyncInByExternalId", tableName, $"SyncIn for {tableName} completed successfully. DTOs processed: {dtos.Count}.", true);
+                return true;
             }
             catch (Exception e)
             {
@@ -323,6 +334,8 @@ namespace SyncClient
                 {
                     _logger.LogError(ex2, "Error writing ApplicationLog for " + tableName);
                 }
+
+                return false;
             }
         }
         private static string GetExceptionMessage(Exception exception)
@@ -337,7 +350,7 @@ namespace SyncClient
 
             return currentException.Message;
         }
-        public async Task SyncInByCompositeKey<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, string[] entityKeyPropertyNames, bool useIdentityInsert = false) where TEntity : class
+        public async Task<bool> SyncInByCompositeKey<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, string[] entityKeyPropertyNames, bool useIdentityInsert = false) where TEntity : class
         {
             try
             {
@@ -358,12 +371,14 @@ namespace SyncClient
                 await ReplaceDtoExternalKeysWithInternalKeys<TDto, TEntity>(dtos);
 
                 await UpsertDtosByCompositeKey<TDto, TEntity>(tableName, keySelector, entityKeyPropertyNames, useIdentityInsert, dtos);
+                return true;
             }
             catch (Exception e)
             {
                 // Unlike SyncIn, errors here go only to the logger and no ApplicationLog row is
                 // written.
                 _logger.LogError(e, "Error downloading " + tableName);
+                return false;
             }
         }
         private async Task ReplaceDtoExternalKeysWithInternalKeys<TDto, TEntity>(List<TDto> dtos, bool prependHashToCode = false, bool ignorePrimaryKey = true) where TEntity : class

@@ -542,7 +542,7 @@ namespace SyncClient
         /// Like SyncIn, but it fetches through GetBigDtos and always upserts, with no parent-key
         /// remapping.
         /// </summary>
-        public async Task SyncInBatched<TDto, TEntity>(
+        public async Task<bool> SyncInBatched<TDto, TEntity>(
 string tableName,
 Func<TDto, object[]> keySelector,
 bool useIdentityInsert = false)
@@ -556,10 +556,12 @@ where TEntity : class
                 CheckDtos(dtos, tableName);
 
                 await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
+                return true;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex,"Error downloading "+tableName);
+                return false;
             }
         }
 

@@ -148,7 +148,7 @@ namespace SyncClient
         }
 
         private static object? ConvertKeyValue(
-            object value,
+            object? value,
             Type targetType,
             string propertyName,
             string entityTypeName)
@@ -156,6 +156,10 @@ namespace SyncClient
             // Convert.ChangeType cannot target Nullable<T>, so the underlying type is used. A null
             // value passes through as null.
             var nonNullableType = Nullable.GetUnderlyingType(targetType) ?? targetType;
+            if (value == null)
+            {
+                return null;
+            }
 
             try
             {

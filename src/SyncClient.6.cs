@@ -124,7 +124,7 @@ namespace SyncClient
                 try
                 {
                     await WriteApplicationLogAsync(
-                        "SyncInByExternalId",
+                        "SyncIn",
                         "ContactsAndFidelityCards",
                         "Error during SyncIn for ContactsAndFidelityCards: " + GetExceptionMessage(ex),
                         false);

@@ -162,7 +162,7 @@ public partial class SyncClient
                 break;
         }
 
-        _context.SaveChangesAsync();
+        _context.SaveChanges();
     }
     
     /// <summary>
@@ -231,8 +231,8 @@ public partial class SyncClient
         try
         {
             // One cut-off from Layouts is read before anything is written and then reused for
-            // StoreLayouts. This way the layouts saved below do not advance the StoreLayouts
-            // request past rows not yet fetched.
+            // StoreLayouts. Both are fetched before either is saved, so a failed fetch leaves the
+            // cut-off where it was and the next run asks for both again.
             var lastUpdateTimeVar = _context.Layouts.Max(x => x.LastUpdateTime);
             lastUpdateTimeVar = lastUpdateTimeVar ?? new DateTime(1900, 1, 1);
             var lastUpdateTimeUri = Uri.EscapeDataString(((DateTime)lastUpdateTimeVar).ToString("o"));
@@ -241,15 +241,15 @@ public partial class SyncClient
             List<LayoutDto> layoutDtos = await GetBigDtos<LayoutDto, Layout>(
                 tableName + "?lastUpdateTime=" + lastUpdateTimeUri);
             CheckDtos(layoutDtos, tableName);
-            await UpsertDtos<LayoutDto, Layout>(tableName,
-                dto => new object[] { dto.LayoutId }, 
-                true,
-                layoutDtos);
             tableName = "StoreLayouts";
             _logger.LogInformation("Getting " + tableName);
             List<StoreLayoutDto> storeLayoutDtos = await GetBigDtos<StoreLayoutDto, StoreLayout>(
                 tableName + "?lastUpdateTime=" + lastUpdateTimeUri);
             CheckDtos(storeLayoutDtos, tableName);
+            await UpsertDtos<LayoutDto, Layout>("Layouts",
+                dto => new object[] { dto.LayoutId }, 
+                true,
+                layoutDtos);
             await UpsertDtos<StoreLayoutDto, StoreLayout>(tableName,
                 dto => new object[] { dto.StoreLayoutId },
                 true, 

@@ -170,9 +170,9 @@ public partial class SyncClient
                 if (response.IsSuccessStatusCode)
                 {
                     _logger.LogInformation($"EntranceGood with id:{dto.EntranceGoodsId} with xxx successfully");
-                    // Only ReceiveTime is set here. The TransferTime filter above does not look at
-                    // this field.
+                    // TransferTime is stamped too, so the filter above does not pick the order again.
                     entity.ReceiveTime = serverTime; // Mark as received
+                    entity.TransferTime = serverTime;
                 }
                 else
                     _logger.LogError(response.Content.ReadAsStringAsync().Result);

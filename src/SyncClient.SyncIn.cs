@@ -471,9 +471,9 @@ namespace SyncClient
 
             CheckDtos(dtos, "ProductContainers");
 
-            // Every ProductContainerDetail row is deleted and saved before the upsert, which lets
-            // the incoming containers bring their full set of details back.
-            await DeleteProductContainerDetails();
+            // The details of every incoming container are deleted and saved before the upsert,
+            // which lets those containers bring their full set of details back.
+            await DeleteProductContainerDetails(dtos.Select(x => x.ProductContainerId).ToList());
 
             await UpsertDtos<ProductContainerDto, EF.ProductContainer>(
                "ProductContainers",
@@ -482,10 +482,11 @@ namespace SyncClient
                 dtos);
         }
 
-        async Task DeleteProductContainerDetails()
+        async Task DeleteProductContainerDetails(List<int> productContainerIds)
         {
             List<ProductContainerDetail> productContainerDetails = _context
                 .Set<ProductContainerDetail>()
+                .Where(x => productContainerIds.Contains(x.ProductContainerId))
                 .ToList();
             _context.RemoveRange(productContainerDetails);
             await _context.SaveChangesAsync();

@@ -26,12 +26,14 @@ public sealed class SyncHarness : IAsyncDisposable
 
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
     private readonly WebApplication _server;
+    private readonly List<(string Path, DateTime Time)> _requests;
 
-    private SyncHarness(WebApplication server, TableStore hq, string endpoint)
+    private SyncHarness(WebApplication server, TableStore hq, string endpoint, List<(string Path, DateTime Time)> requests)
     {
         _server = server;
         Hq = hq;
         Endpoint = endpoint;
+        _requests = requests;
         _connection.Open();
         using var context = NewContext();
         context.Database.EnsureCreated();
@@ -47,9 +49,30 @@ public sealed class SyncHarness : IAsyncDisposable
     {
         var store = new TableStore();
         var server = HqApi.Create(["--urls", "http://127.0.0.1:0"], store);
+        var requests = new List<(string Path, DateTime Time)>();
+        server.Use((context, next) =>
+        {
+            lock (requests)
+            {
+                requests.Add((context.Request.Path.Value!, DateTime.UtcNow));
+            }
+
+            return next(context);
+        });
         await server.StartAsync();
         var address = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        return new SyncHarness(server, store, address + "/api/");
+        return new SyncHarness(server, store, address + "/api/", requests);
+    }
+
+    /// <summary>
+    /// When (UTC) the head-office replacement was first asked for that path below /api/.
+    /// </summary>
+    public DateTime FirstRequestTime(string path)
+    {
+        lock (_requests)
+        {
+            return _requests.First(x => x.Path == "/api/" + path).Time;
+        }
     }
 
     public AppDbContext NewContext() => new(new DbContextOptionsBuilder<AppDbContext>()

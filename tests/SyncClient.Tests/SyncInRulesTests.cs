@@ -218,6 +218,144 @@ public class SyncInRulesTests
 
         var details = await context.ProductContainerDetails.AsNoTracking().OrderBy(x => x.ProductContainerRowId).ToListAsync();
         Assert.Equal([(3, 1), (4, 0)], details.Select(x => (x.ProductContainerRowId, x.StyleId)));
-        Assert.True((await context.IntegrationTimestamps.AsNoTracking().SingleAsync(x => x.EntityName == "ProductContainers")).Timestamp > seededTime);
+        var timestamp = (await context.IntegrationTimestamps.AsNoTracking().SingleAsync(x => x.EntityName == "ProductContainers")).Timestamp;
+        Assert.InRange(timestamp, seededTime.AddTicks(1), harness.FirstRequestTime("ProductContainers"));
+    }
+
+    [Fact]
+    public async Task Only_the_changed_containers_details_are_replaced()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var changedTime = new DateTime(2026, 3, 1);
+        // Container 2 changed and now has no lines; container 1 did not change.
+        harness.Seed("ProductContainers", new
+        {
+            ProductContainerId = 2, StoreId = SyncHarness.StoreId, ProductContainerTypeId = 1, ModifyTime = changedTime,
+            ProductContainerDetails = Array.Empty<object>()
+        });
+        await using (var seed = harness.NewContext())
+        {
+            seed.Set<ProductContainerType>().Add(new ProductContainerType { ProductContainerTypeId = 1 });
+            seed.ProductContainers.AddRange(
+                new ProductContainer
+                {
+                    ProductContainerId = 1, StoreId = SyncHarness.StoreId, ProductContainerTypeId = 1, ModifyTime = changedTime.AddDays(-1),
+                    ProductContainerDetails = { new ProductContainerDetail { ProductContainerRowId = 2, StyleId = 1 } }
+                },
+                new ProductContainer
+                {
+                    ProductContainerId = 2, StoreId = SyncHarness.StoreId, ProductContainerTypeId = 1, ModifyTime = changedTime,
+                    ProductContainerDetails = { new ProductContainerDetail { ProductContainerRowId = 3, StyleId = 1 } }
+                });
+            await seed.SaveChangesAsync();
+        }
+
+        await using var context = harness.NewContext();
+        await harness.RunExplicitOperation(context, "SyncInProductContainers");
+
+        var details = await context.ProductContainerDetails.AsNoTracking().OrderBy(x => x.ProductContainerRowId).ToListAsync();
+        Assert.Equal([(2, 1)], details.Select(x => (x.ProductContainerRowId, x.ProductContainerId)));
+    }
+
+    [Fact]
+    public async Task A_table_whose_download_fails_stays_queued_and_is_not_emptied_on_a_guess()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var time = new DateTime(2026, 3, 1);
+        string[] failing = ["Currencies", "Companies", "Licenses", "SecuritySystemPermissions", "Time", "VoucherGenerators", "TileMenuStyles"];
+        harness.Seed("TableUpdates", failing.Append("Banks").Select(name => (object)new { TableName = name, LastUpdateTime = time }).ToArray());
+        harness.Seed("Banks", new { BankId = 1 });
+        // Rows that do not read as their DTOs, and a time row that only SQL Server's bulk copy saves.
+        harness.Seed("Currencies", new { CurrencyId = "one" });
+        harness.Seed("Companies", new { CompanyId = "one" });
+        harness.Seed("Licenses", new { StoreId = "one", CashRegister = 1 });
+        harness.Seed("SecuritySystemPermissions", new { Oid = "one" });
+        harness.Seed("VoucherGenerators", new { VoucherGeneratorId = "one" });
+        harness.Seed("TileMenuStyles", new { TileMenuStyleId = "one" });
+        harness.Seed("Time", new { PkDate = time });
+        await using (var seed = harness.NewContext())
+        {
+            seed.TileMenuStyles.Add(new TileMenuStyle { TileMenuStyleId = 5 });
+            await seed.SaveChangesAsync();
+        }
+
+        await using var context = harness.NewContext();
+        foreach (var operation in new[] { "SyncSmallTables1", "SyncSmallTables2", "SyncSmallTables3", "SyncVoucherGenerationsMultimarca", "SyncTileMenuStyleMultimarca" })
+        {
+            await harness.RunExplicitOperation(context, operation);
+        }
+
+        var marked = await context.TableUpdates.AsNoTracking().ToDictionaryAsync(x => x.TableName, x => x.LastUpdateTime);
+        Assert.Equal(time, marked["Banks"]);
+        Assert.All(failing.Where(x => x != "TileMenuStyles"), name => Assert.Equal(new DateTime(1900, 1, 1), marked[name]));
+        // The multimarca styles are only replaced once their download succeeded.
+        Assert.Equal(5, (await context.TileMenuStyles.AsNoTracking().SingleAsync()).TileMenuStyleId);
+    }
+
+    [Fact]
+    public async Task Tile_menu_styles_are_kept_while_head_office_reports_no_change()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        harness.Seed("TileMenuStyles", new { TileMenuStyleId = 6 });
+        await using var context = harness.NewContext();
+        context.TileMenuStyles.Add(new TileMenuStyle { TileMenuStyleId = 5 });
+        await context.SaveChangesAsync();
+
+        await harness.RunExplicitOperation(context, "SyncTileMenuStyle");
+
+        Assert.Equal(5, (await context.TileMenuStyles.AsNoTracking().SingleAsync()).TileMenuStyleId);
+    }
+
+    [Fact]
+    public async Task Layouts_are_saved_only_with_their_store_layouts()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        harness.Seed("Layouts", new { LayoutId = 1, LastUpdateTime = new DateTime(2026, 3, 1) });
+        harness.Seed("StoreLayouts", new { StoreLayoutId = "one", LastUpdateTime = new DateTime(2026, 3, 1) });
+        await using var context = harness.NewContext();
+
+        await harness.RunExplicitOperation(context, "SyncLayouts");
+
+        Assert.Empty(await context.Layouts.ToListAsync());
+    }
+
+    [Fact]
+    public async Task A_price_list_with_an_unknown_product_is_not_saved()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        harness.Seed("PriceLists", new { PriceListId = 1 });
+        harness.Seed("PriceListDetails",
+            new { PriceListDetailId = 10, PriceListId = 1, ProductId = "A1" },
+            new { PriceListDetailId = 11, PriceListId = 1, ProductId = "ZZ" });
+        await using var context = harness.NewContext();
+        context.Set<Store>().Add(new Store { StoreId = SyncHarness.StoreId, CompanyId = 3 });
+        context.Products.Add(new Product { ProductId = "A1" });
+        await context.SaveChangesAsync();
+
+        await harness.RunExplicitOperation(context, "SyncInPriceLists");
+
+        Assert.Empty(await context.Set<PriceListsDetail>().ToListAsync());
+        Assert.Empty(await context.Set<PriceList>().ToListAsync());
+    }
+
+    [Fact]
+    public async Task Multimarca_price_list_details_skip_blank_products_and_the_watermark_is_the_runs_start()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        harness.Seed("PriceLists", new { PriceListId = 1, Code = "L1" });
+        harness.Seed("PriceListDetails",
+            new { PriceListDetailId = 10, PriceListId = 1, ProductId = "900" },
+            new { PriceListDetailId = 11, PriceListId = 1, ProductId = " " });
+        await using var context = harness.NewContext();
+        context.Set<Store>().Add(new Store { StoreId = SyncHarness.StoreId, CompanyId = 3 });
+        context.Products.Add(new Product { ProductId = "A1", ExternalCode = "900" });
+        await context.SaveChangesAsync();
+
+        await harness.RunExplicitOperation(context, "SyncInPriceListsMultimarca");
+
+        var detail = await context.Set<PriceListsDetail>().AsNoTracking().SingleAsync();
+        Assert.Equal(("A1", "10"), (detail.ProductId, detail.ExternalCode));
+        var watermark = (await context.IntegrationTimestamps.AsNoTracking().SingleAsync(x => x.EntityName == "PriceListDetails")).Timestamp;
+        Assert.True(watermark.ToUniversalTime() <= harness.FirstRequestTime("PriceListDetails/1"));
     }
 }

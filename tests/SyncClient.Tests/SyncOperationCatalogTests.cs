@@ -50,5 +50,7 @@ public class SyncOperationCatalogTests
         Assert.Equal(SyncStoreModeCompatibility.StandardStoreOnly, explicitOperations.First(x => x.Name == "SyncProducts").StoreModeCompatibility);
         Assert.Equal(SyncStoreModeCompatibility.MultimarcaStoreOnly, explicitOperations.First(x => x.Name == "SyncInEntranceGoodsMultimarca").StoreModeCompatibility);
         Assert.Equal(SyncOperationCatalog.ComplexOperations, SyncOperationCatalog.All);
+        Assert.Equal(explicitOperations.Count, explicitOperations.Select(x => x.Name).Distinct().Count());
+        Assert.Equal(SyncStoreModeCompatibility.StandardStoreOnly, explicitOperations.Single(x => x.Name == "SyncOutStoreDayClose").StoreModeCompatibility);
     }
 }

@@ -88,4 +88,62 @@ public class SyncOutRulesTests
         Assert.Equal([eligible.DeliveryDocumentId], stamped);
         Assert.Contains(harness.Log, x => x.Contains($"Missing or invalid ExternalCode for local StyleId {UnmatchedStyle} in DeliveryDocumentDetail."));
     }
+
+    [Fact]
+    public async Task A_work_order_goes_once_its_creating_contact_has_gone()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        var sentContact = new Contact { ContactId = Guid.NewGuid(), TransferTime = DateTime.Today };
+        var unsentContact = new Contact { ContactId = Guid.NewGuid() };
+        await using var context = harness.NewContext();
+        context.Contacts.AddRange(sentContact, unsentContact);
+        context.Orders.AddRange(
+            new Order { OrderId = 1, CreateStoreId = SyncHarness.StoreId, CreateContactId = sentContact.ContactId },
+            new Order { OrderId = 2, CreateStoreId = SyncHarness.StoreId, CreateContactId = unsentContact.ContactId },
+            new Order { OrderId = 3, DeliveryStoreId = SyncHarness.StoreId });
+        await context.SaveChangesAsync();
+
+        await harness.RunExplicitOperation(context, "SyncOutWorkOrders");
+
+        // Orders are posted with the default (camel-case) JSON names.
+        Assert.Equal([1, 3], harness.Hq.Rows("Orders").Select(x => (int)x["orderId"]!).Order());
+    }
+
+    [Fact]
+    public async Task An_accepted_entrance_goods_order_is_not_sent_again()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        await using (var seed = harness.NewContext())
+        {
+            seed.EntranceGoods.Add(new EntranceGood { EntranceGoodsId = Guid.NewGuid(), StoreId = SyncHarness.StoreId, SourceSupplierId = 1, CertifyTime = DateTime.Today });
+            await seed.SaveChangesAsync();
+        }
+
+        for (var run = 0; run < 2; run++)
+        {
+            await using var context = harness.NewContext();
+            await harness.RunExplicitOperation(context, "SyncOutEntranceGoodsOrders");
+        }
+
+        Assert.Single(harness.Hq.Rows("EntranceGoods/Orders"));
+    }
+
+    [Fact]
+    public async Task A_multimarca_receipt_head_office_accepted_is_not_sent_again()
+    {
+        await using var harness = await SyncHarness.StartAsync();
+        EntranceGood Receipt(DateTime? receiveTime) => new()
+        {
+            EntranceGoodsId = Guid.NewGuid(), StoreId = 1, CertifyTime = DateTime.Today, ReceiveTime = receiveTime,
+            DeliveryDocument = new DeliveryDocument { DeliveryDocumentId = Guid.NewGuid(), StoreId = 1, TransferTime = DateTime.Today }
+        };
+        var pending = Receipt(null);
+        await using var context = harness.NewContext();
+        context.EntranceGoods.AddRange(pending, Receipt(DateTime.Today));
+        await context.SaveChangesAsync();
+
+        await harness.NewClient(context).SyncOutEntranceGoodsMultimarca();
+
+        Assert.Equal(pending.EntranceGoodsId, Assert.Single(harness.Hq.Rows("EntranceGoods"))["EntranceGoodsId"]!.GetValue<Guid>());
+    }
 }
