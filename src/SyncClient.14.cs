@@ -218,9 +218,7 @@ namespace SyncClient
             // When the service reports TileMenuStyles as updated, every row is deleted before the
             // pull, so a failed download leaves the table empty rather than holding the previous
             // styles; it stays unmarked and is pulled again on the next run.
-            if (IsTableUpdated("tilemenustyles"))
-                await _context.TileMenuStyles.ExecuteDeleteAsync();
-            await this.SyncUpdatedTable<TileMenuStyleDto, TileMenuStyle>("TileMenuStyles", dto => new object[] { dto.TileMenuStyleId });
+            await this.SyncUpdatedTable<TileMenuStyleDto, TileMenuStyle>("TileMenuStyles", dto => new object[] { dto.TileMenuStyleId }, deleteTableBeforeInsert: true);
         }
 
 
