@@ -1,6 +1,0 @@
-namespace SyncClient
-{
-    public partial class SyncClient
-    {
-    }
-}
