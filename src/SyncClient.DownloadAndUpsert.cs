@@ -18,7 +18,6 @@ namespace SyncClient
 {
     public partial class SyncClient
     {
-        //SyncIn
         public async Task SyncInBigLastUpdateTime<TDto, TEntity>(
                                     string tableName,
                                     Func<TDto, object[]> keySelector,

@@ -214,7 +214,6 @@ public partial class SyncClient
             return;
         }
 
-        // 1. Colectezi toți StyleId-ii necesari
         var localStyleIds = new HashSet<int>();
         foreach (var entity in entities)
         {
@@ -230,10 +229,8 @@ public partial class SyncClient
 
         var localStyleIdsList = localStyleIds.ToList();
 
-        // 2. Faci o metodă de query care ia toți ExternalCode pentru acele StyleId-uri
         var styleMap = await GetStyleIDMapAsync(localStyleIdsList);
 
-        // 3. Obții timpul serverului
         var serverTime = await client.GetFromJsonAsync<DateTime>("Server\\Time");
 
         // Each order maps and posts on its own, so a failure in one order does not stop the rest.
@@ -245,7 +242,6 @@ public partial class SyncClient
             {
                 var entranceGoodsDto = _mapper.Map<EntranceGoodDto>(entity);
 
-                // 4. Înlocuiești StyleId cu ExternalCode
                 if (entranceGoodsDto.EntranceGoodsOrderDetails != null)
                 {
                     foreach (var detailDto in entranceGoodsDto.EntranceGoodsOrderDetails)
@@ -267,7 +263,6 @@ public partial class SyncClient
                             throw new Exception($"Missing or invalid ExternalCode for local StyleId {localStyleId} in EntranceGoodsOrderDetail.");
                         }
 
-                        // La fel pentru movements
                         if (detailDto.Movements != null)
                         {
                             foreach (var movDto in detailDto.Movements)

@@ -25,7 +25,6 @@ namespace SyncClient
 
                 _logger.LogInformation("Starting SyncOut InventoriesProductContainers");
 
-                // Paso 1: Cargar las entidades en la base de datos local
                 var productContainers = await _context.ProductContainers
                     .Include(pc => pc.ProductContainerDetails)
                     .Where(pc => pc.TransferTime == null) //registros no transferidos
@@ -39,7 +38,6 @@ namespace SyncClient
                 _mapper.Map(productContainers, productContainerDto);
 
 
-                // Paso 2: Insertar o actualizar los ProductContainers en HQR DB
                 foreach (var productContainer in productContainerDto)
                 {
                     var response = await client.PostAsJsonAsync("ProductContainers/InventoryProductContainers", productContainer);
@@ -162,7 +160,6 @@ namespace SyncClient
                 .ToListAsync();
 
 
-            // Paso 2: Insertar o actualizar los ProductContainers en HQR DB
             foreach (var entity in productContainers)
             {
                 try
