@@ -50,7 +50,7 @@ namespace SyncClient
 
                 while (true)
                 {
-                    string hostName = BuildSyncInContactsUrl(
+                    string requestUrl = BuildSyncInContactsUrl(
                         storeId.Value,
                         syncCashRegister,
                         lastSyncTime,
@@ -59,7 +59,7 @@ namespace SyncClient
                         effectivePageSize);
 
                     Stopwatch downloadTimer = Stopwatch.StartNew();
-                    List<ContactDto> contactDtos = await client.GetFromJsonAsync<List<ContactDto>>(hostName) ?? new List<ContactDto>();
+                    List<ContactDto> contactDtos = await client.GetFromJsonAsync<List<ContactDto>>(requestUrl) ?? new List<ContactDto>();
                     downloadTimer.Stop();
 
                     if (contactDtos.Count == 0)
@@ -150,21 +150,21 @@ namespace SyncClient
 
         private string BuildSyncInContactsUrl(int syncStoreId, int syncCashRegister, DateTime lastSyncTime, Guid lastContactId, int? companyId, int pageSize)
         {
-            var host = new StringBuilder("Contacts/SyncIn?");
-            host.Append($"storeId={syncStoreId}");
-            host.Append($"&cashRegister={syncCashRegister}");
+            var urlBuilder = new StringBuilder("Contacts/SyncIn?");
+            urlBuilder.Append($"storeId={syncStoreId}");
+            urlBuilder.Append($"&cashRegister={syncCashRegister}");
             // The round-trip "O" format is escaped so characters such as ':' and '+' survive in
             // the query string.
-            host.Append($"&lastSyncTime={Uri.EscapeDataString(lastSyncTime.ToString("O"))}");
-            host.Append($"&lastContactId={lastContactId}");
-            host.Append($"&pageSize={pageSize}");
+            urlBuilder.Append($"&lastSyncTime={Uri.EscapeDataString(lastSyncTime.ToString("O"))}");
+            urlBuilder.Append($"&lastContactId={lastContactId}");
+            urlBuilder.Append($"&pageSize={pageSize}");
 
             if (companyId.HasValue)
             {
-                host.Append($"&companyId={companyId.Value}");
+                urlBuilder.Append($"&companyId={companyId.Value}");
             }
 
-            return host.ToString();
+            return urlBuilder.ToString();
         }
 
         private async Task SyncInEntranceGoods()
@@ -177,16 +177,16 @@ namespace SyncClient
                 var lastUpdateTime = timestamp == null ? DateTime.UtcNow.AddDays(-300) : timestamp.Timestamp;
                 // The "o" round-trip format keeps full precision and the offset. It is escaped
                 // because it contains ':' and may contain '+'.
-                var host = $"DeliveryDocuments?lastUpdateTime=" + Uri.EscapeDataString(lastUpdateTime.ToString("o"));
+                var url = $"DeliveryDocuments?lastUpdateTime=" + Uri.EscapeDataString(lastUpdateTime.ToString("o"));
 
                 var deliveryDocumentDtos = new List<DeliveryDocumentDto>();
                 var skipCount = 0;
 
-                host += $"&top={top}&skip={skipCount}&storeId={storeId}";
+                url += $"&top={top}&skip={skipCount}&storeId={storeId}";
 
                 if (cashRegister != null)
                 {
-                    host += $"&cashRegister={cashRegister}";
+                    url += $"&cashRegister={cashRegister}";
                 }
 
                 while (true)
@@ -194,7 +194,7 @@ namespace SyncClient
                     List<DeliveryDocumentDto> items = new List<DeliveryDocumentDto>();
                     try
                     {
-                        items = await client.GetFromJsonAsync<List<DeliveryDocumentDto>>(host);
+                        items = await client.GetFromJsonAsync<List<DeliveryDocumentDto>>(url);
                         deliveryDocumentDtos.AddRange(items);
 
                         // A page shorter than top ends paging, the same rule the contact sync
@@ -215,7 +215,7 @@ namespace SyncClient
                     // be in skipCount when Replace runs. That is why skipCount is incremented only
                     // afterwards. With top = 500, the URL goes from skip=0 to skip=500, then to
                     // skip=1000.
-                    host = host.Replace($"skip={skipCount}", $"skip={skipCount + top}");
+                    url = url.Replace($"skip={skipCount}", $"skip={skipCount + top}");
                     skipCount = skipCount + top;
                 }
 

@@ -125,7 +125,7 @@ namespace SyncClient
             return integrationTimestamp;
         }
 
-        public async Task<List<TDto>> GetBigDtos<TDto, TEntity>(string url, bool replaceForeignKeysWithRemoteId = false) where TEntity : class
+        public async Task<List<TDto>> GetBigDtos<TDto, TEntity>(string url, bool replaceExternalKeysWithInternalKeys = false) where TEntity : class
         {
             List<TDto> dtos = new List<TDto>();
             int skipCount = 0;
@@ -147,7 +147,7 @@ namespace SyncClient
                     // short-page check.
                     List<TDto> downloadedDtos = await client.GetFromJsonAsync<List<TDto>>(url) ?? new List<TDto>();
 
-                    if (replaceForeignKeysWithRemoteId)
+                    if (replaceExternalKeysWithInternalKeys)
                     {
                         await ReplaceDtoExternalKeysWithInternalKeys<TDto, TEntity>(downloadedDtos, false, true);
                     }

@@ -247,14 +247,14 @@ namespace SyncClient
                     InternalKey = EF.Property<object>(entity, primaryKeyPropertyName),
                     ExternalCode = EF.Property<string>(entity, "ExternalCode"),
                 })
-                .Where(entity => entity.ExternalCode != null && externalCodes.Contains(entity.ExternalCode))
+                .Where(row => row.ExternalCode != null && externalCodes.Contains(row.ExternalCode))
                 .ToListAsync();
 
             // Rows with a null key are dropped so that each dictionary value can be used as a key
             // without a null check.
             return rows
-                .Where(entity => entity.InternalKey != null)
-                .GroupBy(entity => entity.ExternalCode!, StringComparer.OrdinalIgnoreCase)
+                .Where(row => row.InternalKey != null)
+                .GroupBy(row => row.ExternalCode!, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First().InternalKey!, StringComparer.OrdinalIgnoreCase);
         }
 
@@ -297,15 +297,15 @@ namespace SyncClient
                     InternalKey = EF.Property<TKey>(entity, primaryKeyPropertyName),
                     ExternalCode = EF.Property<string>(entity, "ExternalCode"),
                 })
-                .Where(entity =>
-                    entity.ExternalCode != null &&
-                    typedInternalKeys.Contains(entity.InternalKey))
+                .Where(row =>
+                    row.ExternalCode != null &&
+                    typedInternalKeys.Contains(row.InternalKey))
                 .ToListAsync();
 
             // The primary key is unique and the query has no join, so no key repeats and
             // ToDictionary can't hit a duplicate.
             return rows
-                .ToDictionary(entity => (object)entity.InternalKey!, entity => entity.ExternalCode!);
+                .ToDictionary(row => (object)row.InternalKey!, row => row.ExternalCode!);
         }
 
         /// <summary>
@@ -406,18 +406,18 @@ namespace SyncClient
         /// </summary>
         private string GetPrimaryKeyName<TEntity>() where TEntity : class
         {
-            var primaryKey = _context.Model
+            var primaryKeyProperty = _context.Model
                 .FindEntityType(typeof(TEntity))?
                 .FindPrimaryKey()?
                 .Properties
                 .FirstOrDefault();
 
-            if (primaryKey == null)
+            if (primaryKeyProperty == null)
             {
                 throw new InvalidOperationException($"Primary key not found for entity {typeof(TEntity).Name}");
             }
 
-            return primaryKey.Name;
+            return primaryKeyProperty.Name;
         }
 
         /// <summary>

@@ -159,11 +159,11 @@ namespace SyncClient
                 // Clearing first means an empty or failed response leaves no table marked for
                 // download.
                 updatedTableNames.Clear();
-                var response = $"TableUpdates?storeId={storeId.GetValueOrDefault()}&cashRegister={cashRegister.GetValueOrDefault()}";
+                var url = $"TableUpdates?storeId={storeId.GetValueOrDefault()}&cashRegister={cashRegister.GetValueOrDefault()}";
                 // Rows with a blank table name are dropped. Names that differ only in letter case
                 // are collapsed, and the first row received wins. Without this, the dictionary
                 // inserts below would throw on duplicate keys.
-                List<TableUpdateDto> serverTableUpdateDtos = (await client.GetFromJsonAsync<List<TableUpdateDto>>(response))?
+                List<TableUpdateDto> serverTableUpdateDtos = (await client.GetFromJsonAsync<List<TableUpdateDto>>(url))?
                     .Where(x => !string.IsNullOrWhiteSpace(x.TableName))
                     .GroupBy(x => x.TableName, StringComparer.OrdinalIgnoreCase)
                     .Select(x => x.First())
@@ -186,20 +186,20 @@ namespace SyncClient
                 // A table the client has never tracked gets a local row with the default time and
                 // the server's download order. It is always queued for download, using the server
                 // time, or the default when the server sends none.
-                foreach (TableUpdateDto t in serverTableUpdateDtos)
+                foreach (TableUpdateDto serverTableUpdate in serverTableUpdateDtos)
                 {
-                    if (!clientTableUpdates.ContainsKey(t.TableName))
+                    if (!clientTableUpdates.ContainsKey(serverTableUpdate.TableName))
                     {
                         var newTableUpdate = _context.TableUpdates.Add(new TableUpdate()
                         {
-                            TableName = t.TableName,
+                            TableName = serverTableUpdate.TableName,
                             LastUpdateTime = TableUpdateSyncDefinitions.DefaultLastUpdateTime,
-                            DownloadOrder = t.DownloadOrder
+                            DownloadOrder = serverTableUpdate.DownloadOrder
                         }).Entity;
                         // The new row is added to the lookup so the indexer in the second loop
                         // cannot miss it.
                         clientTableUpdates.Add(newTableUpdate.TableName, newTableUpdate);
-                        updatedTableNames[t.TableName] = t.LastUpdateTime ?? TableUpdateSyncDefinitions.DefaultLastUpdateTime;
+                        updatedTableNames[serverTableUpdate.TableName] = serverTableUpdate.LastUpdateTime ?? TableUpdateSyncDefinitions.DefaultLastUpdateTime;
                         addedAnyNewTableUpdate = true;
                     }
                 }
@@ -213,21 +213,21 @@ namespace SyncClient
 
                 // Tables already queued as new are skipped here. The remaining tables are queued
                 // only if they are stale.
-                foreach (TableUpdateDto t in serverTableUpdateDtos)
+                foreach (TableUpdateDto serverTableUpdate in serverTableUpdateDtos)
                 {
-                    if (!updatedTableNames.ContainsKey(t.TableName))
+                    if (!updatedTableNames.ContainsKey(serverTableUpdate.TableName))
                     {
-                        var lastServerUpdateTime = t.LastUpdateTime ?? TableUpdateSyncDefinitions.DefaultLastUpdateTime;
+                        var lastServerUpdateTime = serverTableUpdate.LastUpdateTime ?? TableUpdateSyncDefinitions.DefaultLastUpdateTime;
                         // A missing local time counts as the default time. Any real server time
                         // after the default therefore triggers a download.
-                        var lastClientUpdateTime = clientTableUpdates[t.TableName].LastUpdateTime ?? TableUpdateSyncDefinitions.DefaultLastUpdateTime;
+                        var lastClientUpdateTime = clientTableUpdates[serverTableUpdate.TableName].LastUpdateTime ?? TableUpdateSyncDefinitions.DefaultLastUpdateTime;
 
                         // When the server's time equals the default, meaning it sent none or sent
                         // the default itself, the table is always downloaded. A strict less-than
                         // keeps tables with equal times from downloading again.
                         if (lastServerUpdateTime == TableUpdateSyncDefinitions.DefaultLastUpdateTime || lastClientUpdateTime < lastServerUpdateTime)
                         {
-                            updatedTableNames.Add(t.TableName, lastServerUpdateTime);
+                            updatedTableNames.Add(serverTableUpdate.TableName, lastServerUpdateTime);
                         }
                     }
                 }

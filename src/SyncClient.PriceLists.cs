@@ -147,7 +147,7 @@ namespace SyncClient
 
         private async Task SyncInB2BPriceListsDto()
         {
-            var dto1 = await client.GetFromJsonAsync<List<B2bpriceListDetailDto>>("B2BPriceListDetails");
+            var downloadedDtos = await client.GetFromJsonAsync<List<B2bpriceListDetailDto>>("B2BPriceListDetails");
 
             // This is also deferred, so the filter below sends a separate query to the database
             // for each detail that is checked.
@@ -155,7 +155,7 @@ namespace SyncClient
 
             // Details are kept only if their parent B2B list is already stored locally. That is
             // why this runs after the B2B price lists are synced in.
-            var dtos = dto1.Where(x => currentB2bPriceListsIds.Contains(x.B2bpriceListId)).ToList();
+            var dtos = downloadedDtos.Where(x => currentB2bPriceListsIds.Contains(x.B2bpriceListId)).ToList();
 
             await UpsertDtos<B2bpriceListDetailDto, B2bpriceListDetail>(
                 tableName: "B2BPriceListDetails",
@@ -170,7 +170,7 @@ namespace SyncClient
             {
                 // A null price list response makes the foreach throw, and the catch below only
                 // logs it, so the later steps in SyncPriceLists still run.
-                var (distributionStoreClusterId, companyId, prices) = await GetPriceListsDtos();
+                var (distributionStoreClusterId, companyId, priceLists) = await GetPriceListsDtos();
 
                 // This is a deferred query, so the Contains check below runs as a database query
                 // for each price list.
@@ -182,7 +182,7 @@ namespace SyncClient
                 // Fetch only new or updated PriceListDetails
                 var lastUpdateTime = _context.Products.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
 
-                foreach (var priceList in prices)
+                foreach (var priceList in priceLists)
                 {
                     var url = $"PriceListDetails/{priceList.PriceListId}?lastUpdateTime={Uri.EscapeDataString(lastUpdateTime.ToString("o"))}";
 
@@ -222,7 +222,7 @@ namespace SyncClient
             }
         }
 
-        private async Task<(int? distributionStoreClusterId, int companyId, List<PriceListDto> prices)> GetPriceListsDtos()
+        private async Task<(int? distributionStoreClusterId, int companyId, List<PriceListDto> priceLists)> GetPriceListsDtos()
         {
             int? distributionStoreClusterId = GetDistributionStoreClusterId(storeId);
 
@@ -233,9 +233,9 @@ namespace SyncClient
 
             _logger.LogInformation("Getting PriceLists");
 
-            var prices = await client.GetFromJsonAsync<List<PriceListDto>>($"PriceLists?storeId={storeId}");
+            var priceLists = await client.GetFromJsonAsync<List<PriceListDto>>($"PriceLists?storeId={storeId}");
 
-            return (distributionStoreClusterId, companyId, prices);
+            return (distributionStoreClusterId, companyId, priceLists);
         }
 
         public async Task SyncPriceListsMultimarca()

@@ -43,12 +43,12 @@ namespace SyncClient
                 var encodedLastUpdateTime = Uri.EscapeDataString(lastUpdateTime.ToString("o"));
                 var endpoint = $"ProductContainers?lastUpdateTime={encodedLastUpdateTime}";
 
-                var distributionCenterId = GetDistributionStoreClusterId(storeId);
+                var distributionStoreClusterId = GetDistributionStoreClusterId(storeId);
 
                 var companyId = _context.Set<Store>().Where(s => s.StoreId == storeId).Select(s => s.CompanyId).FirstOrDefault();
 
-                if (distributionCenterId.HasValue)
-                    endpoint += $"&distributionStoreClusterId={distributionCenterId}";
+                if (distributionStoreClusterId.HasValue)
+                    endpoint += $"&distributionStoreClusterId={distributionStoreClusterId}";
 
                 // Zero means no store row was found (FirstOrDefault default), so the filter is
                 // left out rather than sent as companyId=0.

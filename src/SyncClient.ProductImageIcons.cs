@@ -47,15 +47,15 @@ namespace SyncClient
 
                     // This counts every product that has an image row in the batch, including
                     // those whose icon was already equal, not only the ones changed.
-                    var updatedCountTemp = productsToUpdate.Select((x) => x.product.ProductId).Distinct().Count();
+                    var batchUpdatedCount = productsToUpdate.Select((x) => x.product.ProductId).Distinct().Count();
 
                     await _context.SaveChangesAsync();
                     // Clearing after each save keeps tracked entities from piling up across
                     // batches.
                     _context.ChangeTracker.Clear();
-                    updatedCount += updatedCountTemp;
+                    updatedCount += batchUpdatedCount;
 
-                    _logger.LogInformation("Updated Product ImageIcon batch {BatchNumber}: {UpdatedCount} products, total updated {TotalUpdated}", batchNumber, updatedCountTemp, updatedCount);
+                    _logger.LogInformation("Updated Product ImageIcon batch {BatchNumber}: {UpdatedCount} products, total updated {TotalUpdated}", batchNumber, batchUpdatedCount, updatedCount);
                 }
             }
             catch (Exception ex)
@@ -96,13 +96,13 @@ namespace SyncClient
                         item.product.ImageIcon = item.productImage.ProductImageIcon;
                     }
 
-                    var updatedCountTemp = productsToUpdate.Select((x) => x.product.ProductId).Distinct().Count();
+                    var batchUpdatedCount = productsToUpdate.Select((x) => x.product.ProductId).Distinct().Count();
 
                     await _context.SaveChangesAsync();
                     _context.ChangeTracker.Clear();
-                    updatedCount += updatedCountTemp;
+                    updatedCount += batchUpdatedCount;
 
-                    _logger.LogInformation("Updated Product ImageIcon batch {BatchNumber}: {UpdatedCount} products, total updated {TotalUpdated}", batchNumber, updatedCountTemp, updatedCount);
+                    _logger.LogInformation("Updated Product ImageIcon batch {BatchNumber}: {UpdatedCount} products, total updated {TotalUpdated}", batchNumber, batchUpdatedCount, updatedCount);
                 }
             }
             catch (Exception ex)

@@ -46,12 +46,12 @@ namespace SyncClient
                 .Concat(aggregateDto.Movements.Select(x => x.StyleId))
                 .ToHashSet();
 
-            var styleExists = await _context.Styles
+            var existingStyleIds = await _context.Styles
                 .Where(x => styleIds.Contains(x.StyleId))
                 .Select(x => x.StyleId)
                 .ToListAsync();
 
-            var missingStyles = styleIds.Except(styleExists).ToList();
+            var missingStyles = styleIds.Except(existingStyleIds).ToList();
             if (missingStyles.Count == 0)
             {
                 return true;
@@ -295,11 +295,11 @@ namespace SyncClient
 
             var styleIDMap = await GetStyleIDMapAsync(allStyleid);
 
-            foreach (var prodCont in dtos)
+            foreach (var movementDto in dtos)
             {
-                if (styleIDMap.TryGetValue(prodCont.StyleId.ToString(), out var newStyleID))
+                if (styleIDMap.TryGetValue(movementDto.StyleId.ToString(), out var newStyleID))
                 {
-                    prodCont.StyleId = int.TryParse(newStyleID, out var parsed) ? parsed : 0;
+                    movementDto.StyleId = int.TryParse(newStyleID, out var parsed) ? parsed : 0;
                 }
             }
 
@@ -410,9 +410,9 @@ namespace SyncClient
                 CheckDtos(dtos, "ItemTemplates");
 
                 var itemTemplateDetails = dtos.SelectMany(x => x.ItemTemplateDetails).ToList();
-                foreach (var pc in dtos)
+                foreach (var dto in dtos)
                 {
-                    pc.ItemTemplateDetails = null;
+                    dto.ItemTemplateDetails = null;
                 }
 
 

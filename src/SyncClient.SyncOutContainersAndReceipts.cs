@@ -34,22 +34,22 @@ namespace SyncClient
 
                 // The DTO list is filled in place from the loaded entities; the loop below finds
                 // each entity again by ProductContainerId to stamp it.
-                var productContainerDto = new List<ProductContainerDto>();
-                _mapper.Map(productContainers, productContainerDto);
+                var productContainerDtos = new List<ProductContainerDto>();
+                _mapper.Map(productContainers, productContainerDtos);
 
 
-                foreach (var productContainer in productContainerDto)
+                foreach (var productContainerDto in productContainerDtos)
                 {
-                    var response = await client.PostAsJsonAsync("ProductContainers/InventoryProductContainers", productContainer);
+                    var response = await client.PostAsJsonAsync("ProductContainers/InventoryProductContainers", productContainerDto);
 
 
                     if (response.IsSuccessStatusCode)
                     {
-                        _logger.LogInformation($"ProductContainer with ID {productContainer.ProductContainerId} synced out");
+                        _logger.LogInformation($"ProductContainer with ID {productContainerDto.ProductContainerId} synced out");
 
                         // If no loaded entity has the DTO's ID, nothing is stamped and the
                         // container is sent again on the next run.
-                        var entity = productContainers.FirstOrDefault(pc => pc.ProductContainerId == productContainer.ProductContainerId);
+                        var entity = productContainers.FirstOrDefault(pc => pc.ProductContainerId == productContainerDto.ProductContainerId);
                         if (entity != null)
                         {
                             entity.TransferTime = DateTime.UtcNow;
@@ -60,11 +60,11 @@ namespace SyncClient
                     }
                     else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                     {
-                        _logger.LogInformation($"ProductContainer with ID {productContainer.ProductContainerId} not found in HQ DB");
+                        _logger.LogInformation($"ProductContainer with ID {productContainerDto.ProductContainerId} not found in HQ DB");
                     }
                     else
                     {
-                        _logger.LogInformation($"Something went wrong with syncing ProductContainer {productContainer.ProductContainerId}");
+                        _logger.LogInformation($"Something went wrong with syncing ProductContainer {productContainerDto.ProductContainerId}");
                     }
                 }
 

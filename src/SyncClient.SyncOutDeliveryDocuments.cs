@@ -43,9 +43,9 @@ public partial class SyncClient
                 if (deliveryDocumentDto.DeleteTime == null)
                 {
                     var serverDateTime= await client.GetFromJsonAsync<DateTime>(@"Server\Time");
-                    var postDeliveryDocument =
+                    var response =
                     await client.PostAsJsonAsync("DeliveryDocuments", deliveryDocumentDto, _jsonOptions);
-                if (postDeliveryDocument.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
                     _logger.LogInformation($"DeliveryDocument with id:{deliveryDocumentDto.DeliveryDocumentId} synced successfully.");
                     foreach (var detail in document.DeliveryDocumentDetails)
@@ -67,7 +67,7 @@ public partial class SyncClient
                 }
                 else
                 {
-                    _logger.LogError( postDeliveryDocument.Content.ReadAsStringAsync().Result);
+                    _logger.LogError( response.Content.ReadAsStringAsync().Result);
                 }
                     
                 }

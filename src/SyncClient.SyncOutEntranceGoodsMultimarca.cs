@@ -23,7 +23,7 @@ namespace SyncClient
             var entranceGoodsToSync = await _context.EntranceGoods
                 .Include(x => x.DeliveryDocument)
                     .ThenInclude(ddt => ddt.DeliveryDocumentDetails)
-                        .ThenInclude(m => m.MovementEntranceGoodsDeliveryDetails)
+                        .ThenInclude(detail => detail.MovementEntranceGoodsDeliveryDetails)
                                .Where(x => x.CertifyTime != null && x.ReceiveTime == null)
                 .Where(x => x.DeliveryDocument != null && x.DeliveryDocument.TransferTime != null)
                        .Where(x => x.StoreId == 1)

@@ -129,12 +129,12 @@ public partial class SyncClient
                 if (ProductContainerType != null) ProductContainerType.Name = translation.Name;
                 break;
             case "ProductFamilies":
-                var ProductFamilies = _context.Find<Entities.Entities.ProductFamily>(Convert.ToInt32(translation.Key));
-                if (ProductFamilies != null) ProductFamilies.Name = translation.Name;
+                var ProductFamily = _context.Find<Entities.Entities.ProductFamily>(Convert.ToInt32(translation.Key));
+                if (ProductFamily != null) ProductFamily.Name = translation.Name;
                 break;
             case "ProductSubfamilies":
-                var ProductSubfamilie = _context.Find<Entities.Entities.ProductSubfamily>(Convert.ToInt32(translation.Key));
-                if (ProductSubfamilie != null) ProductSubfamilie.Name = translation.Name;
+                var ProductSubfamily = _context.Find<Entities.Entities.ProductSubfamily>(Convert.ToInt32(translation.Key));
+                if (ProductSubfamily != null) ProductSubfamily.Name = translation.Name;
                 break;
             case "Products":
                 // Products are looked up by the raw string key without conversion, so Find must
@@ -173,15 +173,15 @@ public partial class SyncClient
     {
         try
         {
-            var tableName = "Orders";
+            var url = "Orders";
             // Max over a nullable column returns null on an empty table. The 1900 fallback then
             // requests the full history.
             var LastUpdateTime = _context.Set<Entities.Entities.Order>().Max(x => x.ModifyTime);
             LastUpdateTime = LastUpdateTime ?? new DateTime(1900, 1, 1);
             // The "o" format keeps fractional seconds and the DateTime kind, so the cut-off sent
             // matches the stored value exactly.
-            tableName += "?lastUpdateTime=" + Uri.EscapeDataString(((DateTime)LastUpdateTime).ToString("o"));
-            List<OrderDto> OrdersDtos= await GetBigDtos<OrderDto, Entities.Entities.Order>(tableName);
+            url += "?lastUpdateTime=" + Uri.EscapeDataString(((DateTime)LastUpdateTime).ToString("o"));
+            List<OrderDto> OrdersDtos= await GetBigDtos<OrderDto, Entities.Entities.Order>(url);
             // The children must be collected before the loop below clears them. An order that
             // arrives with a null collection makes SelectMany throw.
             var orderDetailsDtos = OrdersDtos.SelectMany(x => x.OrderDetails).ToList();

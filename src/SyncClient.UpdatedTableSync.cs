@@ -256,9 +256,9 @@ namespace SyncClient
                 {
                     await WriteApplicationLogAsync("SyncIn", tableName, $"Error during SyncIn for {tableName}: {e.Message}", false);
                 }
-                catch (Exception ex2)
+                catch (Exception logEx)
                 {
-                    _logger.LogError(ex2, "Error writing ApplicationLog for " + tableName);
+                    _logger.LogError(logEx, "Error writing ApplicationLog for " + tableName);
                 }
 
                 return false;
@@ -308,11 +308,11 @@ namespace SyncClient
                 CheckDtos(dtos, tableName);
 
                 // The primary-key name is passed to the upsert as the external-code match key.
-                var exportType = GetPrimaryKeyName<TEntity>();
+                var primaryKeyName = GetPrimaryKeyName<TEntity>();
 
                 await ReplaceDtoExternalKeysWithInternalKeys<TDto, TEntity>(dtos, prependHashToCode);
 
-                await UpsertDtosByExternalCode<TDto, TEntity>(exportType, keySelector, dtos);
+                await UpsertDtosByExternalCode<TDto, TEntity>(primaryKeyName, keySelector, dtos);
 
 
                 // Write application log for successful sync  
@@ -330,9 +330,9 @@ namespace SyncClient
                     // database error.
                     await WriteApplicationLogAsync("SyncInByExternalId", tableName, $"Error during SyncIn for {tableName}: {GetExceptionMessage(e)}", false);
                 }
-                catch (Exception ex2)
+                catch (Exception logEx)
                 {
-                    _logger.LogError(ex2, "Error writing ApplicationLog for " + tableName);
+                    _logger.LogError(logEx, "Error writing ApplicationLog for " + tableName);
                 }
 
                 return false;

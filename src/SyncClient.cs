@@ -271,15 +271,15 @@ WHERE NOT EXISTS (
                 // The store id is a database-level extended property. It is cut to 10 characters
                 // and must parse as an int; otherwise Convert.ToInt32 throws, the error is logged
                 // and storeId stays null.
-                string? store_id = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'StoreId'").ToList().FirstOrDefault();
-                if (store_id != null)
-                    storeId = Convert.ToInt32(store_id);
+                string? storeIdText = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'StoreId'").ToList().FirstOrDefault();
+                if (storeIdText != null)
+                    storeId = Convert.ToInt32(storeIdText);
 
                 // Same rule as the store id. If StoreId failed to parse, this lookup is skipped
                 // because the exception leaves the try block first.
-                string? cashRegister_name = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'CashRegister'").ToList().FirstOrDefault();
-                if (cashRegister_name != null)
-                    cashRegister = Convert.ToInt32(cashRegister_name);
+                string? cashRegisterText = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'CashRegister'").ToList().FirstOrDefault();
+                if (cashRegisterText != null)
+                    cashRegister = Convert.ToInt32(cashRegisterText);
             }
             catch (Exception ex)
             {
