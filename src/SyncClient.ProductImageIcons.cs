@@ -26,7 +26,7 @@ namespace SyncClient
 
                 // Batches keep the Contains list small enough for one query; 2500 ids run as
                 // batches of 1000, 1000 and 500.
-                foreach (var productIdsBatch in productIdList.Chunk(1000))
+                foreach (var productIdsBatch in productIdList.Chunk(productImageIconBatchSize))
                 {
                     batchNumber++;
                     var productIdsToUpdate = productIdsBatch.ToList();
@@ -79,7 +79,7 @@ namespace SyncClient
                 int updatedCount = 0;
                 int batchNumber = 0;
 
-                foreach (var productIdsBatch in productIds.Chunk(1000))
+                foreach (var productIdsBatch in productIds.Chunk(productImageIconBatchSize))
                 {
                     batchNumber++;
                     var productIdsToUpdate = productIdsBatch.ToList();

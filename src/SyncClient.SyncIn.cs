@@ -577,12 +577,12 @@ namespace SyncClient
                 // Deletes run in chunks of 1000 ids to keep each IN list and each lock footprint
                 // bounded. READPAST skips rows locked by other sessions, so some rows may survive
                 // until a later run.
-                foreach (var productImageIds in productImageIdsToDelete.Chunk(1000))
+                foreach (var productImageIds in productImageIdsToDelete.Chunk(productImagesDeleteBatchSize))
                 {
                     var productImageIdsText = string.Join(",", productImageIds);
 
                     var sqlCommand =
-                        $"DELETE TOP ({1000}) FROM ProductImages WITH (ROWLOCK, READPAST) " +
+                        $"DELETE TOP ({productImagesDeleteBatchSize}) FROM ProductImages WITH (ROWLOCK, READPAST) " +
                         $"WHERE ProductImageId IN({productImageIdsText})";
 
                     var deleted = await _context.Database.ExecuteSqlRawAsync(sqlCommand);
@@ -654,11 +654,9 @@ INNER JOIN dbo.ImageIcon ii ON ii.BarkodNo = p.IcerikTarifiKisaTr
 WHERE ii.Status IN (1, 2, 4) AND p.ImageStatus = 2 AND p.DogalNo IN ({ProductIds})
 ";
 
-            var c = 1000;
-
             // A null argument throws before any SQL runs. An empty sequence produces no chunks and
             // executes nothing.
-            foreach (var productsChunk in productIds.Chunk(c))
+            foreach (var productsChunk in productIds.Chunk(productImageIconBatchSize))
             {
                 // Every id becomes a positional placeholder, {0},{1},…, so ExecuteSqlRawAsync
                 // sends the values as parameters. Chunks of 1000 keep the count well under SQL
