@@ -148,8 +148,7 @@ namespace SyncClient
 
             await using var command = new SqlCommand(sql, connection, transaction);
             command.CommandTimeout = 300;
-            var result = await command.ExecuteScalarAsync();
-            return Convert.ToInt32(result);
+            return Convert.ToInt32(await command.ExecuteScalarAsync());
         }
     }
 }

@@ -10,8 +10,6 @@ namespace SyncClient;
 
 public partial class SyncClient
 {
-    private readonly partial record struct BulkUpsertResult;
-
     /// <summary>
     /// Maps one DTO property to its entity property and table column; ExcludeFromChangeDetection
     /// keeps a column out of the update comparison, and TempSqlType types its temp-table column.

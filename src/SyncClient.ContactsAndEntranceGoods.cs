@@ -143,7 +143,7 @@ namespace SyncClient
             // overrides both.
             DateTime persistedContactSyncTime = fullUpdate
                 ? new DateTime(1900, 1, 1)
-                : await _context.Contacts.MaxAsync(x => (DateTime?)x.LastUpdateTime) ?? new DateTime(2000, 1, 1);
+                : await _context.Contacts.MaxAsync(x => x.LastUpdateTime) ?? new DateTime(2000, 1, 1);
 
             return fromDate ?? persistedContactSyncTime;
         }
@@ -191,10 +191,9 @@ namespace SyncClient
 
                 while (true)
                 {
-                    List<DeliveryDocumentDto> items = new List<DeliveryDocumentDto>();
                     try
                     {
-                        items = await client.GetFromJsonAsync<List<DeliveryDocumentDto>>(url);
+                        List<DeliveryDocumentDto> items = await client.GetFromJsonAsync<List<DeliveryDocumentDto>>(url);
                         deliveryDocumentDtos.AddRange(items);
 
                         // A page shorter than top ends paging, the same rule the contact sync
@@ -390,15 +389,13 @@ namespace SyncClient
 
             // Both DeliveryDocumentDetailsId and EntranceGoodsDeliveryDetailId are looked up in
             // the same set of delivery document detail ids.
-            var deliveryMovementDetailIds = deliveryDocumentDetailIds;
-            var orderMovementDetailIds = entranceGoodsOrderDetailIds;
 
             // Each movement must link to a detail in this bundle through at least one of its three
             // detail ids. A movement with all three null fails.
             if (aggregateDto.Movements.Any(x =>
-                !((x.DeliveryDocumentDetailsId != null && deliveryMovementDetailIds.Contains(x.DeliveryDocumentDetailsId.Value))
-                    || (x.EntranceGoodsDeliveryDetailId != null && deliveryMovementDetailIds.Contains(x.EntranceGoodsDeliveryDetailId.Value))
-                    || (x.EntranceGoodsOrderDetailId != null && orderMovementDetailIds.Contains(x.EntranceGoodsOrderDetailId.Value)))))
+                !((x.DeliveryDocumentDetailsId != null && deliveryDocumentDetailIds.Contains(x.DeliveryDocumentDetailsId.Value))
+                    || (x.EntranceGoodsDeliveryDetailId != null && deliveryDocumentDetailIds.Contains(x.EntranceGoodsDeliveryDetailId.Value))
+                    || (x.EntranceGoodsOrderDetailId != null && entranceGoodsOrderDetailIds.Contains(x.EntranceGoodsOrderDetailId.Value)))))
             {
                 validationMessage = "A Movement is not linked to a detail in the aggregate.";
                 return false;

@@ -533,8 +533,7 @@ namespace SyncClient
 
                 // ChangeType here uses the current culture. If the conversion fails it throws, and
                 // the whole table is aborted.
-                var newValue = Convert.ChangeType(newParentKey, destinationType);
-                foreignKeyProperty.SetValue(dto, newValue);
+                foreignKeyProperty.SetValue(dto, Convert.ChangeType(newParentKey, destinationType));
             }
         }
 

@@ -199,12 +199,11 @@ namespace SyncClient
                         }
                     }
 
-                    var pl = new List<PriceListDto>() { priceList };
                     await UpsertDtos<PriceListDto, PriceList>(
                         tableName: "PriceLists",
                         keySelector: dto => [dto.PriceListId],
                         useIdentityInsert: false,
-                        pl);
+                        [priceList]);
 
                     await UpsertDtos<PriceListsDetailDto, PriceListsDetail>(
                         tableName: "PriceListsDetails",
@@ -751,11 +750,9 @@ namespace SyncClient
         {
             // External codes that are not numeric are skipped. If two styles share the same
             // ExternalCode, ToDictionary throws.
-            var styleIDMap = (await _context.Styles.Where(p => !string.IsNullOrEmpty(p.ExternalCode)).ToListAsync())
+            return (await _context.Styles.Where(p => !string.IsNullOrEmpty(p.ExternalCode)).ToListAsync())
                 .Where(p => int.TryParse(p.ExternalCode, out _) && styles.Contains(int.Parse(p.ExternalCode!)))
-                .ToDictionary(p => p.ExternalCode, p => p.StyleId.ToString());
-
-            return styleIDMap!;
+                .ToDictionary(p => p.ExternalCode, p => p.StyleId.ToString())!;
         }
     }
 }

@@ -23,12 +23,11 @@ namespace SyncClient
         {
             // ExternalCode is text: a style whose code is not a number has no head-office id and is
             // left out of the map.
-            var localStyleExternalCodeMap = (await ((DbContext)_context).Set<Style>().Where(s => localStyleIds.Contains(s.StyleId)).Select(s => new
+            return (await _context.Set<Style>().Where(s => localStyleIds.Contains(s.StyleId)).Select(s => new
             {
                 StyleId = s.StyleId,
                 ExternalCode = s.ExternalCode
             }).ToListAsync()).Where(s => int.TryParse(s.ExternalCode, out _)).ToDictionary(s => s.StyleId, s => int.Parse(s.ExternalCode!));
-            return localStyleExternalCodeMap;
         }
 
         public async Task SyncProducts()
@@ -39,7 +38,7 @@ namespace SyncClient
                 // Products, ProductFeatures and ProductSuppliers all share this one watermark,
                 // taken from the newest Product ModifyTime. An empty table yields null, and the
                 // fallback to 1900 turns the request into a full download.
-                DateTime? maxModifyTime = _context.Products.Max((Product x) => (DateTime?)x.ModifyTime);
+                DateTime? maxModifyTime = _context.Products.Max(x => x.ModifyTime);
                 DateTime lastUpdateTime = maxModifyTime ?? new DateTime(1900, 1, 1);
                 // The round-trip "o" format keeps fractional seconds. Escaping keeps the '+' and
                 // ':' of the offset intact in the query string.
@@ -49,7 +48,7 @@ namespace SyncClient
 
                 // First throws when the store row is missing. The catch below then logs it and no
                 // table is synced.
-                int companyId = ((DbContext)_context).Set<Store>().Where((Store s) => s.StoreId == storeId)
+                int companyId = _context.Set<Store>().Where(s => s.StoreId == storeId)
                     .Select(s => s.CompanyId).First();
 
                 tableName = "Products";
@@ -119,7 +118,7 @@ namespace SyncClient
                 tableName = "Styles";
                 // Styles and StyleBarcodes each read their own watermark, so they do not depend on
                 // the Product one.
-                maxModifyTime = _context.Styles.Max((Style x) => (DateTime?)x.ModifyTime);
+                maxModifyTime = _context.Styles.Max(x => x.ModifyTime);
                 lastUpdateTime = maxModifyTime ?? new DateTime(1900, 1, 1);
                 lastUpdateTimeUri = Uri.EscapeDataString(lastUpdateTime.ToString("o"));
 
@@ -143,7 +142,7 @@ namespace SyncClient
                 }, false, styles);
 
                 tableName = "StyleBarcodes";
-                maxModifyTime = _context.StyleBarcodes.Max((StyleBarcode x) => (DateTime?)x.ModifyTime);
+                maxModifyTime = _context.StyleBarcodes.Max(x => x.ModifyTime);
                 lastUpdateTime = maxModifyTime ?? new DateTime(1900, 1, 1);
                 lastUpdateTimeUri = Uri.EscapeDataString(lastUpdateTime.ToString("o"));
 
@@ -192,7 +191,7 @@ namespace SyncClient
 
                 int? distributionStoreClusterId = GetDistributionStoreClusterId(storeId);
 
-                int companyId = ((DbContext)_context).Set<Store>().Where((Store s) => s.StoreId == storeId)
+                int companyId = _context.Set<Store>().Where(s => s.StoreId == storeId)
                     .Select(s => s.CompanyId).First();
 
                 tableName = "Products";

@@ -21,8 +21,7 @@ namespace SyncClient
             {
                 _logger.LogInformation("Getting PromotionStores");
 
-                var promotionStoreDtos = new List<PromotionStoreDto>();
-                promotionStoreDtos = await client.GetFromJsonAsync<List<PromotionStoreDto>>($"PromotionStores?storeId={storeId}&cashregisterId={cashRegister}");
+                var promotionStoreDtos = await client.GetFromJsonAsync<List<PromotionStoreDto>>($"PromotionStores?storeId={storeId}&cashregisterId={cashRegister}");
                 CheckDtos(promotionStoreDtos, "PromotionStores");
 
                 foreach (var dto in promotionStoreDtos)
@@ -405,8 +404,7 @@ namespace SyncClient
 
                 // The newest local ReceivedTime marks where this sync resumes; with no rows the
                 // 1900-01-01 fallback requests the full history.
-                var lastUpdateLocal = _context.StoreOrders.Max(x => (DateTime?)x.ReceivedTime);
-                var lastUpdateTime = lastUpdateLocal ?? new DateTime(1900, 1, 1);
+                var lastUpdateTime = _context.StoreOrders.Max(x => x.ReceivedTime) ?? new DateTime(1900, 1, 1);
                 url += $"?lastUpdateTime={Uri.EscapeDataString(lastUpdateTime.ToString("o"))}";
 
                 var dtos = await GetBigDtos<StoreOrderDto, StoreOrder>(url);

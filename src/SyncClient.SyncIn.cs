@@ -291,9 +291,7 @@ namespace SyncClient
 
             // Head-office style ids are translated to local ids before saving. A mapped id that
             // does not parse as an int becomes 0, and an unmapped id is kept unchanged.
-            var allStyleid = dtos.Select(x => x.StyleId).ToList();
-
-            var styleIDMap = await GetStyleIDMapAsync(allStyleid);
+            var styleIDMap = await GetStyleIDMapAsync(dtos.Select(x => x.StyleId).ToList());
 
             foreach (var movementDto in dtos)
             {
@@ -442,8 +440,6 @@ namespace SyncClient
             }
             catch (Exception ex)
             {
-                var t = ex.Message;
-
                 try
                 {
                     await WriteApplicationLogAsync(
@@ -663,7 +659,7 @@ WHERE ii.Status IN (1, 2, 4) AND p.ImageStatus = 2 AND p.DogalNo IN ({ProductIds
                 // Server's limit of 2100 parameters per command. For example, a chunk of 3 ids
                 // produces "{0},{1},{2}".
                 var productIdPlaceholders = string.Join(",", productsChunk.Select((_, index) => $"{{{index}}}"));
-                var deleted = await _context.Database.ExecuteSqlRawAsync(
+                await _context.Database.ExecuteSqlRawAsync(
                     sqlCommand.Replace("{ProductIds}", productIdPlaceholders),
                     productsChunk.Cast<object>().ToArray());
             }
@@ -714,7 +710,7 @@ INNER JOIN dbo.ImageIcon ii ON ii.BarkodNo = p.IcerikTarifiKisaTr
 WHERE ii.Status IN (1, 2, 4) AND p.ImageStatus = 2";
 
 
-            var deleted = await _context.Database.ExecuteSqlRawAsync(sqlCommand);
+            await _context.Database.ExecuteSqlRawAsync(sqlCommand);
         }
     }
 }

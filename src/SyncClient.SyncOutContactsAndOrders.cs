@@ -227,9 +227,7 @@ public partial class SyncClient
             }
         }
 
-        var localStyleIdsList = localStyleIds.ToList();
-
-        var styleMap = await GetStyleIDMapAsync(localStyleIdsList);
+        var styleMap = await GetStyleIDMapAsync(localStyleIds.ToList());
 
         var serverTime = await client.GetFromJsonAsync<DateTime>("Server\\Time");
 

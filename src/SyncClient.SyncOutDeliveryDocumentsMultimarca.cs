@@ -78,8 +78,7 @@ namespace SyncClient
             }
 
             // Get the mapping once
-            var styleIdsList = styleIds.ToList();
-            var styleIdMap = await GetLocalStyleExternalCodeMapAsync(styleIdsList);
+            var styleIdMap = await GetLocalStyleExternalCodeMapAsync(styleIds.ToList());
 
             foreach (var deliveryDocument in deliveryDocuments)
             {

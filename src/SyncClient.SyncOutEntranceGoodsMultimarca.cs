@@ -54,10 +54,8 @@ namespace SyncClient
                     }
                 }
 
-                var neededList = neededStyleIds.ToList();
-
                 // fetch mapping from local DB: LocalStyle.StyleId -> Style.StyleExternalCode
-                var mapping = await GetLocalStyleExternalCodeMapAsync(neededList);
+                var mapping = await GetLocalStyleExternalCodeMapAsync(neededStyleIds.ToList());
 
                 // Head office time is fetched once and reused for every receipt in the batch, so
                 // all records accepted in one run share the same ReceiveTime and TransferTime

@@ -123,8 +123,7 @@ namespace SyncClient
         {
             try
             {
-                var logger = _logger;
-                logger.LogInformation("Getting Time");
+                _logger.LogInformation("Getting Time");
                 List<TimeDto> dtos = await GetBigDtos<TimeDto, Entities.Entities.Time>("Time", false);
                 CheckDtos(dtos, "Time");
                 // An empty result leaves the existing time rows untouched instead of upserting
@@ -227,14 +226,12 @@ namespace SyncClient
             string tableName = "TileMenuStyles";
             try
             {
-                var logger = _logger;
-                logger.LogInformation("Getting " + tableName);
+                _logger.LogInformation("Getting " + tableName);
 
-                List<TileMenuStyleDto> dtos = new List<TileMenuStyleDto>();
                 // The request asks only for this store's and this till's rows, for example
                 // "TileMenuStyles?storeId=3&cashregisterId=1". It does not check the update list,
                 // so it runs on every sync.
-                dtos = await client.GetFromJsonAsync<List<TileMenuStyleDto>>(tableName + $"?storeId={storeId}&cashregisterId={cashRegister}");
+                List<TileMenuStyleDto> dtos = await client.GetFromJsonAsync<List<TileMenuStyleDto>>(tableName + $"?storeId={storeId}&cashregisterId={cashRegister}");
                 CheckDtos(dtos, tableName);
                 // The old rows are deleted only once the download has succeeded, so a failed
                 // download leaves the previous styles in place.
@@ -260,11 +257,9 @@ namespace SyncClient
             {
                 try
                 {
-                    var logger = _logger;
-                    logger.LogInformation("Getting " + tableName);
+                    _logger.LogInformation("Getting " + tableName);
 
-                    List<VoucherGeneratorDto> dtos = new List<VoucherGeneratorDto>();
-                    dtos = await client.GetFromJsonAsync<List<VoucherGeneratorDto>>(tableName + $"?storeId={storeId}&cashregisterId={cashRegister}");
+                    List<VoucherGeneratorDto> dtos = await client.GetFromJsonAsync<List<VoucherGeneratorDto>>(tableName + $"?storeId={storeId}&cashregisterId={cashRegister}");
                     CheckDtos(dtos, tableName);
                     await ReplaceDtoExternalKeysWithInternalKeys<VoucherGeneratorDto, VoucherGenerator>(dtos, false, true);
                     await this.UpsertDtos<VoucherGeneratorDto, VoucherGenerator>(
@@ -323,7 +318,7 @@ namespace SyncClient
         }
 
         private readonly record struct ContactSyncPageResult(int ContactsAdded, int ContactsUpdated, int FidelityCardsAdded, int FidelityCardsUpdated);
-        private readonly partial record struct BulkUpsertResult(int Added, int Updated);
+        private readonly record struct BulkUpsertResult(int Added, int Updated);
         /// <summary>
         /// These contact columns are left out of bulk updates and keep their stored values.
         /// </summary>

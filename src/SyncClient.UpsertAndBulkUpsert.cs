@@ -560,8 +560,7 @@ namespace SyncClient
                 var row = dataTable.NewRow();
                 foreach (var column in columns)
                 {
-                    var value = column.DtoProperty.GetValue(dto);
-                    row[column.ColumnName] = ConvertBulkValue(value);
+                    row[column.ColumnName] = ConvertBulkValue(column.DtoProperty.GetValue(dto));
                 }
 
                 dataTable.Rows.Add(row);
@@ -640,8 +639,7 @@ namespace SyncClient
                 """;
 
             await using var command = new SqlCommand(sql, connection, transaction) { CommandTimeout = 300 };
-            var result = await command.ExecuteScalarAsync();
-            return Convert.ToInt32(result);
+            return Convert.ToInt32(await command.ExecuteScalarAsync());
         }
     }
 }

@@ -332,8 +332,7 @@ WHERE NOT EXISTS (
 
             await SyncLayouts();
 
-            var storeRetailMultimarca = await IsStoreMultimarcaAsync();
-            if (storeRetailMultimarca)
+            if (await IsStoreMultimarcaAsync())
             {
                 await SyncProductsForMultimarcaStore();
                 await SyncPriceListsMultimarca();
@@ -401,8 +400,7 @@ WHERE NOT EXISTS (
             try
             {
                 _logger.LogInformation("Starting SyncOutPos");
-                var isStoreMultimarca = await IsStoreMultimarcaAsync();
-                if (isStoreMultimarca)
+                if (await IsStoreMultimarcaAsync())
                 {
                     await SyncOutMovementsHQRMultimarca();
                     await SyncOutReceiptsMultimarca();

@@ -17,12 +17,11 @@ internal static class SyncClientBootstrapper
     {
         // Only the second argument selects a settings file; a single argument is ignored and the
         // default lookup runs.
-        var configFileName = args.Length > 1 ? args[1] : DefaultConfigFile;
         if (args.Length > 1)
         {
             // A named file is always looked for in the fixed configuration folder, never in the
             // working or program folder.
-            return Path.Combine(ConfigDirectory, configFileName);
+            return Path.Combine(ConfigDirectory, args[1]);
         }
 
         var localPath = Path.Combine(Directory.GetCurrentDirectory(), DefaultConfigFile);
