@@ -212,8 +212,8 @@ namespace SyncClient
 
                     // The skip value is rewritten inside the URL text, so the old value must still
                     // be in skipCount when Replace runs. That is why skipCount is incremented only
-                    // afterwards. With top = 500, the URL goes from skip=0 to skip=500, then to
-                    // skip=1000.
+                    // afterwards. With top = 1000, the URL goes from skip=0 to skip=1000, then to
+                    // skip=2000.
                     url = url.Replace($"skip={skipCount}", $"skip={skipCount + top}");
                     skipCount = skipCount + top;
                 }

@@ -132,7 +132,7 @@ namespace SyncClient
 
             // The query separator depends on what tableName already holds. With
             // "Items?lastUpdateTime=x" the result is
-            // "Items?lastUpdateTime=x&top=500&skip=0&storeId=…". Paging always starts at skip=0.
+            // "Items?lastUpdateTime=x&top=1000&skip=0&storeId=…". Paging always starts at skip=0.
             url += $"{GetQuerySeparator(url)}top={top}&skip={skipCount}&storeId={storeId}";
             if (cashRegister.HasValue)
             {
@@ -188,8 +188,8 @@ namespace SyncClient
                     _logger.LogError(ex, $"Failed to get DTOs for object {typeof(TEntity)}");
                     throw;
                 }
-                // Only the skip value is rewritten between pages. With top=500, skip=0 becomes
-                // skip=500, then skip=1000.
+                // Only the skip value is rewritten between pages. With top=1000, skip=0 becomes
+                // skip=1000, then skip=2000.
                 url = url.Replace($"skip={skipCount}", $"skip={skipCount + top}");
                 skipCount += top;
             }

@@ -23,8 +23,8 @@ namespace SyncClient
             await SyncIfEmptyTable<BarcodeTypeDto, BarcodeType>("BarcodeTypes", true);
             await SyncIfEmptyTable<AccountTypeDto, AccountType>("AccountTypes", true);
             await SyncIfEmptyTable<WarehouseTypeDto, WarehouseType>("WarehouseTypes", true);
-            // CauseGroups is fetched from the same "Causes" source as the next call, with
-            // "CauseGroups" passed as the separate name for the local table.
+            // CauseGroups is queued under the same "Causes" update entry as the next call, and
+            // downloaded from "CauseGroups".
             await SyncUpdatedTable<CauseGroupDto, CauseGroup>("Causes", dto => new object[] { dto.CauseGroupId }, true, false, "CauseGroups");
             await SyncUpdatedTable<CauseDto, Cause>("Causes", dto => new object[] { dto.CauseId });
             await SyncUpdatedTable<CurrencyDto, Currency>("Currencies", dto => new object[] { dto.CurrencyId }, false, false, null);

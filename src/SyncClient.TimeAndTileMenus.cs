@@ -46,10 +46,7 @@ namespace SyncClient
             await this.SyncUpdatedTable<InvoiceNumberRuleDto, InvoiceNumberRule>("InvoiceNumberRules", dto => new object[] { dto.InvoiceNumberRuleId });
             await this.SyncUpdatedTable<FeatureDto, Feature>("Features", dto => new object[] { dto.FeatureId });
             await this.SyncUpdatedTable<FeatureValueDto, FeatureValue>("FeatureValues", dto => new object[] { dto.FeatureValueId });
-            // DefaultCauses and StoreClusterDetails are the only tables in this group synced with
-            // hasLongId set.
             await this.SyncUpdatedTable<DefaultCauseDto, DefaultCause>("DefaultCauses", dto => new object[] { dto.DefaultCauseId });
-            // LabelTypes is the only table in this group synced with update false.
             await this.SyncUpdatedTable<LabelTypeDto, LabelType>("LabelTypes", dto => new object[] { dto.IdLabelType });
             await this.SyncUpdatedTable<GoodsAppearanceDto, GoodsAppearance>("GoodsAppearances", dto => new object[] { dto.GoodAppearanceId });
             await this.SyncUpdatedTable<ClusterCategoryDto, ClusterCategory>("ClusterCategories", dto => new object[] { dto.ClusterCategoryId });
